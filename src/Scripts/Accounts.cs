@@ -9,6 +9,8 @@ namespace RalnoLin
 {
     [System.Serializable]
     internal class AccountRec { public string name = "", salt = "", hash = ""; public long created; }
+    [System.Serializable]
+    internal class AccountSave { public List<AccountRec> list = new List<AccountRec>(); }
 
     // Deuxième exigence du cahier des charges : un système de comptes.
     // Pseudo + mot de passe, stockés dans le dossier de l'application -

@@ -292,12 +292,4 @@ namespace RalnoLin
             try { tcp.Close(); } catch (Exception) { }
         }
     }
-
-    /// <summary>A chat line with its sender.</summary>
-    public class ChatLine
-    {
-        public string who;
-        public string text;
-        public float t;
-    }
 }

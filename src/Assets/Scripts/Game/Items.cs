@@ -41,7 +41,7 @@ namespace RalnoLin
         public int count;
         public int dur;     // remaining uses (tools/armor)
         public bool Empty => id == ItemId.None || count <= 0;
-        public static ItemStack Make(ItemId id, int count, int dur = -1)
+        public static ItemStack Make(ItemId id, int count = 1, int dur = -1)
         {
             var fi = Items.Info(id);
             if (dur < 0 && fi != null && fi.durability > 0) dur = fi.durability;
