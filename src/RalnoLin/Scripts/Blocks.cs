@@ -131,7 +131,7 @@ namespace RalnoLin
         }
 
         public static string Name(B b) { return Loc.T(NameFr(b)); }
-        static string NameFr(B b)
+        public static string NameFr(B b)
         {
             switch (b)
             {

@@ -6,7 +6,7 @@ namespace RalnoLin
     /// <summary>Stats used by the inventory UI (sprite path, stack size, tool/armor/food).</summary>
     public class ItemInfo
     {
-        private string rawName;                    // building name (English) or resource key
+        private string rawName;                    // French name (the key Loc.T translates)
         public string name { get => Loc.T(rawName); set => rawName = value; }
         public int tile;            // block tile id (terrain), -1 if not a block
         public bool isBlock;
@@ -27,7 +27,7 @@ namespace RalnoLin
         public int armorPoints;     // damage reduction when worn
         public B plant = B.Air;     // seed/sapling: the tree block this item plants when right-clicked on a dirt-ish surface (B.Air = not plantable)
         public float heal;          // HP restored when eaten (some foods also restore hunger via `food`)
-        public int shape;           // 0 = decorative cross-sprite, 1 = full cube, 2 = solid non-cube shape, 3 = flat billboard
+        public int shape;           // icon drawn by InventoryUI.DrawStack: 0 = whole tile, 1 = slab, 2 = stairs, 3 = narrow band (door, fence, wall)
         public Color iconTint = Color.white; // tint applied when drawing the 2D sprite (recolour without a new PNG)
         private Texture2D iconTex;  // cached Resources.Load of `icon` — the inventory/hotbar redraws every icon slot every frame, and Resources.Load does a per-call path resolve + search, so memoize (computed on first read)
         public Texture2D IconTex => iconTex != null ? iconTex : (icon != null ? iconTex = Resources.Load<Texture2D>("Icons/" + icon) : null);

@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using RalnoLin;
+using UnityEngine;
+using Xunit;
+
+public class ChestStoreTests
+{
+    // Cases hors du monde (y 500) : la génération n'y pose aucun coffre.
+    static readonly Vector3Int A = new Vector3Int(4, 500, 9), Bc = new Vector3Int(5, 500, 9);
+
+    static string NewDir() { return Path.Combine(Path.GetTempPath(), "ralnolin-tests", Guid.NewGuid().ToString("N")); }
+
+    [Fact]
+    public void ChestContentsSurviveASaveAndAReload()
+    {
+        string dir = NewDir();
+        try
+        {
+            var chests = new HashSet<Vector3Int> { A };
+            var store = new ChestStore(dir, 42) { IsChest = chests.Contains };
+            store.Place(A);
+            store.Open(A)[4] = ItemStack.Make(ItemId.Diamond, 7);
+            store.Open(A)[26] = ItemStack.Make(ItemId.IronPick, 1, 30);
+            store.Save();
+            Assert.True(File.Exists(Path.Combine(dir, "chests.json")));
+            ItemStack[] got = new ChestStore(dir, 42) { IsChest = chests.Contains }.Open(A);
+            Assert.Equal(27, got.Length);
+            Assert.Equal((ItemId.Diamond, 7), (got[4].id, got[4].count));
+            Assert.Equal((ItemId.IronPick, 30), (got[26].id, got[26].dur));
+        }
+        finally { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void TwoChestsSideBySideShareFiftyFourSlotsAndSplitWhenOneGoes()
+    {
+        string dir = NewDir();
+        try
+        {
+            var chests = new HashSet<Vector3Int> { A, Bc };
+            var store = new ChestStore(dir, 1) { IsChest = chests.Contains };
+            store.Place(A);
+            store.Open(A)[0] = ItemStack.Make(ItemId.Torch, 5);
+            store.Place(Bc);
+            ItemStack[] both = store.Open(Bc);
+            Assert.Equal(54, both.Length);
+            Assert.Same(both, store.Open(A));
+            Assert.Equal(ItemId.Torch, both[0].id);                         // la moitié de l'ouest d'abord
+            both[30] = ItemStack.Make(ItemId.Apple, 3);
+            store.Save();
+            var again = new ChestStore(dir, 1) { IsChest = chests.Contains };
+            Assert.Equal(ItemId.Apple, again.Open(A)[30].id);
+            chests.Remove(A);
+            ItemStack[] left = again.Open(Bc);
+            Assert.Equal(27, left.Length);
+            Assert.Equal((ItemId.Apple, 3), (left[3].id, left[3].count));
+        }
+        finally { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
+    }
+}
