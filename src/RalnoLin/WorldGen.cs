@@ -78,6 +78,7 @@ namespace RalnoLin
         // Bruit de gradient 2D, environ dans [-1, 1].
         internal static float Noise(float x, float z, int salt)
         {
+            x += salt * 0.7548777f; z += salt * 0.5698403f;            // pas de nœud commun à l'origine
             int ix = (int)Math.Floor(x), iz = (int)Math.Floor(z);
             float fx = x - ix, fz = z - iz, u = Fade(fx), v = Fade(fz);
             float a = Grad(ix, iz, fx, fz, salt), b = Grad(ix + 1, iz, fx - 1, fz, salt);
@@ -177,7 +178,8 @@ namespace RalnoLin
         public static void Fill(Chunk c)
         {
             Array.Clear(c.data, 0, c.data.Length);
-            if (Dimension != 1)
+            if (Dimension == 1) EtherGen.Fill(c);
+            else
             {
                 int[] hs = new int[256];
                 float[] ts = new float[256];
@@ -191,36 +193,44 @@ namespace RalnoLin
                     }
                 Caves(c, hs);
                 Ores(c);
+                CavernGen.Stamp(c);
                 Plants(c, hs, ts);
                 Trees(c);
+                VillageGen.Stamp(c);
+                DungeonGen.Stamp(c);
+                RuinGen.Stamp(c);
             }
             c.ComputeMaxY();
+        }
+
+        // Bloc de surface du terrain naturel : fonds marins, plages, désert, sommets, montagne, froid, prairie.
+        internal static B Surface(int x, int z, int h, float t)
+        {
+            if (h < SeaLevel - 2)
+            {
+                float f = Noise(x / 19f, z / 19f, 80);
+                return f > 0.35f ? B.Gravel : f > -0.3f ? B.Sand : B.Dirt;
+            }
+            if (h <= SeaLevel + 1 || Desert(t)) return B.Sand;
+            if (h >= 58) return B.Snow;
+            if (h >= 50) return B.Stone;
+            return Cold(t) ? B.Snow : B.Grass;
         }
 
         // Couches d'une colonne : socle, pierre, sous-sol et surface selon le biome, eau ou glace.
         static void Column(Chunk c, int lx, int lz, int x, int z, int h, float t)
         {
             byte[] d = c.data;
-            B top, under, deep = B.Stone;
+            B top = Surface(x, z, h, t), under = top == B.Grass || top == B.Snow && h < 58 ? B.Dirt : top == B.Snow ? B.Stone : top;
             int depth = 3 + (int)(Rand(x, 0, z, 1) * 2f);
-            if (h < SeaLevel - 2)
-            {
-                float f = Noise(x / 19f, z / 19f, 80);
-                top = under = f > 0.35f ? B.Gravel : f > -0.3f ? B.Sand : B.Dirt;
-            }
-            else if (h <= SeaLevel + 1) top = under = B.Sand;                    // plages
-            else if (Desert(t)) { top = under = B.Sand; deep = B.Sandstone; }
-            else if (h >= 58) { top = B.Snow; under = B.Stone; }                 // sommets
-            else if (h >= 50) top = under = B.Stone;                              // montagne
-            else if (Cold(t)) { top = B.Snow; under = B.Dirt; }
-            else { top = B.Grass; under = B.Dirt; }
+            bool desert = top == B.Sand && h > SeaLevel + 1;
             d[Idx(lx, 0, lz)] = (byte)B.Bedrock;
             if (Rand(x, 1, z, 1) < 0.5f) d[Idx(lx, 1, lz)] = (byte)B.Bedrock;
             for (int y = 1; y <= h; y++)
             {
                 int i = Idx(lx, y, lz);
                 if (d[i] != 0) continue;
-                d[i] = (byte)(y == h ? top : y > h - depth ? under : deep == B.Sandstone && y > h - depth - 4 ? B.Sandstone : B.Stone);
+                d[i] = (byte)(y == h ? top : y > h - depth ? under : desert && y > h - depth - 4 ? B.Sandstone : B.Stone);
             }
             for (int y = h + 1; y <= SeaLevel; y++)
                 d[Idx(lx, y, lz)] = (byte)(y == SeaLevel && Cold(t) ? B.Ice : B.Water);
@@ -348,7 +358,7 @@ namespace RalnoLin
                     float dens = Fbm(tx / 160f, tz / 160f, 2, 95) > 0.12f ? 0.7f : 0.06f;
                     float t = Temperature(tx, tz);
                     if (Cold(t)) dens *= 0.5f;
-                    if ((r >> 8 & 0xFFFF) / 65536f >= dens || Desert(t)) continue;
+                    if ((r >> 8 & 0xFFFF) / 65536f >= dens || Desert(t) || VillageGen.Covers(tx, tz)) continue;
                     int h = Height(tx, tz);
                     if (h <= SeaLevel + 1 || h >= 50) continue;
                     Tree(c, tx, h + 1, tz, 4 + (int)(Rand(tx, 1, tz, 92) * 3f), B.Log, B.Leaves);
@@ -368,6 +378,13 @@ namespace RalnoLin
                         if (At(c, tx + b, y + k, tz + a) == B.Air) Put(c, tx + b, y + k, tz + a, leaves);
                     }
             for (int k = 0; k < th; k++) Put(c, tx, y + k, tz, log);
+        }
+
+        // Table de butin d'un coffre posé par la génération à cette case, sinon null.
+        public static string ChestTable(Vector3Int cell)
+        {
+            if (Dimension == 1) return EtherGen.ChestTable(cell);
+            return VillageGen.ChestTable(cell) ?? DungeonGen.ChestTable(cell) ?? RuinGen.ChestTable(cell);
         }
     }
 
