@@ -4,7 +4,9 @@ using Xunit;
 
 namespace RalnoLin.Tests
 {
-    // Créatures : apprivoiser, nourrir, flèches, boss, instantané réseau.
+    // Créatures : apprivoiser, nourrir, élever, garder la colonie, flèches, boss, wagonnet, instantané réseau.
+    // Le jeu démarré et les mondes d'essai changent WorldGen.Seed : avec les tests du monde, l'un après l'autre.
+    [Collection("WorldGen")]
     public class CreaturesTests
     {
         static readonly object bootLock = new object();
@@ -60,6 +62,84 @@ namespace RalnoLin.Tests
             Assert.Equal(1, g.mobs.TryFeed(calf, ItemId.Wheat));
             Assert.Equal(210f, calf.growT, 3);                       // nourri, il grandit 30 s plus vite
             foreach (Mob m in new[] { cow, pig, calf }) g.mobs.Discard(m);
+        }
+
+        // Un monde d'essai chargé, plancher de pierre à y = 40 ; ses mobs vivent à part de ceux du jeu.
+        static MobManager Pen(Game g, out VoxelWorld w)
+        {
+            w = WorldTests.NewWorld(9);
+            WorldTests.Load(w);
+            WorldTests.Floor(w);
+            MobManager mm = new GameObject("Enclos").AddComponent<MobManager>();
+            mm.world = w;
+            mm.player = g.player;
+            return mm;
+        }
+
+        [Fact]
+        public void TwoFedCowsMeetAndGiveATameCalf()
+        {
+            Game g = Boot();
+            VoxelWorld w;
+            MobManager mm = Pen(g, out w);
+            Mob a = mm.Create(MobKind.Cow, new Vector3(3.5f, 41.02f, 8.5f)), b = mm.Create(MobKind.Cow, new Vector3(9.5f, 41.02f, 8.5f));
+            Assert.Equal(1, mm.TryFeed(a, ItemId.Wheat));
+            Assert.Equal(1, mm.TryFeed(b, ItemId.Wheat));
+            for (int i = 0; i < 200 && !mm.HasTameBaby(); i++) mm.Tick(g, 0.05f, true);
+            Mob calf = mm.mobs.Find(m => m.kind == MobKind.Cow && m.baby);
+            Assert.True(calf != null && calf.tame);
+            Assert.Equal(0, mm.TryFeed(a, ItemId.Wheat));               // les parents se reposent
+        }
+
+        [Fact]
+        public void SleepingGuardWakesToFightAMonsterNearTheHall()
+        {
+            Game g = Boot();
+            VoxelWorld w;
+            MobManager mm = Pen(g, out w);
+            g.colony.world = w;
+            g.colony.Found(new Vector3Int(8, 41, 8));
+            Mob guard = mm.Create(MobKind.Villager, new Vector3(4.5f, 41.02f, 8.5f), 1);
+            guard.citizen = new Citizen { id = 1 };
+            guard.guardLevel = 1;
+            guard.goal = guard.pos;
+            guard.hasGoal = guard.goalSleep = guard.asleep = true;      // couché pour la nuit
+            Mob zombie = mm.Create(MobKind.Zombie, new Vector3(14.5f, 41.02f, 8.5f));
+            for (int i = 0; i < 200 && !zombie.dead; i++) mm.Tick(g, 0.05f, true);
+            Assert.False(guard.asleep);
+            Assert.True(zombie.dead);
+            g.colony.Clear();
+            g.colony.world = g.world;
+        }
+
+        [Fact]
+        public void MinecartRollsRoundARailCurveAndStopsAtTheEnd()
+        {
+            VoxelWorld w = WorldTests.NewWorld(9);
+            WorldTests.Load(w);
+            WorldTests.Floor(w);
+            for (int x = 0; x <= 6; x++) Lay(w, new Vector3Int(x, 41, 0), 90f);
+            for (int z = 1; z <= 3; z++) Lay(w, new Vector3Int(6, 41, z), 0f);
+            Assert.Equal(B.Rail1, w.GetBlock(5, 41, 0));                 // est-ouest
+            Assert.Equal(B.Rail5, w.GetBlock(6, 41, 0));                 // virage ouest-nord
+            Assert.Equal(B.Rail0, w.GetBlock(6, 41, 3));
+            Vehicles vs = new GameObject("Véhicules").AddComponent<Vehicles>();
+            vs.world = w;
+            PlayerController p = new GameObject("Joueur").AddComponent<PlayerController>();
+            vs.player = p;
+            Vehicle cart = vs.Spawn(VehicleKind.Cart, new Vector3(1.5f, 41.13f, 0.5f), 90f);
+            vs.Mount(p, cart);
+            p.wish = Vector3.right;
+            for (int i = 0; i < 200; i++) vs.Ride(p, 0.05f);
+            Assert.Equal(new Vector3(6.5f, 41.13f, 3.5f), cart.pos);
+            Assert.Equal(1, cart.dirZ);
+            Assert.Equal(0f, cart.speed);
+        }
+
+        static void Lay(VoxelWorld w, Vector3Int c, float yaw)
+        {
+            w.SetBlock(c.x, c.y, c.z, Blocks.Rail(Vehicles.AutoRailShape(w, c, yaw)));
+            Vehicles.RefreshNeighbourRails(w, c);
         }
 
         [Fact]
