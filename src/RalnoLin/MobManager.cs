@@ -912,11 +912,9 @@ namespace RalnoLin
             Vector3 pp = player.pos;
             if (g.CurrentDimension == 1)
             {
-                var ct = EtherGen.Nearest(pp.x, pp.z, 3);
-                if (ct == null || g.Difficulty == 0) return;
-                Vector3 c = new Vector3(ct.cx + 0.5f, ct.floorY + 1.02f, ct.cz + 0.5f);
-                int id = Key(ct.cx, ct.cz);
-                if (Flat(pp, c) < 48f && Loaded(c) && !g.Ach.bossesDefeated.Contains(id) && !Guarded(MobKind.Boss, id)) Keeper(MobKind.Boss, c, 1, id, false);
+                Dungeon ct = EtherGen.Nearest(pp.x, pp.z, 3);
+                if (ct != null && g.Difficulty > 0 && Flat(pp, ct.Center) < 48f && Loaded(ct.Center) &&
+                    !g.Ach.bossesDefeated.Contains(ct.id) && !Guarded(MobKind.Boss, ct.id)) Keeper(MobKind.Boss, ct.Center, 1, ct.id, false);
                 return;
             }
             foreach (Village v in VillageGen.Near(pp.x, pp.z, 64f))
@@ -940,19 +938,9 @@ namespace RalnoLin
                 }
             }
             foreach (Ruin r in RuinGen.Near(pp.x, pp.z, 40f))
-            {
-                int id = Key(r.cx, r.cz);
-                Vector3 c = new Vector3(r.cx + 0.5f, r.gy, r.cz + 0.5f);
-                if (!Loaded(c) || g.Ach.bossesDefeated.Contains(id) || Guarded(MobKind.Guardian, id)) continue;
-                for (int i = 0; i < 9; i++)
-                {
-                    Vector3 p;
-                    if (Stand(r.cx + i % 3 * 2 - 2, r.cz + i / 3 * 2 - 2, r.gy + 8, r.gy - 3, out p)) { Keeper(MobKind.Guardian, p, 0, id, true); break; }
-                }
-            }
+                if (Loaded(r.guard) && !g.Ach.bossesDefeated.Contains(r.id) && !Guarded(MobKind.Guardian, r.id))
+                    Keeper(MobKind.Guardian, r.guard, 0, r.id, true);     // la statue, près du coffre
         }
-
-        static int Key(int cx, int cz) { int k = cx * 73856093 ^ cz * 19349663; return k == 0 ? 1 : k; }
 
         bool Loaded(Vector3 p) { return world.GetChunk(Mathf.FloorToInt(p.x) >> 4, Mathf.FloorToInt(p.z) >> 4) != null; }
 
