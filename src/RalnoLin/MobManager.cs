@@ -222,7 +222,7 @@ namespace RalnoLin
             }
             if (m.gone) return;
             Move(g, m, want, speed, dt);
-            if (live && !m.dormant && (m.voiceT -= dt) <= 0f)
+            if (live && !m.dormant && !m.asleep && (m.voiceT -= dt) <= 0f)
             {
                 m.voiceT = UnityEngine.Random.Range(8f, 20f);
                 g.audio.Play(Voice(m), Head(m), 0.5f, m.baby ? 1.4f : 1f);
