@@ -5,6 +5,7 @@ using RalnoLin;
 using UnityEngine;
 using Xunit;
 
+[Collection("WorldGen")]
 public class ChestStoreTests
 {
     // Cases hors du monde (y 500) : la génération n'y pose aucun coffre.
@@ -56,6 +57,28 @@ public class ChestStoreTests
             ItemStack[] left = again.Open(Bc);
             Assert.Equal(27, left.Length);
             Assert.Equal((ItemId.Apple, 3), (left[3].id, left[3].count));
+        }
+        finally { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void AGeneratedChestIsFilledOnceFromTheSeedAndItsCell()
+    {
+        string dir = NewDir();
+        try
+        {
+            WorldGen.Seed = 20261006; WorldGen.Dimension = 0;
+            Vector3Int p = DungeonGen.Near(0, 0, 400)[0].chests[0];
+            var store = new ChestStore(dir, 20261006) { IsChest = c => false };   // tronçon non chargé
+            ItemStack[] loot = store.Open(p);
+            Assert.Contains(loot, s => !s.Empty);
+            Assert.Equal(loot, new ChestStore(null, 20261006).Open(p));      // même graine, même case
+            Array.Clear(loot);
+            store.Save();
+            Assert.All(new ChestStore(dir, 20261006).Open(p), s => Assert.True(s.Empty));   // vidé : pas de nouveau butin
+            var placed = new ChestStore(null, 20261006);
+            placed.Place(p);
+            Assert.All(placed.Open(p), s => Assert.True(s.Empty));            // un coffre posé commence vide
         }
         finally { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
     }
