@@ -230,7 +230,7 @@ public partial class Game : MonoBehaviour
         {
             if (player.targetMob != null && player.targetMob.kind == MobKind.Villager)
                 hint = player.targetMob.citizen != null
-                    ? Loc.F("{0}{1} — humeur {2}/10 — clic droit : parler", player.targetMob.citizen.name, player.targetMob.citizen.job >= 0 ? " (" + Colony.JobNames[player.targetMob.citizen.job].ToLowerInvariant() + ")" : "", player.targetMob.citizen.mood.ToString("0.#"))
+                    ? Loc.F("{0}{1} — humeur {2}/10 — clic droit : parler", player.targetMob.citizen.name, player.targetMob.citizen.job >= 0 ? " (" + Loc.T(Colony.JobNames[player.targetMob.citizen.job]).ToLowerInvariant() + ")" : "", player.targetMob.citizen.mood.ToString("0.#"))
                     : "Clic droit : échanger";
             else if (player.targetMob != null && player.targetMob.kind == MobKind.Wolf)
                 hint = !player.targetMob.tame ? (MobManager.WolfFood(player.inv.s[player.slot].id) ? "Clic droit : donner de la viande pour l'apprivoiser" : "Un loup sauvage : de la viande peut l'apprivoiser")
@@ -293,7 +293,7 @@ public partial class Game : MonoBehaviour
         }
         GUI.color = Color.white;
         string name = survival ? (player.inv.s[player.slot].Empty ? "" : Items.Info(player.inv.s[player.slot].id).name)
-                               : Blocks.Name(hotbar[player.slot]) + (player.fly ? "   (vol)" : "");
+                               : Blocks.Name(hotbar[player.slot]) + (player.fly ? Loc.T("   (vol)") : "");
         if (survival)
         {
             Bar(sx0, sy0 - 36, player.health, heartTex, heartEmpty, false);
@@ -359,12 +359,12 @@ public partial class Game : MonoBehaviour
 
         if (debug)
         {
-            string info = "RalnoLin " + Version + "   " + fps.ToString("0") + " FPS   " + (survival ? "Survie" : "Créatif")
-                        + "   Graine " + currentSeed
+            string info = "RalnoLin " + Version + "   " + fps.ToString("0") + " FPS   " + Loc.T(survival ? "Survie" : "Créatif")
+                        + Loc.T("   Graine ") + currentSeed
                         + "\nXYZ " + player.pos.x.ToString("0.0") + " / " + player.pos.y.ToString("0.0") + " / " + player.pos.z.ToString("0.0")
-                        + "\nChunks " + world.ChunkCount + "   Monstres " + mobs.mobs.Count + "   Heure " + (time * 24).ToString("0.0");
+                        + "\nChunks " + world.ChunkCount + Loc.T("   Monstres ") + mobs.mobs.Count + Loc.T("   Heure ") + (time * 24).ToString("0.0");
             if (CurrentDimension == 1)
-                info += "\nDimension : l'Éther" + NearestInfo("Citadelle", EtherGen.Nearest(player.pos.x, player.pos.z, 3) is { } ct
+                info += Loc.T("\nDimension : l'Éther") + NearestInfo("Citadelle", EtherGen.Nearest(player.pos.x, player.pos.z, 3) is { } ct
                     ? new Vector3(ct.cx, ct.floorY, ct.cz) : (Vector3?)null);
             else
             {
@@ -385,7 +385,7 @@ public partial class Game : MonoBehaviour
         string[] dirs = { "E", "NE", "N", "NO", "O", "SO", "S", "SE" };
         int d = Mathf.RoundToInt(Mathf.Atan2(dz, dx) / (Mathf.PI / 4));
         d = ((d % 8) + 8) % 8;
-        return "\n" + Loc.F("{0} le plus proche : {1} blocs, direction {2}  (x {3}, z {4})", Loc.T(what), Mathf.RoundToInt(dist), dirs[d], Mathf.RoundToInt(v.x), Mathf.RoundToInt(v.z));
+        return "\n" + Loc.F("{0} le plus proche : {1} blocs, direction {2}  (x {3}, z {4})", Loc.T(what), Mathf.RoundToInt(dist), Loc.T(dirs[d]), Mathf.RoundToInt(v.x), Mathf.RoundToInt(v.z));
     }
 
     void DrawDeath(float sw, float sh)

@@ -53,11 +53,22 @@ namespace RalnoLin
             return true;
         }
 
-        // Un texte déjà anglais (traduit, ou formaté par F) repasse par T sans être signalé.
+        // Un texte déjà anglais (traduit, ou formaté par F) repasse par T sans être signalé,
+        // même assemblé avec d'autres (un nom traduit suivi d'un nombre, des morceaux traduits bout à bout).
         static void Missing(string s)
         {
-            if (english.Contains(s) || !HasLetter(s) || !logged.Add(s)) return;
+            if (english.Contains(s) || !logged.Add(s) || !HasLetter(Strip(s))) return;
             Debug.LogWarning("Loc: pas d'anglais pour « " + s + " »");
+        }
+
+        // Retire du texte tous les morceaux anglais connus, les plus longs d'abord.
+        static string Strip(string s)
+        {
+            List<string> parts = new List<string>(english);
+            parts.Sort((a, b) => b.Length.CompareTo(a.Length));
+            foreach (string e in parts)
+                if (e.Length > 1 && s.Contains(e)) s = s.Replace(e, "");
+            return s;
         }
 
         static bool HasLetter(string s)
@@ -72,6 +83,7 @@ namespace RalnoLin
             texts = Read<Dictionary<string, string>>("en.json") ?? new Dictionary<string, string>();
             pages = Read<Dictionary<string, string[]>>("en-wiki.json") ?? new Dictionary<string, string[]>();
             english = new HashSet<string>(texts.Values);
+            foreach (string[] p in pages.Values) english.Add(p[0]);   // titres du wiki, repassés par Ui
             logged = new HashSet<string>();
         }
 

@@ -89,10 +89,10 @@ namespace RalnoLin
         public Claim Create(string owner, int cx, int cz, int r, int limit, out string why)
         {
             why = null;
-            if (CountOf(owner) >= limit) { why = "Vous avez déjà " + limit + " zones protégées."; return null; }
+            if (CountOf(owner) >= limit) { why = Loc.F("Vous avez déjà {0} zones protégées.", limit); return null; }
             int x1 = cx - r, x2 = cx + r, z1 = cz - r, z2 = cz + r;
             for (int i = 0; i < list.Count; i++)
-                if (list[i].Overlaps(x1, z1, x2, z2)) { why = "Cette zone touche celle de " + list[i].owner + "."; return null; }
+                if (list[i].Overlaps(x1, z1, x2, z2)) { why = Loc.F("Cette zone touche celle de {0}.", list[i].owner); return null; }
             Claim c = new Claim { id = next++, owner = owner, x1 = x1, z1 = z1, x2 = x2, z2 = z2 };
             list.Add(c);
             Save();

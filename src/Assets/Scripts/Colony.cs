@@ -564,7 +564,7 @@ namespace RalnoLin
             else if (c.mood >= 8f) line = "Tout va bien ici, merci de veiller sur nous !";
             else line = "On fait aller. Merci de veiller sur nous.";
             if (c.job >= 0 && c.mood >= 5f && c.hasBed)
-                line = Loc.F("Je suis {0}, la colonie compte sur moi !", JobNames[c.job].ToLowerInvariant());
+                line = Loc.F("Je suis {0}, la colonie compte sur moi !", JobName(c.job).ToLowerInvariant());
             Game.I.Say(c.name, line);
             Game.I.audio.Play("villager", m.pos + Vector3.up * 1.5f, 0.8f, 1f);
         }

@@ -111,7 +111,7 @@ namespace RalnoLin
                 net.Stop();
                 Application.Quit();
             }
-            catch (Exception ex) { net.error = "Mise à jour impossible : " + ex.Message; net.Stop(); }
+            catch (Exception ex) { net.error = Loc.T("Mise à jour impossible : ") + ex.Message; net.Stop(); }
         }
 
         void InitNet()

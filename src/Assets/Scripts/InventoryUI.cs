@@ -1069,7 +1069,7 @@ namespace RalnoLin
         {
             Text(new Rect(px + 30f, py + 22f, pw - 60f, 34f),
                 Loc.F("Villageois — {0}", new object[] { Loc.T(tradeTitle) }), title, Color.white);
-            Lbl(new Rect(px + 30f, py + 60f, pw - 60f, 24f), "« " + tradeLine + " »", small,
+            Lbl(new Rect(px + 30f, py + 60f, pw - 60f, 24f), "« " + Loc.T(tradeLine) + " »", small,
                 new Color(0.9f, 0.86f, 0.65f));
 
             for (int i = 0; trades != null && i < trades.Count; i++)

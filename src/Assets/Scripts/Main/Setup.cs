@@ -26,7 +26,7 @@ namespace RalnoLin
             int n = 0;
             foreach (Entry e in entries)
             {
-                if ((e.title + e.body).IndexOfAny("éèêëàâùûçôîïœ".ToCharArray()) >= 0)
+                if ((e.title + e.body).ToLowerInvariant().IndexOfAny("éèêëàâùûçôîïœ".ToCharArray()) >= 0)
                 {
                     n++;
                     if (first.Length < 120) first += e.title + "; ";

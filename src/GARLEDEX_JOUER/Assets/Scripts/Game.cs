@@ -50,7 +50,7 @@ namespace RalnoLin
         {
 
                 if (s == Page.Worlds) { worldList = WorldSlots.List(); worldScroll = Vector2.zero; pendingDelete = null; }
-                if (s == Page.Create) { newName = "Monde " + (WorldSlots.List().Count + 1); newSeed = ""; newMode = 1; newDiff = 1; }
+                if (s == Page.Create) { newName = Loc.F("Monde {0}", WorldSlots.List().Count + 1); newSeed = ""; newMode = 1; newDiff = 1; }
             if (screen == Page.Main || screen == Page.Pause) backScreen = screen;
             screen = s;
         }
