@@ -132,7 +132,7 @@ public partial class Game : MonoBehaviour
         GUI.color = Ui.Accent;
         GUI.DrawTexture(new Rect(sw / 2 - 198, sh * 0.34f + 134, 396 * ratio, 8), tex);
         GUI.color = Color.white;
-        if (Time.frameCount % 600 == 1) loadTip = Tips[Random.Range(0, Tips.Length)];
+        if (loadTip == null || Time.frameCount % 600 == 1) loadTip = Tips[Random.Range(0, Tips.Length)];
         Ui.Shadowed(new Rect(0, sh * 0.34f + 170, sw, 30), Loc.T("Astuce : ") + Loc.T(loadTip), new GUIStyle(Ui.small) { alignment = TextAnchor.MiddleCenter });
     }
 

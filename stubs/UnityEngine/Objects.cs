@@ -306,6 +306,8 @@ namespace UnityEngine
     {
         // There are no shader assets: every name is found.
         public static Shader Find(string name) => new Shader { name = name };
+        static readonly Dictionary<string, float> globals = new Dictionary<string, float>();
+        public static void SetGlobalFloat(string name, float value) { globals[name] = value; }
     }
 
     public sealed class Material : Object

@@ -219,6 +219,18 @@ namespace RalnoLin
         void Vitals(float dt)
         {
             invuln -= dt;
+            int bx = Mathf.FloorToInt(pos.x), by = Mathf.FloorToInt(pos.y + 0.2f), bz = Mathf.FloorToInt(pos.z);
+            if ((world.GetBlock(bx, by, bz) == B.Portal || world.GetBlock(bx, by + 1, bz) == B.Portal) && Game.I.portalGrace <= 0f)
+            {
+                portalT += dt;
+                if (portalT >= 1.5f)
+                {
+                    portalT = 0f;
+                    Game.I.UsePortal(world.GetBlock(bx, by, bz) == B.Portal ? new Vector3Int(bx, by, bz) : new Vector3Int(bx, by + 1, bz));
+                }
+            }
+            else portalT = Mathf.Max(0f, portalT - dt * 2f);
+
             if (!Game.I.survival || dead) return;
             sinceHurt += dt;
 
@@ -239,18 +251,6 @@ namespace RalnoLin
                 if (lavaT >= 0.5f) { lavaT = 0f; Damage(2f, Vector3.zero, true); }
             }
             else lavaT = 0.5f;
-
-            int bx = Mathf.FloorToInt(pos.x), by = Mathf.FloorToInt(pos.y + 0.2f), bz = Mathf.FloorToInt(pos.z);
-            if ((world.GetBlock(bx, by, bz) == B.Portal || world.GetBlock(bx, by + 1, bz) == B.Portal) && Game.I.portalGrace <= 0f)
-            {
-                portalT += dt;
-                if (portalT >= 1.5f)
-                {
-                    portalT = 0f;
-                    Game.I.UsePortal(world.GetBlock(bx, by, bz) == B.Portal ? new Vector3Int(bx, by, bz) : new Vector3Int(bx, by + 1, bz));
-                }
-            }
-            else portalT = Mathf.Max(0f, portalT - dt * 2f);
 
             // Cactus
             for (int h2 = 0; h2 < 2; h2++)

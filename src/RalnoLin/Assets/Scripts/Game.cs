@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 
 namespace RalnoLin
@@ -57,7 +58,7 @@ namespace RalnoLin
         float sayT;
         Texture2D heartTex, heartEmpty, foodTex, foodEmpty, bubbleTex, shieldTex, shieldEmpty;
 
-        public static readonly B[] AllBlocks = (B[])Enum.GetValues(typeof(B));
+        public static readonly B[] AllBlocks = ((B[])Enum.GetValues(typeof(B))).Distinct().ToArray();
         const float DayLength = 840f;
 
         long ExploreKey(int x, int z) { return ((long)CurrentDimension << 56) | ((long)((x >> 3) + (1 << 23)) << 24) | (long)((z >> 3) + (1 << 23)); }
@@ -441,9 +442,22 @@ namespace RalnoLin
         bool chatJustOpened;
         bool joinRegister;
         public const string OfficialServer = "";
-        public static readonly bool ServerMode = false;
-        public static readonly string JoinTarget = "";
-        static readonly string[] Tips;
+        public static readonly bool ServerMode = Array.IndexOf(Environment.GetCommandLineArgs(), "--server") >= 0;
+        public static readonly string JoinTarget = ArgValue("--join");
+        static readonly string[] Tips = {
+            "Posez des torches : les zombies n'apparaissent pas à moins de 7 blocs d'une torche.",
+            "E ouvre l'inventaire : on y fabrique les planches, les bâtons et l'établi.",
+            "Un établi à moins de 4 blocs débloque les outils, les armures et les constructions.",
+            "À l'établi, les coffres à moins de 20 blocs servent de réserve.",
+            "Dormez dans un lit pour passer la nuit : il devient aussi votre point de réapparition.",
+            "Un cadre de pierres runiques de 2 sur 3 et un diamant ouvrent un portail vers l'Éther.",
+            "Les villageois échangent leurs marchandises contre des lingots d'or.",
+            "Labourez l'herbe avec une houe et plantez des graines : près de l'eau, elles poussent plus vite.",
+            "M affiche la carte des régions explorées.",
+            "Le wiki du jeu est dans le menu (Échap) : blocs, recettes, créatures.",
+            "Un hôtel de ville fonde une colonie : des citoyens arrivent tant qu'il reste des lits libres.",
+            "De la viande apprivoise un loup : il vous suit et vous défend."
+        };
         Vector3 mpStart;
 
         static readonly List<NewsEntry> News = new List<NewsEntry>();
