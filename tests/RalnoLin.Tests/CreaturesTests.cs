@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -11,13 +12,15 @@ namespace RalnoLin.Tests
     {
         static readonly object bootLock = new object();
 
-        // Le jeu démarré une fois (au menu).
+        // Le jeu démarré une fois (au menu), avec le Start que sa première image donnerait aux effets.
         static Game Boot()
         {
             lock (bootLock)
             {
-                if (Game.I == null) new GameObject("RalnoLin").AddComponent<Game>();
-                return Game.I;
+                if (Game.I != null) return Game.I;
+                Game g = new GameObject("RalnoLin").AddComponent<Game>();
+                typeof(BlockFx).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(g.fx, null);
+                return g;
             }
         }
 
