@@ -480,16 +480,12 @@ namespace RalnoLin
             int px = Mathf.FloorToInt(player.pos.x), py = Mathf.FloorToInt(player.pos.y), pz = Mathf.FloorToInt(player.pos.z);
             Check("le joueur se tient sur le sol", Blocks.IsSolid(world.GetBlock(px, py - 1, pz)) || player.fly);
 
-            var cell = new Vector3Int(px + 2, py + 2, pz);
-            world.SetBlock(cell.x, cell.y, cell.z, B.Stone);
-            Check("un bloc posé se relit", world.GetBlock(cell.x, cell.y, cell.z) == B.Stone);
             var drops0 = new List<ItemStack>();
             Items.Drops(B.Stone, null, drops0);
             var drops1 = new List<ItemStack>();
             Items.Drops(B.Stone, Items.Info(ItemId.WoodPick), drops1);
             Check("la pierre ne donne rien à mains nues, du pavé à la pioche",
                 drops0.Count == 0 && drops1.Count == 1 && drops1[0].id == ItemId.Cobble);
-            world.SetBlock(cell.x, cell.y, cell.z, B.Air);
 
             Recipe table = null;
             foreach (Recipe r in Items.Recipes) if (r.result == ItemId.Table) table = r;
@@ -498,6 +494,38 @@ namespace RalnoLin
             Check("4 planches font un établi", table != null && inv.CanCraft(table) && inv.Craft(table, out _) && inv.Count(ItemId.Table) == 1 && inv.Count(ItemId.Planks) == 0);
             ItemStack ingot = QaSmelt(ItemId.IronOre, 2, 13f);
             Check("le four cuit le minerai de fer en lingots", ingot.id == ItemId.IronIngot && ingot.count == 2);
+
+            // Des blocs posés dans le ciel au-dessus du joueur, puis retirés.
+            var c = new Vector3Int(px, Mathf.Min(py + 12, VoxelWorld.H - 4), pz);
+            world.SetBlock(c.x, c.y, c.z, B.Table);
+            bool near = Near(Station.Table) == (c.y - py <= 4);
+            world.SetBlock(c.x, c.y, c.z, B.Air);
+            var at = new Vector3Int(px + 2, py, pz);
+            world.SetBlock(at.x, at.y, at.z, B.Table);
+            Check("un établi à moins de 4 blocs est à portée, pas au-delà", near && Near(Station.Table));
+            world.SetBlock(at.x, at.y, at.z, B.Air);
+
+            world.SetBlock(c.x, c.y, c.z, B.Chest);
+            OnBlockPlaced(B.Chest, c);
+            bool opened = UseBlock(B.Chest, c) && invOpen;
+            chests.Open(c)[0] = ItemStack.Make(ItemId.Apple, 3);
+            CloseInventory();
+            OnBlockBroken(B.Chest, c, null);
+            world.SetBlock(c.x, c.y, c.z, B.Air);
+            var spilled = new List<ItemStack>();
+            drops.CollectNear(c + new Vector3(0.5f, 0.5f, 0.5f), 2f, spilled);
+            Check("un coffre s'ouvre d'un clic droit et répand son contenu quand on le casse",
+                opened && !invOpen && spilled.Count == 1 && spilled[0].id == ItemId.Apple && spilled[0].count == 3);
+
+            world.SetBlock(c.x, c.y - 1, c.z, B.Stone);
+            world.SetBlock(c.x, c.y, c.z, Blocks.Door(0, false, false));
+            world.SetBlock(c.x, c.y + 1, c.z, Blocks.Door(0, false, true));
+            bool open = ToggleDoor(c + Vector3Int.up) && Blocks.DoorOpen(world.GetBlock(c.x, c.y, c.z)) && Blocks.DoorOpen(world.GetBlock(c.x, c.y + 1, c.z));
+            bool shut = UseBlock(world.GetBlock(c.x, c.y, c.z), c) && !Blocks.DoorOpen(world.GetBlock(c.x, c.y + 1, c.z));
+            OnBlockBroken(world.GetBlock(c.x, c.y, c.z), c, null);
+            world.SetBlock(c.x, c.y, c.z, B.Air);
+            Check("une porte s'ouvre et se ferme en entier, et disparaît en entier", open && shut && world.GetBlock(c.x, c.y + 1, c.z) == B.Air);
+            world.SetBlock(c.x, c.y - 1, c.z, B.Air);
 
             float keep = time;
             time = 0.25f; ApplyAtmosphere(); bool day = Daylight > 0.9f;

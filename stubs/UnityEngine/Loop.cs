@@ -51,10 +51,10 @@ namespace UnityEngine
 
     public static class PlayerHost
     {
-        internal sealed class Messages { public Action awake, start, update, lateUpdate, onGUI; }
+        internal sealed class Messages { public Action awake, start, update, lateUpdate, onGUI, quit; }
 
         static readonly Dictionary<Type, MethodInfo[]> methodCache = new Dictionary<Type, MethodInfo[]>();
-        static readonly string[] names = { "Awake", "Start", "Update", "LateUpdate", "OnGUI" };
+        static readonly string[] names = { "Awake", "Start", "Update", "LateUpdate", "OnGUI", "OnApplicationQuit" };
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
         internal static readonly List<Object> destroyQueue = new List<Object>();
@@ -65,7 +65,7 @@ namespace UnityEngine
         // Reads the commands of DESIGN.md "Input without a screen" from this reader, one a line, on a background thread.
         public static void StartInput(TextReader input) => Commands.Start(input);
 
-        // Runs frames, paced to Application.targetFrameRate, until Application.Quit.
+        // Runs frames, paced to Application.targetFrameRate, until Application.Quit, then sends OnApplicationQuit.
         public static void Run()
         {
             var pace = Stopwatch.StartNew();
@@ -77,6 +77,7 @@ namespace UnityEngine
                 double wait = start + 1.0 / fps - pace.Elapsed.TotalSeconds;
                 if (!quitRequested && wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
             }
+            foreach (MonoBehaviour b in behaviours.ToArray()) if (!b.destroyed) Call(b.msgs.quit);
         }
 
         // Prints an exception as Unity's log does; an exception repeated many times is printed in full once,
@@ -115,7 +116,7 @@ namespace UnityEngine
                 methodCache[type] = found;
             }
             Action D(int i) => found[i] == null ? null : (Action)Delegate.CreateDelegate(typeof(Action), b, found[i]);
-            b.msgs = new Messages { awake = D(0), start = D(1), update = D(2), lateUpdate = D(3), onGUI = D(4) };
+            b.msgs = new Messages { awake = D(0), start = D(1), update = D(2), lateUpdate = D(3), onGUI = D(4), quit = D(5) };
             behaviours.Add(b);
             if (b.go.ActiveInHierarchy) Call(b.msgs.awake);
         }
