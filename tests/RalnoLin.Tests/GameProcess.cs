@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -16,7 +17,7 @@ namespace RalnoLin.Tests
         readonly Process proc;
         readonly StringBuilder output = new StringBuilder();
 
-        public GameProcess(string args = "", string root = null, string lang = "fr_FR.UTF-8")
+        public GameProcess(string args = "", string root = null, string lang = "fr_FR.UTF-8", IDictionary<string, string> env = null)
         {
             Root = root ?? TestEnv.NewDir();
             var psi = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Player.dll") + "\" " + args)
@@ -29,6 +30,7 @@ namespace RalnoLin.Tests
             psi.Environment["RALNOLIN_APP"] = Path.Combine(Root, "app", "RalnoLin_Data");
             psi.Environment["LANG"] = lang;
             psi.Environment["LC_ALL"] = lang;
+            if (env != null) foreach (var kv in env) psi.Environment[kv.Key] = kv.Value;
             proc = Process.Start(psi);
             proc.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
             proc.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };

@@ -562,7 +562,7 @@ namespace RalnoLin
                     g.audio.Play2D("place_stone", 0.7f, 1f);
                     g.Ach.Unlock("armor");
                 }
-                else if (surv && hi != null && hi.food > 0 && (food < 20f || hi.heal > 0f && health < 20f))
+                else if (surv && hi != null && hi.food > 0)
                 {
                     placeCd = 0.6f;
                     if (food < 20f || hi.heal > 0f && health < 20f)
