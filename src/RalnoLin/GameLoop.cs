@@ -265,12 +265,12 @@ namespace RalnoLin
             UpdateCursor();
         }
 
+        // Le métier suit la robe, comme les échanges (Trades.For) : style modulo 4.
         static readonly string[] Professions = { "Fermier", "Forgeron", "Mineur", "Bâtisseur" };
 
         public void OpenTrade(Mob m)
         {
-            int style = Mathf.Clamp(m.style, 1, 4);
-            invUI.OpenTrade(Trades.For(style), Professions[style - 1], "Bonjour, voyageur !");
+            invUI.OpenTrade(Trades.For(m.style), Professions[(m.style % 4 + 4) % 4], "Bonjour, voyageur !");
             invOpen = true;
             Ach.Unlock("talk");
             audio.Play("villager", m.pos);

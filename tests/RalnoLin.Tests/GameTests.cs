@@ -167,7 +167,9 @@ namespace RalnoLin.Tests
 
             g.Send("key Escape");
             Need(g, "Ma Partie  —  Survie, Difficile");
-            g.Send("click Sauvegarder et retour au menu");
+            g.Send("click Sauvegarder", "click Reprendre");
+            Need(g, "Partie sauvegardée.", 5);
+            g.Send("key Escape", "click Sauvegarder et retour au menu");
             Need(g, "Continuer : Ma Partie");
             Play(g);
             Vector3 back = Pos(g);
@@ -353,6 +355,13 @@ namespace RalnoLin.Tests
             g.Send("wait 4", "hold S 0.7");
             Need(g, "Vous voilà de retour", 15);
             Assert.True((Pos(g) - new Vector3(-16.5f, 29f, 53.5f)).magnitude < 1f);
+            // Resté dans le portail, on repasse ; mort dans l'Éther, on réapparaît dans le monde normal.
+            Need(g, "Dimension : l'Éther", 20);
+            g.Send("key F", "hold Space 2.5", "wait 2.7", "key Escape", "click Mode", "click Reprendre");
+            Need(g, "Vous êtes mort", 10);
+            g.Send("wait 1", "click Réapparaître");
+            Need(g, "Vous voilà de retour", 15);
+            Assert.DoesNotContain("Dimension : l'Éther", g.Screen());
         }
         // ---------------------------------------------------------------- pages du jeu
         [Fact]
