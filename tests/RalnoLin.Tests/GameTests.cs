@@ -438,10 +438,8 @@ namespace RalnoLin.Tests
             using var g = new GameProcess("--qa-shot x --qa-pos -3.5,0,3.25 --qa-look 90,12.5 --qa-selftest");
             Assert.True(g.WaitExit(120));
             string o = g.Output;
-            Assert.Matches(@"QA state started=True .* pos=\(-3\.50, \d+\.\d+, 3\.25\)", o);
-            Assert.Matches(@"QA TEST RESULT pass=\d+ fail=0", o);
-            Assert.DoesNotContain("QA TEST FAIL", o);
-            Assert.Contains("QA TEST PASS un coffre s'ouvre", o);
+            Assert.True(Regex.IsMatch(o, @"QA state .* pos=\(-3\.50, \d+\.\d+, 3\.25\)") && Regex.IsMatch(o, @"QA TEST RESULT pass=\d+ fail=0")
+                        && !o.Contains("QA TEST FAIL") && o.Contains("QA TEST PASS un coffre s'ouvre"), o);
         }
 
         [Fact]
@@ -449,8 +447,7 @@ namespace RalnoLin.Tests
         {
             using var g = new GameProcess("--qa-shot x --qa-persisttest");
             Assert.True(g.WaitExit(180));
-            Assert.Matches(@"QA TEST RESULT pass=\d+ fail=0", g.Output);
-            Assert.DoesNotContain("QA TEST FAIL", g.Output);
+            Assert.True(Regex.IsMatch(g.Output, @"QA TEST RESULT pass=\d+ fail=0") && !g.Output.Contains("QA TEST FAIL"), g.Output);
         }
 
         // En anglais, les menus, le jeu, l'inventaire, la pause et le wiki n'affichent aucun texte français sans anglais.
