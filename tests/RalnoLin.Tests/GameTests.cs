@@ -225,9 +225,9 @@ namespace RalnoLin.Tests
             g.Send("mouse 1", "wait 0.3", "key Alpha4", "wait 0.2");
             Assert.DoesNotContain("\"Terre\"", g.Screen());
 
-            // 2×2 : un tronc donne quatre planches.
-            g.Send("key E", "click Fabriquer");
-            Need(g, "Vous en avez : 4", 5);
+            // 2×2 : deux troncs donnent huit planches.
+            g.Send("key E", "click Fabriquer", "wait 0.2", "click Fabriquer");
+            Need(g, "Vous en avez : 8", 5);
             // L'établi posé à côté débloque ses recettes.
             g.Send("key Escape", "key Alpha2", "look 45 0", "wait 0.2", "mouse 1", "wait 0.3", "key E");
             Need(g, "● Établi à portée", 5);
@@ -238,7 +238,9 @@ namespace RalnoLin.Tests
             Need(g, "1 coffre(s) à moins de 20 blocs", 5);
             g.Send("wait 0.3", "click Fabriquer");
             Need(g, "Vous en avez : 4", 5);
-            Assert.Contains("label \"Planches\"", g.Screen());
+            // À l'établi, une pioche en bois : les planches du coffre et les bâtons.
+            g.Send("field 0 Pioche en bois", "wait 0.3", "click Fabriquer");
+            Need(g, "Vous en avez : 1", 5);
         }
 
         // ---------------------------------------------------------------- manger, four
