@@ -113,29 +113,16 @@ namespace RalnoLin.Tests
         [Fact]
         public void FirstStartPlaysTheIntroThenTheNewsThenTheMenuAndOffersANewerVersion()
         {
-            int port;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-            using var http = new HttpListener();
-            http.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            http.Start();
-            Task.Run(() =>
-            {
-                while (http.IsListening)
-                {
-                    try
-                    {
-                        HttpListenerContext c = http.GetContext();
-                        byte[] b = Encoding.UTF8.GetBytes("9.9.9\nhttp://127.0.0.1:" + port + "/telecharger\n");
-                        c.Response.OutputStream.Write(b, 0, b.Length);
-                        c.Response.Close();
-                    }
-                    catch (Exception) { return; }
-                }
-            });
-
             string root = TestEnv.NewDir();
-            using var g = new GameProcess("", root, env: new Dictionary<string, string> { ["RALNOLIN_UPDATE_URL"] = "http://127.0.0.1:" + port + "/version.txt" });
+            Serve("9.9.9\nhttp://127.0.0.1/telecharger\n", url => FirstStart(root, url));
+            string set = File.ReadAllText(Path.Combine(root, "data", "settings.json"));
+            Assert.Contains("\"introSeen\":\"" + Game.Version + "\"", set);
+            Assert.Contains("\"newsSeen\":\"" + Game.Version + "\"", set);
+        }
+
+        static string FirstStart(string root, string url)
+        {
+            using var g = new GameProcess("", root, env: new Dictionary<string, string> { ["RALNOLIN_UPDATE_URL"] = url });
             Need(g, "Une touche ou un clic : passer");
             g.Send("wait 1.5", "key Space");
             Need(g, "Version 2.7.0 — le journal des mises à jour");
@@ -144,9 +131,7 @@ namespace RalnoLin.Tests
             Assert.Contains("button \"Nouveau monde\"", menu);
             g.Send("click Quitter le jeu");
             Assert.True(g.WaitExit(20));
-            string set = File.ReadAllText(Path.Combine(root, "data", "settings.json"));
-            Assert.Contains("\"introSeen\":\"" + Game.Version + "\"", set);
-            Assert.Contains("\"newsSeen\":\"" + Game.Version + "\"", set);
+            return "";
         }
 
         // ---------------------------------------------------------------- mondes
@@ -260,6 +245,7 @@ namespace RalnoLin.Tests
                    "wait 7", "hold LeftShift 0.5", "point 714 480", "mouse 0", "wait 0.3", "key Escape", "key Alpha1");
             Need(g, "\"Lingot de fer\"", 15);
         }
+
         // ---------------------------------------------------------------- vie, mort, lits, portes
         [Fact]
         public void AFallKillsTheSurvivorWhoRespawnsAtHisBedWithFullHealth()
