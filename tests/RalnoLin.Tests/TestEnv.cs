@@ -15,6 +15,8 @@ namespace RalnoLin.Tests
             Environment.SetEnvironmentVariable("RALNOLIN_DATA", Path.Combine(Root, "data"));
             Environment.SetEnvironmentVariable("RALNOLIN_CACHE", Path.Combine(Root, "cache"));
             Environment.SetEnvironmentVariable("RALNOLIN_APP", Path.Combine(Root, "app", "RalnoLin_Data"));
+            // Un jeu démarré dans le processus des tests prend la langue du système : le français du code.
+            Environment.SetEnvironmentVariable("LC_ALL", "fr_FR.UTF-8");
         }
 
         public static string NewDir()
