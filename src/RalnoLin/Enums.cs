@@ -6,7 +6,7 @@ namespace RalnoLin
     public enum Station { None, Table, Furnace }
 
     // 0, 2, 5 et 9 sont des animaux (tirage du banc d'essai, ZalvoDor/Game.cs).
-    public enum MobKind { Cow = 0, Zombie = 1, Pig = 2, Villager = 3, Horse = 4, Chicken = 5, Boss = 6, Guardian = 7, Player = 8, Wolf = 9 }
+    public enum MobKind { Cow = 0, Zombie = 1, Pig = 2, Villager = 3, Horse = 4, Chicken = 5, Boss = 6, Guardian = 7, Player = 8, Wolf = 9, Slime = 10, Golem = 11 }
 
     public enum VehicleKind { Boat, Cart }
 

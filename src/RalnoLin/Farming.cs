@@ -104,6 +104,16 @@ namespace RalnoLin
         {
             if (Buckets.IsBucket(held.id)) return Buckets.Use(p, held, hasHit, cell, normal);
             if (held.id == ItemId.FishingRod) return Fishing.Use(p);
+            if (held.id == ItemId.Boat || held.id == ItemId.Minecart)       // wiki « Transports » : le bateau sur l'eau visée, le wagonnet sur un rail
+            {
+                bool boat = held.id == ItemId.Boat;
+                Vector3Int wc = cell; B liq;
+                if (!Input.GetMouseButtonDown(1) || !(boat ? Buckets.FindSource(p.world, p.cam.position, p.cam.forward, 5.5f, out wc, out liq) && liq == B.Water
+                                                           : hasHit && Blocks.IsRail(p.world.GetBlock(cell.x, cell.y, cell.z)))) return true;
+                Game.I.vehicles.Spawn(boat ? VehicleKind.Boat : VehicleKind.Cart, new Vector3(wc.x + 0.5f, wc.y + (boat ? 0.88f : 0.13f), wc.z + 0.5f), p.yaw);
+                p.inv.Consume(p.slot, 1);
+                return true;
+            }
             if (!hasHit) return false;
             VoxelWorld w = p.world;
             Game g = Game.I;

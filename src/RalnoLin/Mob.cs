@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace RalnoLin
@@ -36,10 +37,13 @@ namespace RalnoLin
         internal Vector3 fleeFrom, netPos;
         internal float netYaw;
         internal int summons;
+        internal List<Vector3> path;            // chemin de cases (citoyens, pillards)
+        internal Vector3 pathGoal;
+        internal float pathT;
 
         public bool Passive
         {
-            get { return kind == MobKind.Wolf ? tame : kind != MobKind.Zombie && kind != MobKind.Boss && kind != MobKind.Guardian; }
+            get { return kind == MobKind.Wolf ? tame : kind != MobKind.Zombie && kind != MobKind.Boss && kind != MobKind.Guardian && kind != MobKind.Slime && kind != MobKind.Golem; }
         }
     }
 }

@@ -14,12 +14,12 @@ namespace RalnoLin
         public PlayerController player;
         public readonly List<Mob> mobs = new List<Mob>();
 
-        //                                  Vache Zombie Cochon Villag. Cheval Poule Boss  Gardien Joueur Loup
-        static readonly float[] Hp =       { 10f,  20f,   10f,   20f,    20f,   4f,   160f, 70f,    20f,   14f };
-        static readonly float[] HalfW =    { .45f, .3f,   .4f,   .3f,    .6f,   .25f, .55f, .45f,   .3f,   .3f };
-        static readonly float[] Tall =     { 1.3f, 1.85f, .9f,   1.85f,  1.6f,  .7f,  2.6f, 2.2f,   1.8f,  .85f };
-        static readonly float[] Speed =    { 1.6f, 2.6f,  1.6f,  1.8f,   2.2f,  1.4f, 2.6f, 1.6f,   0f,    2.4f };
-        static readonly string[] Voices =  { "cow", "zombie", "pig", "villager", "horse", "chicken", "zombie", "guardian", "", "wolf" };
+        //                                  Vache Zombie Cochon Villag. Cheval Poule Boss  Gardien Joueur Loup   Slime Golem
+        static readonly float[] Hp =       { 10f,  20f,   10f,   20f,    20f,   4f,   160f, 70f,    20f,   14f,   10f,  34f };
+        static readonly float[] HalfW =    { .45f, .3f,   .4f,   .3f,    .6f,   .25f, .55f, .45f,   .3f,   .3f,   .4f,  .5f };
+        static readonly float[] Tall =     { 1.3f, 1.85f, .9f,   1.85f,  1.6f,  .7f,  2.6f, 2.2f,   1.8f,  .85f,  .8f,  2.1f };
+        static readonly float[] Speed =    { 1.6f, 2.6f,  1.6f,  1.8f,   2.2f,  1.4f, 2.6f, 1.6f,   0f,    2.4f,  2.2f, 1.3f };
+        static readonly string[] Voices =  { "cow", "zombie", "pig", "villager", "horse", "chicken", "zombie", "guardian", "", "wolf", "slime", "guardian" };
 
         int nextId = 100;                                   // 0..8 : les joueurs du réseau
         float spawnT, structT;
@@ -174,18 +174,29 @@ namespace RalnoLin
                 if (m.gone || m.dead) continue;
                 if (m.kind == MobKind.Player) { Smooth(m, dt); continue; }
                 if (world.GetChunk(Mathf.FloorToInt(m.pos.x) >> 4, Mathf.FloorToInt(m.pos.z) >> 4) == null) continue;  // pas chargé : figé
-                if (live && Despawns(g, m)) { Remove(m); continue; }
+                if (live && Despawns(g, m, dt)) { Remove(m); continue; }
                 Think(g, m, dt, live);
             }
         }
 
-        // Les mobs loin de tout joueur s'en vont, jamais les citoyens ni les bêtes apprivoisées.
-        bool Despawns(Game g, Mob m)
+        // Les mobs loin de tout joueur s'en vont, jamais les citoyens ni les bêtes apprivoisées. Un monstre
+        // hors d'atteinte (à plus de 32 blocs, ou dans une grotte sous vos pieds) part au bout d'une
+        // demi-minute en moyenne : sa place revient à ceux qui sortent la nuit.
+        bool Despawns(Game g, Mob m, float dt)
         {
             if (m.citizen != null || m.rider != null) return false;
             if (m.pos.y < -30f) return true;
             if (m.tame || m.raider && g.colony.RaidOn) return false;
-            return NearestPlayer(m.pos) > 96f;
+            if (NearestPlayer(m.pos) > 96f) return true;
+            return (m.kind == MobKind.Zombie || m.kind == MobKind.Slime || m.kind == MobKind.Golem) && m.dungeonId == 0
+                   && !InReach(m.pos) && UnityEngine.Random.value < dt / 30f;
+        }
+
+        bool InReach(Vector3 p)
+        {
+            if (Flat(p, player.pos) < 32f && Mathf.Abs(p.y - player.pos.y) < 10f) return true;
+            foreach (Mob m in mobs) if (m.kind == MobKind.Player && Flat(p, m.pos) < 32f && Mathf.Abs(p.y - m.pos.y) < 10f) return true;
+            return false;
         }
 
         float NearestPlayer(Vector3 p)
@@ -213,7 +224,7 @@ namespace RalnoLin
             Vector3 want;
             switch (m.kind)
             {
-                case MobKind.Zombie: want = Zombie(g, m, dt, live, ref speed); break;
+                case MobKind.Zombie: case MobKind.Slime: case MobKind.Golem: want = Hostile(g, m, dt, live, ref speed); break;
                 case MobKind.Villager: want = Villager(g, m, dt, live, ref speed); break;
                 case MobKind.Wolf: want = Wolf(g, m, dt, live, ref speed); break;
                 case MobKind.Guardian: want = Guardian(g, m, dt, live); break;
@@ -221,6 +232,7 @@ namespace RalnoLin
                 default: want = Animal(g, m, dt, live, ref speed); break;
             }
             if (m.gone) return;
+            if (m.kind == MobKind.Slime && m.onGround && want.sqrMagnitude > 0.01f) m.vel.y = 6.5f;   // il avance par bonds
             Move(g, m, want, speed, dt);
             if (live && !m.dormant && !m.asleep && (m.voiceT -= dt) <= 0f)
             {
@@ -229,12 +241,12 @@ namespace RalnoLin
             }
         }
 
-        // --- Zombies : la nuit, dans le noir ; chassent le joueur, brûlent au soleil.
+        // --- Zombies, slimes et golems d'éther : chassent le joueur ; les zombies brûlent au soleil.
         // Les pillards d'un raid visent d'abord les citoyens, puis le joueur, sinon l'hôtel de ville.
-        Vector3 Zombie(Game g, Mob m, float dt, bool live, ref float speed)
+        Vector3 Hostile(Game g, Mob m, float dt, bool live, ref float speed)
         {
             if (!live) return Wander(g, m, dt);
-            if (g.CurrentDimension == 0 && g.Daylight > 0.55f && !Weather.Raining &&
+            if (m.kind == MobKind.Zombie && g.CurrentDimension == 0 && g.Daylight > 0.55f && !Weather.Raining &&
                 world.SkyOpen(Mathf.FloorToInt(m.pos.x), Mathf.FloorToInt(m.pos.y + m.height), Mathf.FloorToInt(m.pos.z)))
             {
                 m.burnT -= dt;
@@ -250,10 +262,10 @@ namespace RalnoLin
             Mob remote = null, prey = m.raider ? NearestCitizen(m.pos, 16f) : null;
             if (prey != null) tp = prey.pos;
             else if (!TargetPlayer(g, m.pos, m.raider ? 16f : 24f, out tp, out remote))
-                return m.raider ? Toward(m, m.raidGoal) : Wander(g, m, dt);
-            speed = 3.2f;
-            if (Close(m, tp, 1.3f)) { Strike(g, m, prey, remote, tp, 3f, 1f); return Vector3.zero; }
-            return Toward(m, tp);
+                return m.raider ? Toward(m, Waypoint(m, m.raidGoal, dt)) : Wander(g, m, dt);
+            speed = m.kind == MobKind.Zombie ? 3.2f : speed * 1.2f;
+            if (Close(m, tp, 1.3f)) { Strike(g, m, prey, remote, tp, m.kind == MobKind.Slime ? 2f : m.kind == MobKind.Golem ? 4f : 3f, 1f); return Vector3.zero; }
+            return Toward(m, m.raider ? Waypoint(m, tp, dt) : tp);
         }
 
         // --- Villageois : le legs des villages flâne près du puits et suit le joueur du regard ;
@@ -281,9 +293,71 @@ namespace RalnoLin
             {
                 speed = 2.6f;
                 if (Flat(m.pos, m.goal) < 0.35f) { if (m.goalSleep) m.asleep = true; return Vector3.zero; }
-                return Toward(m, m.goal);
+                return Toward(m, Waypoint(m, m.goal, dt));
             }
             return Wander(g, m, dt);
+        }
+
+        // Le prochain point du chemin vers goal (objectif d'un citoyen, cible d'un pillard), recalculé
+        // quand le but s'est déplacé de deux blocs ou toutes les 5 s ; sans chemin connu, tout droit.
+        Vector3 Waypoint(Mob m, Vector3 goal, float dt)
+        {
+            if (m.path == null || (m.pathGoal - goal).sqrMagnitude > 4f || (m.pathT -= dt) <= 0f)
+            {
+                m.path = FindPath(m.pos, goal);
+                m.pathGoal = goal;
+                m.pathT = 5f;
+            }
+            while (m.path.Count > 1 && Flat(m.pos, m.path[0]) < 0.4f) m.path.RemoveAt(0);
+            return m.path.Count > 1 ? m.path[0] : goal;
+        }
+
+        static readonly int[] StepX = { 1, -1, 0, 0 }, StepZ = { 0, 0, 1, -1 };
+
+        // Recherche en largeur sur les cases où l'on tient debout, à 24 blocs au plus : un pas de côté,
+        // une marche d'un bloc, une chute de trois ; une porte se franchit (OpenDoorAhead l'ouvre en passant).
+        // But hors de portée : le chemin mène à la case atteinte la plus proche.
+        List<Vector3> FindPath(Vector3 from, Vector3 to)
+        {
+            Vector3Int s = new Vector3Int(Mathf.FloorToInt(from.x), Mathf.FloorToInt(from.y + 0.1f), Mathf.FloorToInt(from.z));
+            Vector3Int t = new Vector3Int(Mathf.FloorToInt(to.x), Mathf.FloorToInt(to.y + 0.1f), Mathf.FloorToInt(to.z));
+            Dictionary<Vector3Int, Vector3Int> prev = new Dictionary<Vector3Int, Vector3Int> { { s, s } };
+            Queue<Vector3Int> open = new Queue<Vector3Int>();
+            open.Enqueue(s);
+            Vector3Int end = s;
+            float bd = float.MaxValue;
+            bool found = false;
+            while (open.Count > 0 && prev.Count < 4000 && !found)
+            {
+                Vector3Int c = open.Dequeue();
+                float d = (c.x - t.x) * (c.x - t.x) + (c.z - t.z) * (c.z - t.z);
+                found = c.x == t.x && c.z == t.z && Mathf.Abs(c.y - t.y) <= 1;
+                if (d < bd || found) { bd = d; end = c; }
+                for (int i = 0; i < 4 && !found; i++)
+                {
+                    int x = c.x + StepX[i], z = c.z + StepZ[i];
+                    if (Mathf.Abs(x - s.x) > 24 || Mathf.Abs(z - s.z) > 24) continue;
+                    for (int y = c.y + 1; y >= c.y - 3; y--)
+                    {
+                        if (y > c.y && !Pass(c.x, c.y + 2, c.z)) continue;                  // pas la place de sauter
+                        if (!Pass(x, y, z) || !Pass(x, y + 1, z)) { if (y <= c.y) break; continue; }
+                        if (!Blocks.IsSolid(world.GetBlock(x, y - 1, z))) continue;          // plus bas
+                        Vector3Int n = new Vector3Int(x, y, z);
+                        if (!prev.ContainsKey(n)) { prev[n] = c; open.Enqueue(n); }
+                        break;
+                    }
+                }
+            }
+            List<Vector3> path = new List<Vector3>();
+            for (Vector3Int c = end; c != s; c = prev[c]) path.Insert(0, new Vector3(c.x + 0.5f, c.y, c.z + 0.5f));
+            if (found) { if (path.Count > 0) path.RemoveAt(path.Count - 1); path.Add(to); }
+            return path;
+        }
+
+        bool Pass(int x, int y, int z)
+        {
+            B b = world.GetBlock(x, y, z);
+            return (!Blocks.IsSolid(b) || Blocks.IsDoor(b)) && b != B.Lava;
         }
 
         // Un monstre près de l'hôtel de ville, d'une hutte ou du joueur ; pendant un raid, tout
@@ -462,7 +536,7 @@ namespace RalnoLin
                     Vector3 s = m.pos + Quaternion.Euler(0f, m.yaw + 90f + i * 180f, 0f) * Vector3.forward * 2.5f;
                     Vector3 p;
                     if (!Stand(Mathf.FloorToInt(s.x), Mathf.FloorToInt(s.z), Mathf.FloorToInt(m.pos.y) + 2, Mathf.FloorToInt(m.pos.y) - 3, out p)) p = m.pos;
-                    Create(m.style == 1 ? MobKind.Guardian : MobKind.Zombie, p).yaw = m.yaw;
+                    Create(m.style == 1 ? MobKind.Golem : MobKind.Zombie, p).yaw = m.yaw;
                 }
             }
         }
@@ -637,13 +711,14 @@ namespace RalnoLin
             if (m == null || m.dead || m.kind == MobKind.Player) return;
             Game g = Game.I;
             m.flashT = 0.3f;
-            g.audio.Play(Voice(m) + "hurt", Head(m), 0.8f, m.baby ? 1.4f : 1f);
+            string v = Voice(m);
+            g.audio.Play(g.audio.Has(v + "hurt") ? v + "hurt" : v, Head(m), 0.8f, m.baby ? 1.4f : 1f);
             if (NetManager.IsClient) { NetManager.I.SendHurtMob(m.id, dmg, push, knock); return; }
             m.hp -= dmg;
             push.y = 0f;
             if (push.sqrMagnitude > 0.0001f && knock > 0f)
             {
-                float k = m.kind == MobKind.Boss ? 0.15f : m.kind == MobKind.Guardian ? 0.35f : 1f;   // le boss repousse à peine
+                float k = m.kind == MobKind.Boss ? 0.15f : m.kind == MobKind.Guardian || m.kind == MobKind.Golem ? 0.35f : 1f;   // le boss repousse à peine
                 push.Normalize();
                 m.vel += push * (4f * knock * k);
                 if (m.onGround) m.vel.y = 4.5f * k;
@@ -693,6 +768,12 @@ namespace RalnoLin
                 case MobKind.Pig: Drop(g, ItemId.RawMeat, UnityEngine.Random.Range(1, 4), p); break;
                 case MobKind.Chicken: Drop(g, ItemId.RawMeat, 1, p); Drop(g, ItemId.Seeds, UnityEngine.Random.Range(1, 3), p); break;
                 case MobKind.Wolf: Drop(g, ItemId.RawMeat, UnityEngine.Random.Range(1, 3), p); break;
+                case MobKind.Slime: Drop(g, ItemId.SlimeBall, 1, p); break;
+                case MobKind.Golem:
+                    Drop(g, ItemId.EtherShard, UnityEngine.Random.Range(1, 4), p);
+                    if (UnityEngine.Random.value < 0.15f) Drop(g, ItemId.EtherIngot, 1, p);
+                    else if (UnityEngine.Random.value < 0.3f) Drop(g, ItemId.Bread, 1, p);
+                    break;
                 case MobKind.Guardian:
                     Drop(g, ItemId.Marble, UnityEngine.Random.Range(3, 7), p);
                     Drop(g, ItemId.GoldIngot, UnityEngine.Random.Range(2, 5), p);
@@ -842,17 +923,18 @@ namespace RalnoLin
 
         void SpawnNatural(Game g)
         {
-            if (g.CurrentDimension != 0) return;
-            int hostile = 0, animals = 0;
+            int hostile = 0, slimes = 0, animals = 0;
             foreach (Mob m in mobs)
             {
                 if (Flat(m.pos, player.pos) > 64f) continue;
-                if (m.kind == MobKind.Zombie && !m.raider) hostile++;
+                if (m.kind == MobKind.Slime) slimes++;
+                else if ((m.kind == MobKind.Zombie || m.kind == MobKind.Golem) && !m.raider) hostile++;
                 else if (m.kind == MobKind.Cow || m.kind == MobKind.Pig || m.kind == MobKind.Chicken || m.kind == MobKind.Horse || m.kind == MobKind.Wolf) animals++;
             }
             int cap = g.Difficulty == 0 ? 0 : g.Difficulty == 2 ? 16 : 10;     // paisible : aucun monstre
-            if (hostile < cap) SpawnZombie(g);
-            if (animals < 12 && UnityEngine.Random.value < 0.25f) SpawnHerd(g);
+            for (int i = g.CurrentDimension == 1 ? 4 : 1; i > 0 && hostile + slimes < cap; i--)   // l'Éther : surtout du vide, on cherche plus
+                SpawnHostile(g, slimes < cap / 3);                             // les slimes n'en prennent qu'un tiers
+            if (g.CurrentDimension == 0 && animals < 12 && UnityEngine.Random.value < 0.25f) SpawnHerd(g);
         }
 
         // Une colonne au hasard, à 20-44 blocs du joueur, dans un tronçon chargé.
@@ -865,17 +947,24 @@ namespace RalnoLin
             return c != null;
         }
 
-        // La nuit à l'air libre, à toute heure dans le noir des grottes ; jamais près d'une torche.
-        void SpawnZombie(Game g)
+        // Zombies la nuit à l'air libre et à toute heure dans le noir des grottes ; slimes en plein jour
+        // sur l'herbe et dans les grottes ; golems dans l'Éther, jour et nuit. Jamais près d'une torche.
+        void SpawnHostile(Game g, bool slime)
         {
             int x, z;
             Chunk c;
             Vector3 p;
             if (!Column(20f, 44f, out x, out z, out c)) return;
             if (!Stand(x, z, UnityEngine.Random.Range(4, c.maxY + 2), 1, out p)) return;
-            if (world.SkyOpen(x, Mathf.FloorToInt(p.y) + 2, z) && g.Daylight >= 0.4f) return;
             if (world.TorchNear(p, 7f)) return;
-            Create(MobKind.Zombie, p).yaw = UnityEngine.Random.Range(0f, 360f);
+            bool sky = world.SkyOpen(x, Mathf.FloorToInt(p.y) + 2, z);
+            MobKind k = g.CurrentDimension == 1 ? MobKind.Golem : slime && !sky && UnityEngine.Random.value < 0.25f ? MobKind.Slime : MobKind.Zombie;
+            if (k == MobKind.Zombie && sky && g.Daylight >= 0.4f)
+            {
+                if (!slime || g.Daylight < 0.55f || world.GetBlock(x, Mathf.FloorToInt(p.y) - 1, z) != B.Grass || UnityEngine.Random.value < 0.7f) return;
+                k = MobKind.Slime;
+            }
+            Create(k, k == MobKind.Golem ? p + Vector3.down * 1.5f : p).yaw = UnityEngine.Random.Range(0f, 360f);   // le golem sort de terre
         }
 
         // Vaches, cochons, poules et chevaux sur l'herbe en plein jour ; loups en meute sur la neige.

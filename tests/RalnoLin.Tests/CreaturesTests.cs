@@ -67,15 +67,16 @@ namespace RalnoLin.Tests
             foreach (Mob m in new[] { cow, pig, calf }) g.mobs.Discard(m);
         }
 
-        // Un monde d'essai chargé, plancher de pierre à y = 40 ; ses mobs vivent à part de ceux du jeu.
-        static MobManager Pen(Game g, out VoxelWorld w)
+        // Un monde d'essai chargé, plancher de pierre à y = 40 ; ses mobs et son joueur (en p) vivent à part de ceux du jeu.
+        static MobManager Pen(Vector3 p, out VoxelWorld w)
         {
             w = WorldTests.NewWorld(9);
             WorldTests.Load(w);
             WorldTests.Floor(w);
             MobManager mm = new GameObject("Enclos").AddComponent<MobManager>();
             mm.world = w;
-            mm.player = g.player;
+            mm.player = new GameObject("Joueur").AddComponent<PlayerController>();
+            mm.player.pos = p;
             return mm;
         }
 
@@ -84,7 +85,7 @@ namespace RalnoLin.Tests
         {
             Game g = Boot();
             VoxelWorld w;
-            MobManager mm = Pen(g, out w);
+            MobManager mm = Pen(new Vector3(8.5f, 41.02f, 30.5f), out w);
             Mob a = mm.Create(MobKind.Cow, new Vector3(3.5f, 41.02f, 8.5f)), b = mm.Create(MobKind.Cow, new Vector3(9.5f, 41.02f, 8.5f));
             Assert.Equal(1, mm.TryFeed(a, ItemId.Wheat));
             Assert.Equal(1, mm.TryFeed(b, ItemId.Wheat));
@@ -99,7 +100,7 @@ namespace RalnoLin.Tests
         {
             Game g = Boot();
             VoxelWorld w;
-            MobManager mm = Pen(g, out w);
+            MobManager mm = Pen(new Vector3(14.5f, 41.02f, 36.5f), out w);     // à portée, trop loin pour être chassé
             g.colony.world = w;
             g.colony.Found(new Vector3Int(8, 41, 8));
             Mob guard = mm.Create(MobKind.Villager, new Vector3(4.5f, 41.02f, 8.5f), 1);
@@ -113,6 +114,26 @@ namespace RalnoLin.Tests
             Assert.True(zombie.dead);
             g.colony.Clear();
             g.colony.world = g.world;
+        }
+
+        // Un citoyen rentre se coucher : le mur entre lui et son lit, il passe par la porte.
+        [Fact]
+        public void ACitizenGoesThroughTheDoorToSleepInHisBedBehindTheWall()
+        {
+            Game g = Boot();
+            VoxelWorld w;
+            MobManager mm = Pen(new Vector3(8.5f, 41.02f, 30.5f), out w);
+            for (int z = -4; z <= 20; z++)
+                for (int y = 41; y <= 43; y++) w.PutQuiet(10, y, z, B.Planks, out _);
+            w.PutQuiet(10, 41, 8, Blocks.Door(1, true, false), out _);
+            w.PutQuiet(10, 42, 8, Blocks.Door(1, true, true), out _);
+            w.PutQuiet(14, 41, 12, B.Bed, out _);
+            Mob c = mm.Create(MobKind.Villager, new Vector3(6.5f, 41.02f, 12.5f), 1);
+            c.citizen = new Citizen();
+            c.goal = new Vector3(14.5f, 42.02f, 12.5f);
+            c.hasGoal = c.goalSleep = true;
+            for (int i = 0; i < 400 && !c.asleep; i++) mm.Tick(g, 0.05f, true);
+            Assert.True(c.asleep);
         }
 
         [Fact]
@@ -181,6 +202,39 @@ namespace RalnoLin.Tests
         }
 
         [Fact]
+        public void TheEtherLordCallsTwoGolemsAtTwoThirdsThenAtOneThirdOfHisLife()
+        {
+            Game g = Boot();
+            Mob lord = g.mobs.Create(MobKind.Boss, new Vector3(0.5f, 90f, 0.5f), 1);
+            g.mobs.Hurt(lord, 90f, Vector3.zero, 0f);
+            Assert.Empty(g.mobs.mobs.FindAll(m => m.kind == MobKind.Golem));
+            g.mobs.Hurt(lord, 20f, Vector3.zero, 0f);                   // 190 / 300 : sous les 66 %
+            Assert.Equal(2, g.mobs.mobs.FindAll(m => m.kind == MobKind.Golem && !m.Passive && m.maxHp == 34f).Count);
+            g.mobs.Hurt(lord, 100f, Vector3.zero, 0f);                  // 90 / 300 : sous les 33 %
+            Assert.Equal(4, g.mobs.mobs.FindAll(m => m.kind == MobKind.Golem).Count);
+            foreach (Mob m in g.mobs.mobs.FindAll(m => m.kind == MobKind.Golem || m == lord)) g.mobs.Discard(m);
+        }
+
+        // Un monstre hors d'atteinte (le joueur 19 blocs au-dessus de sa grotte) finit par partir ; le loup
+        // apprivoisé et le citoyen restent.
+        [Fact]
+        public void AMonsterOutOfReachLeavesButTameWolvesAndCitizensStay()
+        {
+            Game g = Boot();
+            VoxelWorld w;
+            MobManager mm = Pen(new Vector3(8.5f, 60f, 8.5f), out w);
+            Mob slime = mm.Create(MobKind.Slime, new Vector3(4.5f, 41.02f, 8.5f)), wolf = mm.Create(MobKind.Wolf, new Vector3(12.5f, 41.02f, 8.5f));
+            Mob citizen = mm.Create(MobKind.Villager, new Vector3(8.5f, 41.02f, 12.5f), 1);
+            wolf.tame = wolf.sitting = true;
+            citizen.citizen = new Citizen();
+            for (int i = 0; i < 600 && mm.mobs.Contains(slime); i++) mm.Tick(g, 0.5f, true);
+            Assert.DoesNotContain(slime, mm.mobs);
+            Assert.False(slime.dead);                                   // parti, pas tué
+            Assert.Contains(wolf, mm.mobs);
+            Assert.Contains(citizen, mm.mobs);
+        }
+
+        [Fact]
         public void SnapshotGivesTheClientTheHostsMobsButNotThePlayers()
         {
             MobManager host = new GameObject("Hôte").AddComponent<MobManager>(), client = new GameObject("Client").AddComponent<MobManager>();
@@ -206,6 +260,29 @@ namespace RalnoLin.Tests
             Send(host, client);
             Assert.DoesNotContain(client.mobs, x => x.id == calf.id);
             Assert.Contains(client.mobs, x => x.kind == MobKind.Player && x.id == 0);
+        }
+
+        // Le métier entier, dans le jeu lancé, au clavier et à la souris : blé en main, la vache et son veau
+        // viennent ; le veau nourri grandit, puis lui et la vache, nourris, font un petit (F3 : 7 mobs au lieu de 6).
+        [Fact]
+        public void InTheGameTheCalfFedWithWheatGrowsUpThenBreedsWithTheCow()
+        {
+            const string Baby = "il grandit plus vite", Adult = "pour qu'il se reproduise";
+            using var g = new GameProcess("--qa-shot x --qa-hold 120 --qa-animals --qa-farm --qa-biome desert --qa-look 0,30 --qa-time 0.3");
+            Assert.True(g.WaitFor("QA state started=True", 90));
+            g.Send("key F3", "key Alpha5", "look -30 0", "wait 4");      // le blé en main, le regard à 60° à gauche
+            int turns = 0, feeds = 0;
+            string Hint() { string s = g.Screen(); return s.Contains(Baby) ? Baby : s.Contains(Adult) ? Adult : ""; }
+            while (Hint() != Baby) { g.Send("look 2 0"); Assert.True(++turns < 60, "le veau n'est pas venu"); }
+            string h;
+            while ((h = Hint()) == Baby) { g.Send("mouse 1", "wait 0.6"); feeds++; }
+            Assert.Equal(Adult, h);
+            Assert.InRange(feeds, 7, 8);                                   // 240 s de croissance, 30 s de moins par repas
+            for (int i = 0; !g.Screen().Contains("Monstres 7"); i++)
+            {
+                Assert.True(i < 120, "pas de petit");
+                g.Send(Hint() == Adult ? "mouse 1" : "wait 0", "wait 0.6", "look -2 0");
+            }
         }
 
         static void Send(MobManager from, MobManager to)

@@ -435,6 +435,7 @@ namespace RalnoLin
                 else if (a[i] == "--qa-find" && i + 1 < a.Length) qaFind = a[++i];
                 else if (a[i] == "--qa-pack" && i + 1 < a.Length) qaPack = (a[++i] == "none") ? "" : a[i];
                 else if (a[i] == "--qa-time" && i + 1 < a.Length) qaTime = F(new string[] { a[++i] }, 0);
+                else if (a[i] == "--qa-hold" && i + 1 < a.Length) qaHold = F(new string[] { a[++i] }, 0);
             }
         }
     }
