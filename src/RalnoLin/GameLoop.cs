@@ -69,6 +69,7 @@ namespace RalnoLin
             if (travelMsg != "") FinishTravel();
             QaOnReady();
             UpdateCursor();
+            if (ServerMode && !NetManager.Active && !net.StartHost(out string err)) { Debug.LogWarning(err); Application.Quit(); }
         }
 
         void PlayTick(float dt)

@@ -119,7 +119,7 @@ namespace RalnoLin
                 d.delay -= dt;
                 bool dead = d.age > 300f || d.pos.y < -20f;
                 float dist = Vector3.Distance(d.pos + Vector3.up * 0.2f, pc);
-                if (!dead && d.delay <= 0f && !player.dead && dist < 2.6f && CanPick(d.st))
+                if (!dead && d.delay <= 0f && !player.dead && !Game.ServerMode && dist < 2.6f && CanPick(d.st))
                 {
                     Vector3 dir = (pc - d.pos).normalized;
                     d.pos += dir * (6f * dt);

@@ -70,6 +70,7 @@ namespace RalnoLin
             Application.targetFrameRate = 30;
             QualitySettings.vSyncCount = 0;
             settings.renderDistance = 4;                          // less chunk memory on the host
+            world.SetRadius(settings.renderDistance);
             WorldInfo wi = null; foreach (WorldInfo x in WorldSlots.List()) if (x.name == "Serveur de test") { wi = x; break; }
             if (wi == null) wi = WorldSlots.Create("Serveur de test", 20261008, 1, 1);
             StartWorld(wi);

@@ -103,7 +103,7 @@ namespace RalnoLin
 
         private string PlayersDir => Path.Combine(world.saveDir, "players");
 
-        public int PlayerCount => IsHost ? clients.Count + (Game.ServerMode ? 0 : 1) : names.Count;
+        public int PlayerCount => IsHost ? clients.Count + (Game.ServerMode ? 0 : 1) : names.Count + 1;
         public bool Connecting => connecting;
         public IEnumerable<string> PlayerNames
         {
@@ -111,6 +111,7 @@ namespace RalnoLin
             {
                 var l = new List<string>();
                 if (IsHost && !Game.ServerMode) l.Add(hostName);
+                if (IsHost) foreach (NetConn c in clients) if (c.ready) l.Add(c.name);
                 foreach (var kv in names) l.Add(kv.Value);
                 return l;
             }
@@ -306,7 +307,14 @@ namespace RalnoLin
             if (l != null) { try { l.Stop(); } catch (Exception) { } }
             foreach (NetConn c in clients) c.Close();
             clients.Clear();
-            if (server != null) { server.Close(); server = null; }
+            if (server != null)
+            {
+                /* Le client remet son inventaire en partant : l'hôte le garde pour son retour. */
+                PlayerController p = Game.I != null && Game.I.Started ? Game.I.player : null;
+                if (IsClient && p != null && !server.closed) { PlayerSave s = PlayerSave.Capture(p, myName()); server.SendAndClose(Pack(Msg.Inv, w => s.Write(w))); }
+                else server.Close();
+                server = null;
+            }
             IsHost = false;
             IsClient = false;
             connecting = false;
@@ -486,6 +494,7 @@ namespace RalnoLin
         {
             if (IsHost)
             {
+                if (c.ready) SavePlayer(c);
                 if (clients.Remove(c) && c.ready)
                 {
                     mobs.RemoveRemotePlayer(c.id);
@@ -721,7 +730,7 @@ namespace RalnoLin
                     int z = r.ReadInt32();
                     byte b = r.ReadByte();
                     bool ok = y >= 0 && y < 96 && validBlocks.Contains(b) && (!c.hasPos || Near(c, x + 0.5f, y + 0.5f, z + 0.5f, 10f));
-                    if (ok && (world.GetBlock(x, y, z) == B.Bedrock || b == 10)) ok = false;
+                    if (ok && (world.GetBlock(x, y, z) == B.Bedrock || b == (byte)B.Bedrock)) ok = false;
                     bool claimed = false;
                     if (ok && !CanEdit(c, x, z))
                     {
@@ -944,13 +953,15 @@ namespace RalnoLin
         private void SavePlayers()
         {
             if (world == null || string.IsNullOrEmpty(world.saveDir)) return;
-            foreach (NetConn c in clients)
-            {
-                if (!c.ready || c.save == null) continue;
-                c.save.name = c.name;
-                if (c.hasPos) { c.save.x = c.lastPos.x; c.save.y = c.lastPos.y; c.save.z = c.lastPos.z; c.save.hasPos = true; }
-                c.save.SaveTo(PlayersDir);
-            }
+            foreach (NetConn c in clients) SavePlayer(c);
+        }
+
+        private void SavePlayer(NetConn c)
+        {
+            if (world == null || string.IsNullOrEmpty(world.saveDir) || !c.ready || c.save == null) return;
+            c.save.name = c.name;
+            if (c.hasPos) { c.save.x = c.lastPos.x; c.save.y = c.lastPos.y; c.save.z = c.lastPos.z; c.save.hasPos = true; }
+            c.save.SaveTo(PlayersDir);
         }
 
         private NetConn FindClient(string name)
@@ -1252,7 +1263,7 @@ namespace RalnoLin
                     Vector3 pos = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                     Vector3 vel = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                     if (Items.Info((ItemId)id) == null) break;
-                    if (g.Started) g.drops.SpawnNet(did, new ItemStack { id = (ItemId)id, count = Mathf.Clamp(n, 1, 64), dur = dur }, pos, vel);
+                    g.drops.SpawnNet(did, new ItemStack { id = (ItemId)id, count = Mathf.Clamp(n, 1, 64), dur = dur }, pos, vel);
                     break;
                 }
                 case Msg.DropGone:
