@@ -203,9 +203,10 @@ namespace RalnoLin.Tests
         {
             using GameProcess srv = Server(out int port);
             // Le joueur du serveur (que personne ne voit) creuse sous lui : le bloc tombe en objet au sol.
+            // 1,2 s à mains nues : un bloc d'herbe (0,9 s) ou de terre (0,75 s), pas deux.
             srv.Send("key F3", "look 0 -1000", "wait 0.5");
             float top = Y(srv);
-            srv.Send("hold-mouse 0 1", "wait 2");
+            srv.Send("hold-mouse 0 1.2", "wait 2");
             float hole = WaitY(srv, y => y < top);
             Assert.True(hole < top);
 
@@ -228,11 +229,11 @@ namespace RalnoLin.Tests
                 Assert.Matches(@"Heure 1[67],", ScreenWith(bob, "Heure 1"));  // 0,7 du jour : 16,8 h
 
                 // Bob creuse : le serveur tombe avec lui ; le serveur creuse : Bob tombe.
-                bob.Send("hold-mouse 0 1", "wait 1.5");
+                bob.Send("hold-mouse 0 1.2", "wait 1.5");
                 float b1 = WaitY(bob, y => y < hole);
                 Assert.True(b1 < hole);
                 Assert.Equal(b1, WaitY(srv, y => y == b1));
-                srv.Send("hold-mouse 0 1", "wait 1.5");
+                srv.Send("hold-mouse 0 1.2", "wait 1.5");
                 float s2 = WaitY(srv, y => y < b1);
                 Assert.True(s2 < b1);
                 Assert.Equal(s2, WaitY(bob, y => y == s2));
