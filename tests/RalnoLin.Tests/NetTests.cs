@@ -136,6 +136,17 @@ namespace RalnoLin.Tests
                 return null;
             }
 
+            // Le dernier message reçu de ce type (les plus anciens sont oubliés) ; null s'il n'y en a pas.
+            public BinaryReader Latest(Msg t)
+            {
+                while (inbox.TryDequeue(out KeyValuePair<NetConn, byte[]> kv)) if (kv.Value != null) got.Add(kv.Value);
+                int i = got.FindLastIndex(m => m[0] == (byte)t);
+                if (i < 0) return null;
+                BinaryReader r = Body(got[i]);
+                got.RemoveAll(m => m[0] == (byte)t);
+                return r;
+            }
+
             static BinaryReader Body(byte[] b) { return new BinaryReader(new MemoryStream(b, 1, b.Length - 1)); }
 
             public string Kick() { BinaryReader r = Next(Msg.Kick); return r == null ? "(pas de refus)" : r.ReadString(); }
@@ -339,15 +350,6 @@ namespace RalnoLin.Tests
             Assert.True(LogHas(srv, "compte créé : Talbevo"));
             Assert.NotNull(zed.Next(Msg.Join, r => { r.ReadInt32(); return r.ReadString() == "Talbevo" && r.ReadByte() == 1; }));
 
-            // Son panneau d'administration (F4) : Zed passe en créatif, puis vient à lui.
-            tal.Send("key F4");
-            Assert.Contains("button \"→ Créatif\"", ScreenWith(tal, "Administration du serveur"));
-            tal.Send("click → Créatif");
-            Assert.NotNull(zed.Next(Msg.Mode, r => r.ReadBoolean()));
-            tal.Send("wait 0.7", "click Amener");                            // une ligne de chat par 0,6 s
-            Assert.NotNull(zed.Next(Msg.Teleport));
-            tal.Send("key F4");
-
             // Zed devant lui : son nom flotte au-dessus de sa tête ; Tab montre la tablette du serveur.
             zed.State(zed.spawn + new Vector3(0f, 0f, 4f));
             Assert.Contains("label \"Zed\"", ScreenWith(tal, "label \"Zed\""));
@@ -355,6 +357,15 @@ namespace RalnoLin.Tests
             string board = ScreenWith(tal, "Joueurs (2 / 8)", 10);
             Assert.Contains("Joueurs (2 / 8)", board);
             Assert.Contains("\"Zed\"", board);
+
+            // La tablette le dit opérateur : son panneau d'administration (F4) met Zed en créatif, puis l'amène.
+            tal.Send("wait 2.5", "key F4");
+            Assert.Contains("button \"→ Créatif\"", ScreenWith(tal, "Administration du serveur"));
+            tal.Send("click → Créatif");
+            Assert.NotNull(zed.Next(Msg.Mode, r => r.ReadBoolean()));
+            tal.Send("wait 0.7", "click Amener");                            // une ligne de chat par 0,6 s
+            Assert.NotNull(zed.Next(Msg.Teleport));
+            tal.Send("key F4", "wait 0.7");
             Chat(tal, "bonjour");
             Assert.NotNull(zed.Next(Msg.Chat, r => r.ReadString() == "[GameMaster] Talbevo" && r.ReadString() == "bonjour"));
             zed.Send(Msg.Chat, w => w.Write("salut"));
@@ -418,13 +429,15 @@ namespace RalnoLin.Tests
             Assert.NotNull(zed.Next(Msg.Mobs, d => Mobs(d).Exists(m => m.id == z.id && m.hp <= z.hp - 5f)));
             var end = DateTime.UtcNow.AddSeconds(30);
             BinaryReader hit = null;
+            string seen = "";
             while (hit == null && DateTime.UtcNow < end)
             {
-                r = zed.Next(Msg.Mobs, d => Mobs(d).Exists(m => m.id == z.id), 2);
-                if (r != null) zed.State(Mobs(r).Find(m => m.id == z.id).pos);
+                r = zed.Latest(Msg.Mobs);
+                var me = r == null ? default : Mobs(r).Find(m => m.id == z.id);
+                if (me.id != 0) { zed.State(me.pos); seen = me.pos + " " + me.hp; }
                 hit = zed.Next(Msg.Damage, null, 0.2);
             }
-            Assert.NotNull(hit);
+            Assert.True(hit != null, "zombie " + z.id + " : " + seen);
             Assert.True(hit.ReadSingle() > 0f);
         }
 

@@ -109,7 +109,7 @@ namespace RalnoLin
         {
             // keep the material bound to the current atlas
             if (mat != null && mat.mainTexture != world.Atlas) mat.mainTexture = world.Atlas;
-            if (player == null || Game.I.SimPaused) return;
+            if (player == null || Game.I.SimPaused || !Game.I.Started) return;
             float dt = Mathf.Min(Time.deltaTime, 0.05f);
             Vector3 pc = player.pos + Vector3.up * 0.9f;
             for (int i = list.Count - 1; i >= 0; i--)
