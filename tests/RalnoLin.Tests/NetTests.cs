@@ -172,6 +172,14 @@ namespace RalnoLin.Tests
                 return Next(Msg.Chat, r => { r.ReadString(); return r.ReadString().Contains(text); }, seconds) != null;
             }
 
+            // Une ligne de chat (le serveur en prend une par 0,6 s), puis sa réponse.
+            public bool Ask(string line, string reply)
+            {
+                Thread.Sleep(700);
+                Send(Msg.Chat, w => w.Write(line));
+                return Says(reply);
+            }
+
             public void Dispose() { conn.Close(); }
         }
 
@@ -263,7 +271,7 @@ namespace RalnoLin.Tests
         }
 
         [Fact]
-        public void HelloIsRefusedByVersionBanPasswordGameMasterKeyAndFullServerThenClaimsAndOpsRule()
+        public void HelloRefusalsThenClaimsTrustPlayerCommandsAndOperatorRights()
         {
             string zip = Path.Combine(TestEnv.NewDir(), "maj.zip");
             var bytes = new byte[120000];
@@ -302,30 +310,34 @@ namespace RalnoLin.Tests
             Vector3 at = gm.spawn;
             gm.State(at);
             bob.State(at);
-            gm.Send(Msg.Chat, w => w.Write("/claim 5"));
-            Assert.True(gm.Says("Zone protégée créée"));
+            Assert.True(gm.Ask("/claim 5", "Zone protégée créée"));
             int x = Mathf.FloorToInt(at.x), y = Mathf.FloorToInt(at.y) - 1, z = Mathf.FloorToInt(at.z);
-            Func<BinaryReader, bool> here = r => r.ReadInt32() == x && r.ReadByte() == y && r.ReadInt32() == z;
-            bob.Send(Msg.Block, w => { w.Write(x); w.Write((byte)y); w.Write(z); w.Write((byte)B.Air); });
+            Action<Raw, B> edit = (c, b) => c.Send(Msg.Block, w => { w.Write(x); w.Write((byte)y); w.Write(z); w.Write((byte)b); });
+            Func<byte, Func<BinaryReader, bool>> here = b => r => r.ReadInt32() == x && r.ReadByte() == y && r.ReadInt32() == z && r.ReadByte() == b;
+            edit(bob, B.Air);
             Assert.True(bob.Says("Zone protégée par Talbevo."));
-            BinaryReader back = bob.Next(Msg.Block, here);
-            Assert.NotNull(back);
-            back.ReadInt32(); back.ReadByte(); back.ReadInt32();
-            Assert.NotEqual((byte)B.Air, back.ReadByte());
-            gm.Send(Msg.Block, w => { w.Write(x); w.Write((byte)y); w.Write(z); w.Write((byte)B.Air); });
-            back = bob.Next(Msg.Block, here);
-            Assert.NotNull(back);
-            back.ReadInt32(); back.ReadByte(); back.ReadInt32();
-            Assert.Equal((byte)B.Air, back.ReadByte());
+            Assert.NotNull(bob.Next(Msg.Block, r => r.ReadInt32() == x && r.ReadByte() == y && r.ReadInt32() == z && r.ReadByte() != (byte)B.Air));
+            edit(gm, B.Air);
+            Assert.NotNull(bob.Next(Msg.Block, here((byte)B.Air)));
+
+            // Invité par /trust, Bob bâtit dans la zone ; /tpa puis /tpaccept l'amènent à Talbevo ; maison, départ, retour.
+            Assert.True(gm.Ask("/trust Bob", "Bob peut maintenant construire ici."));
+            edit(bob, B.Stone);
+            Assert.NotNull(gm.Next(Msg.Block, here((byte)B.Stone)));
+            Assert.True(bob.Ask("/tpa Talbevo", "Demande envoyée à Talbevo."));
+            Assert.True(gm.Says("Bob veut se téléporter vers vous"));
+            Assert.True(gm.Ask("/tpaccept", "Bob vous rejoint."));
+            Assert.NotNull(bob.Next(Msg.Teleport));
+            Assert.True(gm.Ask("/sethome", "Maison enregistrée ici."));
+            Assert.True(gm.Ask("/spawn", "Vous voilà au point de départ."));
+            Assert.True(gm.Ask("/back", "Retour à votre position précédente."));
+            Assert.True(gm.Ask("/home", "Vous voilà chez vous."));
 
             // Les commandes d'opérateur : refusées à Bob, permises une fois /op donné par la console.
-            Thread.Sleep(700);                                                  // une ligne de chat par 0,6 s
-            bob.Send(Msg.Chat, w => w.Write("/time nuit"));
-            Assert.True(bob.Says("Commande réservée aux opérateurs."));
+            Assert.True(bob.Ask("/time nuit", "Commande réservée aux opérateurs."));
             Console(srv, "/op Bob");
             Assert.True(LogHas(srv, "Bob est opérateur."));
-            bob.Send(Msg.Chat, w => w.Write("/ban Talbevo"));
-            Assert.True(bob.Says("Talbevo banni."));
+            Assert.True(bob.Ask("/ban Talbevo", "Talbevo banni."));
             Assert.Equal("Banni par Bob.", gm.Kick());
             using (var c = new Raw(port)) { c.Hello("Dave", "secret"); Assert.Equal("Vous êtes banni de ce serveur.", c.Kick()); }   // 127.0.0.1 aussi
         }
