@@ -109,7 +109,7 @@ namespace RalnoLin
         {
             // keep the material bound to the current atlas
             if (mat != null && mat.mainTexture != world.Atlas) mat.mainTexture = world.Atlas;
-            if (player == null || Game.I.SimPaused) return;
+            if (player == null || Game.I.SimPaused || !Game.I.Started) return;
             float dt = Mathf.Min(Time.deltaTime, 0.05f);
             Vector3 pc = player.pos + Vector3.up * 0.9f;
             for (int i = list.Count - 1; i >= 0; i--)
@@ -119,7 +119,7 @@ namespace RalnoLin
                 d.delay -= dt;
                 bool dead = d.age > 300f || d.pos.y < -20f;
                 float dist = Vector3.Distance(d.pos + Vector3.up * 0.2f, pc);
-                if (!dead && d.delay <= 0f && !player.dead && dist < 2.6f && CanPick(d.st))
+                if (!dead && d.delay <= 0f && !player.dead && !Game.ServerMode && dist < 2.6f && CanPick(d.st))
                 {
                     Vector3 dir = (pc - d.pos).normalized;
                     d.pos += dir * (6f * dt);
