@@ -15,34 +15,11 @@ namespace RalnoLin
         internal static Dungeon Get(int gx, int gz) { return cache.Get(gx, gz, Make); }
 
         // Les donjons dont la salle est à moins de r blocs.
-        public static List<Dungeon> Near(float x, float z, float r)
-        {
-            var list = new List<Dungeon>();
-            for (int gz = WorldGen.Floor(z - r, Cell); gz <= WorldGen.Floor(z + r, Cell); gz++)
-                for (int gx = WorldGen.Floor(x - r, Cell); gx <= WorldGen.Floor(x + r, Cell); gx++)
-                {
-                    Dungeon d = Get(gx, gz);
-                    if (d != null && (d.cx - x) * (d.cx - x) + (d.cz - z) * (d.cz - z) <= r * r) list.Add(d);
-                }
-            return list;
-        }
+        public static List<Dungeon> Near(float x, float z, float r) { return WorldGen.Near(x, z, r, Cell, Get, At); }
 
         // Le plus proche dans les cases à moins de `cells` cases de la position.
-        public static Dungeon Nearest(float x, float z, int cells)
-        {
-            Dungeon best = null;
-            float bd = float.MaxValue;
-            int gx0 = WorldGen.Floor(x, Cell), gz0 = WorldGen.Floor(z, Cell);
-            for (int gz = gz0 - cells; gz <= gz0 + cells; gz++)
-                for (int gx = gx0 - cells; gx <= gx0 + cells; gx++)
-                {
-                    Dungeon d = Get(gx, gz);
-                    if (d == null) continue;
-                    float dd = (d.cx - x) * (d.cx - x) + (d.cz - z) * (d.cz - z);
-                    if (dd < bd) { bd = dd; best = d; }
-                }
-            return best;
-        }
+        public static Dungeon Nearest(float x, float z, int cells) { return WorldGen.Nearest(x, z, cells, Cell, Get, At); }
+        internal static Vector2 At(Dungeon d) { return new Vector2(d.cx, d.cz); }
 
         internal static long Key(int x, int z) { return ((long)x << 32) | (uint)z; }
 

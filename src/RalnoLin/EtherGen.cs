@@ -25,21 +25,7 @@ namespace RalnoLin
 
         // La citadelle la plus proche dans les cases (de 320 blocs) à moins de `cells` cases ; une fiche
         // Dungeon (boss, centre de la cour, coffre de trésors).
-        public static Dungeon Nearest(float x, float z, int cells)
-        {
-            Dungeon best = null;
-            float bd = float.MaxValue;
-            int gx0 = WorldGen.Floor(x, CitCell), gz0 = WorldGen.Floor(z, CitCell);
-            for (int gz = gz0 - cells; gz <= gz0 + cells; gz++)
-                for (int gx = gx0 - cells; gx <= gx0 + cells; gx++)
-                {
-                    Dungeon d = Citadel(gx, gz);
-                    if (d == null) continue;
-                    float dd = (d.cx - x) * (d.cx - x) + (d.cz - z) * (d.cz - z);
-                    if (dd < bd) { bd = dd; best = d; }
-                }
-            return best;
-        }
+        public static Dungeon Nearest(float x, float z, int cells) { return WorldGen.Nearest(x, z, cells, CitCell, Citadel, DungeonGen.At); }
 
         internal static string ChestTable(Vector3Int p)
         {

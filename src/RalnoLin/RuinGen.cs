@@ -27,17 +27,7 @@ namespace RalnoLin
         }
 
         // Les ruines à moins de r blocs.
-        public static List<Ruin> Near(float x, float z, float r)
-        {
-            var list = new List<Ruin>();
-            for (int gz = WorldGen.Floor(z - r, Cell); gz <= WorldGen.Floor(z + r, Cell); gz++)
-                for (int gx = WorldGen.Floor(x - r, Cell); gx <= WorldGen.Floor(x + r, Cell); gx++)
-                {
-                    Ruin u = Get(gx, gz);
-                    if (u != null && (u.cx - x) * (u.cx - x) + (u.cz - z) * (u.cz - z) <= r * r) list.Add(u);
-                }
-            return list;
-        }
+        public static List<Ruin> Near(float x, float z, float r) { return WorldGen.Near(x, z, r, Cell, Get, u => new Vector2(u.cx, u.cz)); }
 
         internal static string ChestTable(Vector3Int p)
         {

@@ -34,34 +34,11 @@ namespace RalnoLin
         public static Village Get(int gx, int gz) { return cache.Get(gx, gz, Make); }
 
         // Les villages dont le centre est à moins de r blocs.
-        public static List<Village> Near(float x, float z, float r)
-        {
-            var list = new List<Village>();
-            for (int gz = WorldGen.Floor(z - r, Cell); gz <= WorldGen.Floor(z + r, Cell); gz++)
-                for (int gx = WorldGen.Floor(x - r, Cell); gx <= WorldGen.Floor(x + r, Cell); gx++)
-                {
-                    Village v = Get(gx, gz);
-                    if (v != null && (v.cx - x) * (v.cx - x) + (v.cz - z) * (v.cz - z) <= r * r) list.Add(v);
-                }
-            return list;
-        }
+        public static List<Village> Near(float x, float z, float r) { return WorldGen.Near(x, z, r, Cell, Get, At); }
 
         // Le plus proche dans les cases à moins de `cells` cases de la position.
-        public static Village Nearest(float x, float z, int cells)
-        {
-            Village best = null;
-            float bd = float.MaxValue;
-            int gx0 = WorldGen.Floor(x, Cell), gz0 = WorldGen.Floor(z, Cell);
-            for (int gz = gz0 - cells; gz <= gz0 + cells; gz++)
-                for (int gx = gx0 - cells; gx <= gx0 + cells; gx++)
-                {
-                    Village v = Get(gx, gz);
-                    if (v == null) continue;
-                    float d = (v.cx - x) * (v.cx - x) + (v.cz - z) * (v.cz - z);
-                    if (d < bd) { bd = d; best = v; }
-                }
-            return best;
-        }
+        public static Village Nearest(float x, float z, int cells) { return WorldGen.Nearest(x, z, cells, Cell, Get, At); }
+        static Vector2 At(Village v) { return new Vector2(v.cx, v.cz); }
 
         // La colonne (x, z) est dans un village ou à sa lisière (pas d'arbre qui déborderait dessus).
         internal static bool Covers(int x, int z)

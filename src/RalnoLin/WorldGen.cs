@@ -174,6 +174,37 @@ namespace RalnoLin
 
         internal static int Floor(float v, int cell) { return (int)Math.Floor(v / cell); }
 
+        // Fiches d'une grille de structures (villages, donjons, ruines, citadelles) : `get` donne celle de la
+        // case (gx, gz) ou null, `at` sa position (x, z).
+        internal static List<T> Near<T>(float x, float z, float r, int cell, Func<int, int, T> get, Func<T, Vector2> at) where T : class
+        {
+            var list = new List<T>();
+            for (int gz = Floor(z - r, cell); gz <= Floor(z + r, cell); gz++)
+                for (int gx = Floor(x - r, cell); gx <= Floor(x + r, cell); gx++)
+                {
+                    T v = get(gx, gz);
+                    if (v != null && (at(v) - new Vector2(x, z)).sqrMagnitude <= r * r) list.Add(v);
+                }
+            return list;
+        }
+
+        // La plus proche dans les cases à moins de `cells` cases de la position.
+        internal static T Nearest<T>(float x, float z, int cells, int cell, Func<int, int, T> get, Func<T, Vector2> at) where T : class
+        {
+            T best = null;
+            float bd = float.MaxValue;
+            int gx0 = Floor(x, cell), gz0 = Floor(z, cell);
+            for (int gz = gz0 - cells; gz <= gz0 + cells; gz++)
+                for (int gx = gx0 - cells; gx <= gx0 + cells; gx++)
+                {
+                    T v = get(gx, gz);
+                    if (v == null) continue;
+                    float d = (at(v) - new Vector2(x, z)).sqrMagnitude;
+                    if (d < bd) { bd = d; best = v; }
+                }
+            return best;
+        }
+
         // ---- remplissage ----
         public static void Fill(Chunk c)
         {
