@@ -435,6 +435,7 @@ namespace RalnoLin.Tests
             // La nuit, Zed frappe un zombie de l'hôte (sa vie baisse), puis le zombie le frappe.
             Console(srv, "/time nuit");
             (int id, MobKind kind, Vector3 pos, float hp) z = default;
+            zed.Latest(Msg.Mobs);                                            // les instantanés d'avant sont vieux
             Assert.NotNull(zed.Next(Msg.Mobs, d => (z = Mobs(d).Find(m => m.kind == MobKind.Zombie && m.hp >= 10f)).id != 0, 60));
             zed.State(z.pos);
             zed.Send(Msg.HurtMob, w => { w.Write(z.id); w.Write(5f); w.Write(1f); w.Write(0f); w.Write(1f); });
