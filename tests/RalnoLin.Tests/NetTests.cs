@@ -439,7 +439,9 @@ namespace RalnoLin.Tests
             Assert.NotNull(zed.Next(Msg.Mobs, d => (z = Mobs(d).Find(m => m.kind == MobKind.Zombie && m.hp >= 10f)).id != 0, 60));
             zed.State(z.pos);
             zed.Send(Msg.HurtMob, w => { w.Write(z.id); w.Write(5f); w.Write(1f); w.Write(0f); w.Write(1f); });
-            Assert.NotNull(zed.Next(Msg.Mobs, d => Mobs(d).Exists(m => m.id == z.id && m.hp <= z.hp - 5f)));
+            var after = new List<(int id, MobKind kind, Vector3 pos, float hp)>();
+            Assert.True(zed.Next(Msg.Mobs, d => (after = Mobs(d)).Exists(m => m.id == z.id && m.hp <= z.hp - 5f)) != null,
+                        z + " : " + string.Join(", ", after.FindAll(m => m.kind == MobKind.Zombie)));
             var end = DateTime.UtcNow.AddSeconds(30);
             BinaryReader hit = null;
             string seen = "";
