@@ -47,7 +47,12 @@ namespace RalnoLin
                     }
                 }
             }
-            catch (Exception e) { Debug.LogWarning("server.json illisible : " + e.Message); }
+            catch (Exception e)
+            {
+                // Le fichier illisible est gardé à côté (server.json.bak) : les valeurs par défaut le remplacent.
+                Debug.LogWarning("server.json illisible (gardé dans server.json.bak) : " + e.Message);
+                try { File.Copy(Path, Path + ".bak", true); } catch (Exception) { }
+            }
             var fresh = new ServerConfig { gmKey = NewKey() };
             fresh.Save();
             return fresh;

@@ -100,6 +100,7 @@ namespace RalnoLin.Tests
             readonly List<byte[]> got = new List<byte[]>();
             readonly NetConn conn;
             public Vector3 spawn;
+            public string name;                                              // le pseudo que l'hôte lui donne
 
             public Raw(int port)
             {
@@ -151,7 +152,7 @@ namespace RalnoLin.Tests
 
             public string Kick() { BinaryReader r = Next(Msg.Kick); return r == null ? "(pas de refus)" : r.ReadString(); }
 
-            // Entré : Welcome lu jusqu'au point d'arrivée, puis la fin du monde envoyé.
+            // Entré : Welcome lu jusqu'au pseudo donné, puis la fin du monde envoyé.
             public bool Joined()
             {
                 BinaryReader r = Next(Msg.Welcome, null, 60);
@@ -161,6 +162,8 @@ namespace RalnoLin.Tests
                 for (int i = 0; i < nz * 4 + 2; i++) r.ReadInt32();
                 r.ReadSingle();
                 spawn = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+                r.ReadString(); r.ReadString();
+                name = r.ReadString();
                 return Next(Msg.WorldDone, null, 60) != null;
             }
 
@@ -268,6 +271,16 @@ namespace RalnoLin.Tests
             again.Send("key F3");
             float back = Y(again);
             Assert.True(Math.Abs(back - Y(srv)) < 0.01f, back + " / " + Y(srv));
+        }
+
+        // Un server.json qu'une faute de frappe rend illisible : remplacé par les réglages par défaut, gardé à côté.
+        [Fact]
+        public void AnUnreadableServerJsonIsKeptBesideTheDefaults()
+        {
+            string typo = "{\"password\":\"secret\",\"bans\":[\"Mallory\"],}";
+            File.WriteAllText(ServerConfig.Path, typo);
+            Assert.Equal("", ServerConfig.Load().password);
+            Assert.Equal(typo, File.ReadAllText(ServerConfig.Path + ".bak"));
         }
 
         [Fact]
@@ -393,6 +406,7 @@ namespace RalnoLin.Tests
             using var zed = new Raw(port);
             zed.Hello("Zed");
             Assert.True(zed.Joined());
+            using (var twin = new Raw(port)) { twin.Hello("BOB"); Assert.True(twin.Joined()); Assert.Equal("BOB2", twin.name); }   // Bob, à la casse près
             zed.State(zed.spawn);
             Console(srv, "/op Bob");
             Assert.True(LogHas(srv, "Bob est opérateur."));

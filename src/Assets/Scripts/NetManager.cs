@@ -599,7 +599,7 @@ namespace RalnoLin
                 /* Pseudo déjà pris : suffixe numéroté. */
                 string baseName = nm;
                 int suffix = 2;
-                while (nm == hostName || clients.Exists(o => o.name == nm)) nm = baseName + suffix++;
+                while (string.Equals(nm, hostName, StringComparison.OrdinalIgnoreCase) || clients.Exists(o => string.Equals(o.name, nm, StringComparison.OrdinalIgnoreCase))) nm = baseName + suffix++;
                 c.name = nm;
                 c.id = NextId();
                 c.lastMsg = Time.unscaledTime;
