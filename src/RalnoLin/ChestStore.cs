@@ -46,7 +46,12 @@ namespace RalnoLin
                         }
                 }
             }
-            catch (Exception e) { Debug.LogWarning("chests.json illisible : " + e.Message); }
+            catch (Exception e)
+            {
+                // Gardé à côté : la prochaine sauvegarde réécrit chests.json.
+                Debug.LogWarning("chests.json illisible (gardé dans chests.json.bak) : " + e.Message);
+                try { File.Copy(path, path + ".bak", true); } catch (Exception) { }
+            }
         }
 
         /// <summary>Un coffre posé par le joueur : vide, sans butin.</summary>

@@ -338,7 +338,7 @@ public partial class Game : MonoBehaviour
         }
         if (sayT > 0f)
         {
-            sayT -= Time.unscaledDeltaTime;
+            if (Event.current.type == EventType.Repaint) sayT -= Time.unscaledDeltaTime;
             var ss = new GUIStyle(Ui.label) { alignment = TextAnchor.MiddleCenter, wordWrap = true, fontSize = 20 };
             float bw = Mathf.Min(760f, sw - 80f); var br = new Rect((sw - bw) / 2, sy0 - 175, bw, 62);
             GUI.color = new Color(1, 1, 1, Mathf.Clamp01(sayT * 2f));

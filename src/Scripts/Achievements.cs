@@ -201,7 +201,7 @@ namespace RalnoLin
                 g.audio.Play2D("ding", 0.9f, 1f);
             }
             if (shown == null) return;
-            toastT -= Time.unscaledDeltaTime;
+            if (Event.current.type == EventType.Repaint) toastT -= Time.unscaledDeltaTime;
             if (toastT <= 0) { shown = null; return; }
             float a = Mathf.Clamp01(Mathf.Min(toastT, 4.5f - toastT) * 3f); // fondu d'entrée/sortie
             const float w = 380, h = 76;

@@ -30,6 +30,12 @@ public class ChestStoreTests
             Assert.Equal(27, got.Length);
             Assert.Equal((ItemId.Diamond, 7), (got[4].id, got[4].count));
             Assert.Equal((ItemId.IronPick, 30), (got[26].id, got[26].dur));
+
+            // Un fichier abîmé : le coffre repart vide, le fichier reste à côté de la sauvegarde suivante.
+            string file = Path.Combine(dir, "chests.json"), cut = File.ReadAllText(file).Substring(0, 40);
+            File.WriteAllText(file, cut);
+            new ChestStore(dir, 42).Save();
+            Assert.Equal(cut, File.ReadAllText(file + ".bak"));
         }
         finally { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
     }

@@ -112,6 +112,11 @@ namespace RalnoLin.Tests
             for (int i = 0; i < 200 && !zombie.dead; i++) mm.Tick(g, 0.05f, true);
             Assert.False(guard.asleep);
             Assert.True(zombie.dead);
+            // Loin d'ici, son tronçon n'est pas chargé : l'hôtel de ville tient toujours, pas de second.
+            VoxelWorld far = WorldTests.NewWorld(9, 4000f, 4000f);
+            WorldTests.Load(far);
+            g.colony.world = far;
+            Assert.False(g.colony.CanPlaceHall(new Vector3Int(4000, 41, 4000)));
             g.colony.Clear();
             g.colony.world = g.world;
         }

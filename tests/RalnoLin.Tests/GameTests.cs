@@ -170,6 +170,32 @@ namespace RalnoLin.Tests
             Need(g, "Nouveau monde  —  Survie, Normal");
         }
 
+        // La confirmation de suppression ouverte, son « Annuler » passe avant le « Jouer » de la ligne qu'il couvre.
+        [Fact]
+        public void CancellingADeleteOverAWorldRowStartsNoWorld()
+        {
+            string root = Player();
+            for (int i = 1; i <= 4; i++)
+            {
+                string dir = Path.Combine(root, "data", "worlds", "w" + i);
+                Directory.CreateDirectory(dir);
+                File.WriteAllText(Path.Combine(dir, "world.json"), JsonUtility.ToJson(new WorldInfo { id = "w" + i, name = "Monde " + i, gameVersion = Game.Version, seed = i, gen = 5 }));
+            }
+            using var g = new GameProcess("", root);
+            Need(g, "Mes mondes");
+            g.Send("click Mes mondes", "wait 0.3", "click Supprimer");
+            string s = Need(g, "button \"Annuler\"", 5);
+            Rect R(Match m) => new Rect(float.Parse(m.Groups[1].Value), float.Parse(m.Groups[2].Value), float.Parse(m.Groups[3].Value), float.Parse(m.Groups[4].Value));
+            MatchCollection plays = Regex.Matches(s, "button \"Jouer\" (\\d+),(\\d+),(\\d+),(\\d+)");
+            Rect cancel = R(Regex.Match(s, "button \"Annuler\" (\\d+),(\\d+),(\\d+),(\\d+)")), play = R(plays[plays.Count - 1]);
+            float x = (Mathf.Max(cancel.x, play.x) + Mathf.Min(cancel.xMax, play.xMax)) / 2f, y = (Mathf.Max(cancel.y, play.y) + Mathf.Min(cancel.yMax, play.yMax)) / 2f;
+            Assert.True(cancel.Contains(new Vector2(x, y)) && play.Contains(new Vector2(x, y)), cancel + " / " + play);
+            g.Send(string.Format(CultureInfo.InvariantCulture, "point {0} {1}", x, 720f - y), "mouse 0", "wait 1");
+            string after = Need(g, "Mes mondes", 5);
+            Assert.DoesNotContain("Supprimer définitivement", after);
+            Assert.Contains("Monde 4", after);
+        }
+
         // ---------------------------------------------------------------- créatif, barre d'objets
         [Fact]
         public void InCreativeThePlayerFliesPicksBlocksFromTheHotbarPlacesAndBreaks()
@@ -226,6 +252,19 @@ namespace RalnoLin.Tests
             // À l'établi, une pioche en bois : les planches du coffre et les bâtons.
             g.Send("field 0 Pioche en bois", "wait 0.3", "click Fabriquer");
             Need(g, "Vous en avez : 1", 5);
+        }
+
+        // Debout sur une dalle posée devant lui, le joueur vise ses pieds : la dalle ne se complète pas sur lui.
+        [Fact]
+        public void ASlabIsNotCompletedUnderThePlayerWhoStandsOnIt()
+        {
+            using var g = new GameProcess("", Saved(7, new Vector3(-18.5f, 29.05f, 50.5f), 0f, 45f, 1, 0, inv: new[] { It(ItemId.SlabCobble, 3) }));
+            Play(g);
+            g.Send("mouse 1", "wait 0.5", "hold W 0.42", "wait 1.2");
+            Vector3 p = Pos(g);
+            Assert.True(Math.Abs(p.y - 29.5f) < 0.05f && p.z > 52f && p.z < 53f, "pas sur la dalle : " + p);
+            g.Send("look 0 -30", "wait 0.3", "mouse 1", "wait 0.5");
+            Assert.Matches("label \"2\" \\d+,\\d+,41,42", g.Screen());      // deux dalles restent en main
         }
 
         // ---------------------------------------------------------------- manger, four

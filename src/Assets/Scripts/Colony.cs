@@ -100,7 +100,12 @@ namespace RalnoLin
                     if (d.citizens == null) d.citizens = new List<Citizen>();
                 }
             }
-            catch (Exception e) { Debug.LogWarning("colony.json illisible : " + e.Message); }
+            catch (Exception e)
+            {
+                // Gardé à côté : sans colonie, la prochaine sauvegarde efface colony.json.
+                Debug.LogWarning("colony.json illisible (gardé dans colony.json.bak) : " + e.Message);
+                try { File.Copy(Path.Combine(dir, "colony.json"), Path.Combine(dir, "colony.json.bak"), true); } catch (Exception) { }
+            }
         }
 
         // Poser un hôtel de ville fonde une colonie ; le casser la dissout
@@ -110,7 +115,7 @@ namespace RalnoLin
             Game g = Game.I;
             if (NetManager.IsClient) { g.Say("Colonie", "Seul l'hôte gère la colonie."); return false; }
             if (g.CurrentDimension != 0) { g.Say("Colonie", "L'hôtel de ville ne se pose que dans le monde normal."); return false; }
-            if (d.hasHall && world.GetBlock(d.hx, d.hy, d.hz) == B.TownHall)
+            if (d.hasHall && (world.GetChunk(d.hx >> 4, d.hz >> 4) == null || world.GetBlock(d.hx, d.hy, d.hz) == B.TownHall))
             { g.Say("Colonie", Loc.F("Une colonie existe déjà : {0}. Cassez son hôtel de ville pour la dissoudre.", Name)); return false; }
             return true;
         }
@@ -403,7 +408,7 @@ namespace RalnoLin
             raidOn = false;
             Game g = Game.I;
             int lost = d.died - raidDiedAtStart;
-            if (lost <= 0 && d.citizens.Count > 0)
+            if (lost <= 0 && d.citizens.Count > 0 && (RaidersLeft == 0 || g.Daylight > 0.8f))
             {
                 d.raidsWon++;
                 g.Say("Colonie", "La colonie a repoussé l'attaque !");

@@ -242,7 +242,7 @@ namespace RalnoLin
         {
             if (arrowTex != null) return arrowTex;
             arrowTex = new Texture2D(16, 16, TextureFormat.RGBA32, false) { filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
-            Color32[] px = new Color32[MapSize];
+            Color32[] px = new Color32[16 * 16];
             for (int y = 0; y < 16; y++)
                 for (int x = 0; x < 16; x++)
                 {

@@ -264,7 +264,7 @@ namespace RalnoLin
 
             if (headUnder)
             {
-                air -= dt;
+                air = Mathf.Max(0f, air - dt);
                 if (air <= 0f) { drownT += dt; if (drownT >= 1f) { drownT = 0f; Damage(2f, Vector3.zero, true); } }
             }
             else { air = Mathf.Min(MaxAir, air + dt * 5f); drownT = 0f; }
@@ -640,8 +640,12 @@ namespace RalnoLin
                                         pos.z - HalfW < p.z + 1 && pos.z + HalfW > p.z;
                         support = free && !occupied && Blocks.IsSolid(world.GetBlock(p.x, p.y - 1, p.z));
                     }
+                    // La dalle visee ne se complete pas sur le joueur
+                    bool inSlab = pos.x - HalfW < hitCell.x + 1 && pos.x + HalfW > hitCell.x &&
+                        pos.y < hitCell.y + 1 && pos.y + Height > hitCell.y &&
+                        pos.z - HalfW < hitCell.z + 1 && pos.z + HalfW > hitCell.z;
                     if (Blocks.IsAnySlab(place) && Blocks.IsAnySlab(at) && Blocks.ShapeMat(at) == Blocks.ShapeMat(place) &&
-                        ((Blocks.IsSlab(at) && hitNormal.y == 1) || (Blocks.IsSlabTop(at) && hitNormal.y == -1)))
+                        ((Blocks.IsSlab(at) && hitNormal.y == 1) || (Blocks.IsSlabTop(at) && hitNormal.y == -1)) && !inSlab)
                     {
                         // Ajoute la moitie complementaire : la cellule devient pleine
                         world.SetBlock(hitCell.x, hitCell.y, hitCell.z, Blocks.ShapeBase[Blocks.ShapeMat(place)]);

@@ -208,6 +208,7 @@ namespace RalnoLin
                 Ui.Shadowed(new Rect(px, py + 40f, pw, 30f), "Aucun monde pour l'instant.", Ui.center);
 
             float rowH = 92f;
+            GUI.enabled = pendingDelete == null;             // la confirmation ouverte prend seule les clics
             worldScroll = GUI.BeginScrollView(new Rect(px + 8, py + 8, pw - 16, ph - 16), worldScroll,
                 new Rect(0, 0, pw - 40f, Mathf.Max(ph, worldList.Count * rowH)));
 
@@ -240,6 +241,7 @@ namespace RalnoLin
             if (Ui.Button(new Rect(sw / 2f + 10f, by, 320f, 48f), "Retour", true, 20)) Back();
 
             // Confirmation de suppression
+            GUI.enabled = true;
             if (pendingDelete != null)
             {
                 Ui.DimScreen(sw, sh, 0.5f);

@@ -149,6 +149,7 @@ namespace RalnoLin {
     /* Reconstruit le mesh de la main (skin changé en jeu). */
     public void RefreshArm() {
       if (armMF == null) return;
+      if (armMF.sharedMesh != null) Destroy(armMF.sharedMesh);
       armMF.sharedMesh = ArmModel().ToMesh("arm" + Time.frameCount);
     }
 
