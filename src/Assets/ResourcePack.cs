@@ -38,7 +38,9 @@ namespace RalnoLin
             string path = Path.Combine(dir, file);
             if (!File.Exists(path)) return null;
             var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp };
-            return ImageConversion.LoadImage(tex, File.ReadAllBytes(path)) ? tex : null;
+            if (ImageConversion.LoadImage(tex, File.ReadAllBytes(path))) return tex;
+            UnityEngine.Object.Destroy(tex);
+            return null;
         }
 
         // Un pack chargé : des tuiles (tileSize² pixels Color32) qui remplacent
@@ -54,13 +56,14 @@ namespace RalnoLin
         // null si le pack est illisible ou sans aucune tuile valable.
         public static Loaded Load(string folder)
         {
+            Texture2D tex = null;
             try
             {
                 string dir = Path.Combine(Root, folder);
                 var def = JsonUtility.FromJson<PackDef>(File.ReadAllText(Path.Combine(dir, "pack.json")));
                 int size = Mathf.Clamp(def.tileSize, 16, 256);
                 var pack = new Loaded { folder = folder, name = def.name, credit = def.credit, tileSize = size };
-                var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+                tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                 int loaded = 0;
                 foreach (var td in def.tiles)
                 {
@@ -82,7 +85,12 @@ namespace RalnoLin
                 Debug.Log($"Pack de textures '{pack.name}' : {loaded} tuiles chargées");
                 return loaded > 0 ? pack : null;
             }
-            catch (Exception e) { Debug.LogWarning($"Pack '{folder}' impossible à charger : " + e.Message); return null; }
+            catch (Exception e)
+            {
+                if (tex != null) UnityEngine.Object.Destroy(tex);
+                Debug.LogWarning($"Pack '{folder}' impossible à charger : " + e.Message);
+                return null;
+            }
         }
     }
 }

@@ -64,7 +64,7 @@ namespace RalnoLin
                     for (int x = 0; x < T; x++)
                     {
                         Color32 c = preset != null ? preset[y * T + x] : (Color32)Pixel(genLast, x / dup, y / dup);  // texture-pack pixel or generated one
-                        if (pack != null && t == 10) c.a = (byte)(c.a * 0.62f);  // water: opaque-ish pack keeps its transparency
+                        if (preset != null && t == 10) c.a = (byte)(c.a * 0.62f);  // water: opaque-ish pack keeps its transparency
                         px[(cy * T + y) * S + cx * T + x] = c;
                     }
             }
@@ -747,7 +747,7 @@ namespace RalnoLin
                 case 0: return y == 12 ? (x >= 5 && x <= 10) : ((y >= 5 && y <= 11) && !(y <= 8 && x >= 6 && x <= 9) && x >= 3 && x <= 12);
                 case 1: return (y >= 11 && y <= 13) ? (x >= 2 && x <= 13 && !(y >= 12 && x >= 6 && x <= 9)) : (y >= 3 && y <= 10 && (x >= 4 && x <= 11));
                 case 2: return (y >= 10 && y <= 13) ? (x >= 3 && x <= 12) : (y >= 2 && y <= 9 && ((x >= 3 && x <= 6) || (x >= 9 && x <= 12)));
-                default: return (y >= 3 && y <= 8) ? ((x >= 3 && x <= 6) || (x >= 9 && x <= 12)) : (y >= 3 && y <= 4 && ((x >= 1 && x <= 6) || (x >= 9 && x <= 14)));
+                default: return (y >= 5 && y <= 8) ? ((x >= 3 && x <= 6) || (x >= 9 && x <= 12)) : (y >= 3 && y <= 4 && ((x >= 1 && x <= 6) || (x >= 9 && x <= 14)));
             }
         }
 
