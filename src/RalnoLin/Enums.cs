@@ -5,7 +5,7 @@ namespace RalnoLin
     // Poste de fabrication d'une recette (None : dans l'inventaire).
     public enum Station { None, Table, Furnace }
 
-    // 0, 2, 5 et 9 sont des animaux (tirage du banc d'essai, ZalvoDor/Game.cs).
+    // 0, 2, 5 et 9 sont des animaux (tirage du banc d'essai, Game.QaStart.cs).
     public enum MobKind { Cow = 0, Zombie = 1, Pig = 2, Villager = 3, Horse = 4, Chicken = 5, Boss = 6, Guardian = 7, Player = 8, Wolf = 9, Slime = 10, Golem = 11 }
 
     public enum VehicleKind { Boat, Cart }
