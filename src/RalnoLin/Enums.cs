@@ -24,6 +24,5 @@ namespace RalnoLin
     }
 
     // Dimensions (comparées à Game.CurrentDimension, un int).
-    public static class DIM { public const int Normal = 0; }
     public static class Dim { public const int Overworld = 0; }
 }

@@ -171,7 +171,7 @@ namespace RalnoLin
             err = null;
             Game g = Game.I;
             if (Active) { err = "Déjà en multijoueur."; return false; }
-            if (g.CurrentDimension != DIM.Normal)
+            if (g.CurrentDimension != Dim.Overworld)
             { err = "Le multijoueur n'est possible que dans le monde normal."; return false; }
             try
             {
