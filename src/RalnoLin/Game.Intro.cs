@@ -376,7 +376,7 @@ public partial class Game
                 IntroText(new Rect(x, sh * 0.5f - 170f, 800, 40), "RalnoLin", iBig, Ui.Dim, Ramp(t, 34.6f, 35.4f), 14f);
                 IntroText(new Rect(x, sh * 0.5f - 130f, 800, 40), Loc.F("VERSION {0}", VersionShort), iBig, Ui.Gold, Ramp(t, 34.8f, 35.6f), 14f);
                 IntroText(new Rect(x, sh * 0.5f - 85f, sw - x - 10f, 120),
-                          "LA COLONIE AU TRAVAIL", iHuge, Color.white, Ramp(t, 35.1f, 36.1f), TShotD);
+                          "LA COLONIE AU TRAVAIL", iHuge, Color.white, Ramp(t, 35.1f, 36.1f), 26f);
                 var bodyB = new GUIStyle(iCap) { fontSize = 26 };
                 IntroText(new Rect(x, sh * 0.5f + 40f, Mathf.Min(900f, sw * 0.8f), 120),
                           "Et ce n'est que le début : nourriture, hôtel de ville évolutif, constructeur, toujours plus de métiers et de créatures… Tout cela sera développé en priorité.", bodyB, new Color(0.85f, 0.92f, 1f), Ramp(t, 36.7f, 37.7f), 14f);
@@ -385,7 +385,7 @@ public partial class Game
                           "Appuyez sur une touche pour jouer", iBig, Ui.Accent, Ramp(t, 38.7f, 39.5f) * blink);
             }
 
-            IntroText(new Rect(sw - 340f, sh - bar + 14f, 320f, TShotD), "Une touche ou un clic : passer", new GUIStyle(iSmall) { alignment = TextAnchor.MiddleRight, fontSize = 15 },
+            IntroText(new Rect(sw - 340f, sh - bar + 14f, 320f, 26f), "Une touche ou un clic : passer", new GUIStyle(iSmall) { alignment = TextAnchor.MiddleRight, fontSize = 15 },
                       new Color(1, 1, 1, 0.5f), Ramp(t, 4.0f, 5.0f));
         }
 

@@ -167,14 +167,14 @@ namespace RalnoLin
 
             Ui.Shadowed(new Rect(cx, yy, cw, 24), "Votre nom", Ui.small);
             GUI.enabled = !busy;
-            settings.playerName = GUI.TextField(new Rect(cx, yy + TShotD, cw, 36), settings.playerName ?? "", 16, Ui.field);
+            settings.playerName = GUI.TextField(new Rect(cx, yy + 26, cw, 36), settings.playerName ?? "", 16, Ui.field);
             yy += 82;
             Ui.Shadowed(new Rect(cx, yy, cw, 24), "Adresse de l'hôte (ex. 192.168.1.20 ou 192.168.1.20:7777)", Ui.small);
-            settings.lastAddr = GUI.TextField(new Rect(cx, yy + TShotD, cw, 36), settings.lastAddr ?? "", 64, Ui.field);
+            settings.lastAddr = GUI.TextField(new Rect(cx, yy + 26, cw, 36), settings.lastAddr ?? "", 64, Ui.field);
             GUI.enabled = true; yy += 82;
             Ui.Shadowed(new Rect(cx, yy, cw, 24), "Mot de passe (si le serveur en demande un)", Ui.small);
             GUI.enabled = !busy;
-            joinPass = GUI.PasswordField(new Rect(cx, yy + TShotD, cw, 36), joinPass ?? "", '*', 32, Ui.field);
+            joinPass = GUI.PasswordField(new Rect(cx, yy + 26, cw, 36), joinPass ?? "", '*', 32, Ui.field);
             GUI.enabled = true; yy += 82;
 
             if (Ui.Button(new Rect(cx, yy - 8, cw, 32), joinRegister ? "☑  Créer un compte avec ce pseudo et ce mot de passe" : "☐  Créer un compte (première connexion sur ce serveur)", joinRegister, 15)) joinRegister = !joinRegister;
@@ -182,7 +182,7 @@ namespace RalnoLin
 
             Ui.Shadowed(new Rect(cx, yy, cw, 24), "Clé GameMaster (facultatif)", Ui.small);
             GUI.enabled = !busy;
-            settings.gmKey = GUI.PasswordField(new Rect(cx, yy + TShotD, cw, 36), settings.gmKey ?? "", '*', 40, Ui.field);
+            settings.gmKey = GUI.PasswordField(new Rect(cx, yy + 26, cw, 36), settings.gmKey ?? "", '*', 40, Ui.field);
             GUI.enabled = true; yy += 82;
 
             if (!busy)
@@ -285,12 +285,12 @@ namespace RalnoLin
                 Vector3 sp = cam.WorldToScreenPoint(head);
                 if (sp.z <= 0.5f || sp.z > 64f) continue;
                 float px = sp.x * scale, py = (Screen.height - sp.y) * scale;
-                Rect r = new Rect(px - 120f, py - 14f, 240f, TShotD);
+                Rect r = new Rect(px - 120f, py - 14f, 240f, 26f);
                 GUI.color = new Color(0, 0, 0, 0.4f);
                 GUI.DrawTexture(new Rect(r.center.x - 8f - m.name.Length * 4.4f, r.y + 2, 16f + m.name.Length * 8.8f, 22), Texture2D.whiteTexture);
                 GUI.color = Color.white;
                 bool gm = m.rank == 1;
-                if (gm) Ui.ShadowedColor(new Rect(r.x, r.y - CraftChestRadius, r.width, 24f), "★ GameMaster ★", new GUIStyle(Ui.small) { alignment = TextAnchor.MiddleCenter, fontSize = 15, fontStyle = FontStyle.Bold }, new Color(1f, .82f, .25f));
+                if (gm) Ui.ShadowedColor(new Rect(r.x, r.y - 20f, r.width, 24f), "★ GameMaster ★", new GUIStyle(Ui.small) { alignment = TextAnchor.MiddleCenter, fontSize = 15, fontStyle = FontStyle.Bold }, new Color(1f, .82f, .25f));
                 Ui.ShadowedColor(r, m.name, new GUIStyle(Ui.small) { alignment = TextAnchor.MiddleCenter, fontSize = 15 }, gm ? new Color(1, .9f, .5f) : Color.white);
             }
         }
@@ -369,8 +369,8 @@ namespace RalnoLin
             GUI.color = new Color(1f, .82f, .28f, .85f);
             GUI.DrawTexture(new Rect(next.x, next.y, 4f, next.height), Texture2D.whiteTexture);
             GUI.color = Color.white;
-            Ui.ShadowedColor(new Rect(next.x + CraftChestRadius, next.y + 10f, next.width - 40f, 36f), "À venir, en priorité", newsTitle, Ui.Gold);
-            Ui.ShadowedColor(new Rect(next.x + CraftChestRadius, next.y + 50f, bulletW + 8f, nextH - 56f), Loc.En ? NewsNextEn : NewsNextFr, newsBullet, new Color(0.9f, 0.94f, 1f));
+            Ui.ShadowedColor(new Rect(next.x + 20f, next.y + 10f, next.width - 40f, 36f), "À venir, en priorité", newsTitle, Ui.Gold);
+            Ui.ShadowedColor(new Rect(next.x + 20f, next.y + 50f, bulletW + 8f, nextH - 56f), Loc.En ? NewsNextEn : NewsNextFr, newsBullet, new Color(0.9f, 0.94f, 1f));
             GUI.EndScrollView();
 
             // Fixed "Return" button below the card.

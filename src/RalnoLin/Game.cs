@@ -185,7 +185,7 @@ public partial class Game : MonoBehaviour
             GUI.color = Color.white;
             GUI.DrawTexture(new Rect(sx, y, 22, 22), empty);
             if (v >= 2) GUI.DrawTexture(new Rect(sx, y, 22, 22), full);
-            else if (v >= 1) GUI.DrawTextureWithTexCoords(new Rect(sx, y, TShotB, 22), full, new Rect(0, 0, 0.5f, 1));
+            else if (v >= 1) GUI.DrawTextureWithTexCoords(new Rect(sx, y, 11, 22), full, new Rect(0, 0, 0.5f, 1));
         }
     }
 
@@ -306,7 +306,7 @@ public partial class Game : MonoBehaviour
                 for (int b = 0; b < bubbles; b++)
                 {
                     GUI.color = Color.white;
-                    GUI.DrawTexture(new Rect(sx0 + totalW - (b + 1) * 21, sy0 - 62, TShotC, TShotC), bubbleTex);
+                    GUI.DrawTexture(new Rect(sx0 + totalW - (b + 1) * 21, sy0 - 62, 19, 19), bubbleTex);
                 }
             }
         }
