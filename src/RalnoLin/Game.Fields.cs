@@ -422,8 +422,8 @@ namespace RalnoLin
         bool introOn, introReady, introSkipping, introFreeze;
         bool introZombies;
         float introT, introFade, introWait;
-        Vector3Int introH;
-        int introG;
+        Vector3Int introSite;
+        int introGround;
         static AudioClip introClip;
         GUIStyle iHuge, iBig, iCap, iSmall;
         Texture2D introLogo;

@@ -7,7 +7,7 @@ public partial class Game
 {
     void BuildIntroSet()
     {
-        int cx = introH.x, cz = introH.z, y = introG;
+        int cx = introSite.x, cz = introSite.z, y = introGround;
         Chunk dummy;
         Action<int, int, int, B> P = (x, yy, z, b) => world.PutQuiet(x, yy, z, b, out dummy);
         int h = 27;
@@ -80,7 +80,7 @@ public partial class Game
     // House: hollow box, door toward a side, pitched roof of `roof`, lights, benches.
     void IntroHouse(Action<int, int, int, B> P, int x0, int z0, int w, int d, B roof, int doorSide)
     {
-        int y = introG;
+        int y = introGround;
         for (int x = 0; x < w; x++)
             for (int z = 0; z < d; z++)
             {
@@ -119,7 +119,7 @@ public partial class Game
     void SpawnIntroZombies()
     {
         introZombies = true;
-        int cx = introH.x, cz = introH.z, y = introG;
+        int cx = introSite.x, cz = introSite.z, y = introGround;
         // A walking pack passing along the east path of the square
         for (int i = 0; i < 6; i++)
         {
@@ -147,7 +147,7 @@ public partial class Game
     void IntroUpdate()
     {
         float dt = Mathf.Min(Time.unscaledDeltaTime, 0.05f);
-        menuViewer.position = new Vector3(introH.x + 0.5f, introG, introH.z + 0.5f);
+        menuViewer.position = new Vector3(introSite.x + 0.5f, introGround, introSite.z + 0.5f);
         player.pos = menuViewer.position;
 
         // build everything once the ground around the shot is meshed
@@ -155,7 +155,7 @@ public partial class Game
         {
             introWait += dt;
             introT = Mathf.Min(introT + dt, 3.2f);
-            var ch = world.GetChunk(introH.x >> 4, introH.z >> 4);
+            var ch = world.GetChunk(introSite.x >> 4, introSite.z >> 4);
             if (introWait > 1.5f && world.Idle && ch != null && ch.meshed)
             {
                 BuildIntroSet();
@@ -205,7 +205,7 @@ public partial class Game
     // 34.5+ crane up and away for the closing titles
     void IntroCamera(float t)
     {
-        Vector3 c = new Vector3(introH.x + 0.5f, introG, introH.z + 0.5f);
+        Vector3 c = new Vector3(introSite.x + 0.5f, introGround, introSite.z + 0.5f);
         Vector3 pos; Vector3 look;
         float fov = 60f;
 

@@ -27,7 +27,7 @@ namespace RalnoLin
             }
             ItemId[] items = { ItemId.Planks, ItemId.Stick, ItemId.Table, ItemId.Chest, ItemId.Furnace, ItemId.Torch, ItemId.Door, ItemId.Bed, ItemId.Lamp,
                 ItemId.WoodPick, ItemId.StonePick, ItemId.IronSword, ItemId.DiamondPick, ItemId.TownHall, ItemId.Boat };
-            int pieIdx = 13;
+            int sheetIdx = 13;
             float cell = 64f, gap = 8f;
             float gx = r.x + 24f + (r.width - 48f - (5f * cell + 4f * gap)) / 2f, gy = r.y + 102f;
             Texture2D atlas = world.Atlas;
@@ -38,42 +38,42 @@ namespace RalnoLin
                 Rect cellR = new Rect(gx + (i % 5) * (cell + gap), gy + (i / 5) * (cell + gap), cell, cell);
                 float s = Mathf.Lerp(0.6f, 1f, ci);
                 Rect cr = new Rect(cellR.center.x - cell * s / 2f, cellR.center.y - cell * s / 2f, cell * s, cell * s);
-                bool onPie = i == pieIdx && t > 3f;
+                bool onSheet = i == sheetIdx && t > 3f;
                 GUI.color = new Color(1f, 1f, 1f, alpha * ci);
-                Ui.Box(cr, onPie ? Ui.cardSel : Ui.cardOk);
+                Ui.Box(cr, onSheet ? Ui.cardSel : Ui.cardOk);
                 InventoryUI.DrawStack(cr, ItemStack.Make(items[i]), atlas, null, false, alpha * ci);
             }
-            float pieShow = Smooth(Ramp(t, 3f, 3.8f)) * alpha;
-            Rect pie = new Rect(r.x + 24f, r.yMax - 24f - 196f, r.width - 48f, 196f);
-            if (pieShow > 0.01f)
+            float sheetShow = Smooth(Ramp(t, 3f, 3.8f)) * alpha;
+            Rect sheet = new Rect(r.x + 24f, r.yMax - 24f - 196f, r.width - 48f, 196f);
+            if (sheetShow > 0.01f)
             {
-                GUI.color = new Color(1f, 1f, 1f, pieShow);
-                Ui.Box(pie, Ui.card);
-                Rect pieIconR = new Rect(pie.x + 14f, pie.y + 12f, 64f, 64f);
-                Ui.Box(pieIconR, Ui.slotSel);
-                InventoryUI.DrawStack(pieIconR, ItemStack.Make(ItemId.TownHall), atlas, null, false, pieShow);
-                Ui.ShadowedColor(new Rect(pie.x + 90f, pie.y + 10f, pie.width - 100f, 30f), "Hôtel de ville", new GUIStyle(Ui.label) { fontSize = 22 }, new Color(1f, 1f, 1f, pieShow));
-                Ui.ShadowedColor(new Rect(pie.x + 90f, pie.y + 40f, 200f, 20f), "Bloc", new GUIStyle(Ui.small) { fontSize = 13 }, new Color(0.62f, 0.7f, 1f, pieShow));
+                GUI.color = new Color(1f, 1f, 1f, sheetShow);
+                Ui.Box(sheet, Ui.card);
+                Rect sheetIconR = new Rect(sheet.x + 14f, sheet.y + 12f, 64f, 64f);
+                Ui.Box(sheetIconR, Ui.slotSel);
+                InventoryUI.DrawStack(sheetIconR, ItemStack.Make(ItemId.TownHall), atlas, null, false, sheetShow);
+                Ui.ShadowedColor(new Rect(sheet.x + 90f, sheet.y + 10f, sheet.width - 100f, 30f), "Hôtel de ville", new GUIStyle(Ui.label) { fontSize = 22 }, new Color(1f, 1f, 1f, sheetShow));
+                Ui.ShadowedColor(new Rect(sheet.x + 90f, sheet.y + 40f, 200f, 20f), "Bloc", new GUIStyle(Ui.small) { fontSize = 13 }, new Color(0.62f, 0.7f, 1f, sheetShow));
                 string[] parts = { "Planches", "Coffre", "Lit", "Lingot d'or" };
                 int[] need = { 8, 1, 1, 2 };
-                ItemId[] pirs = { ItemId.Planks, ItemId.Chest, ItemId.Bed, ItemId.GoldIngot };
+                ItemId[] partIds = { ItemId.Planks, ItemId.Chest, ItemId.Bed, ItemId.GoldIngot };
                 for (int p = 0; p < 4; p++)
                 {
-                    float pc = Smooth(Ramp(t, 3.6f + p * 0.3f, 4.1f + p * 0.3f)) * pieShow;
-                    float colW = (pie.width - 28f - 8f) / 2f;
-                    Rect row = new Rect(pie.x + 14f + (p % 2) * (colW + 8f), pie.y + 86f + (p / 2) * 32f, colW, 28f);
+                    float pc = Smooth(Ramp(t, 3.6f + p * 0.3f, 4.1f + p * 0.3f)) * sheetShow;
+                    float colW = (sheet.width - 28f - 8f) / 2f;
+                    Rect row = new Rect(sheet.x + 14f + (p % 2) * (colW + 8f), sheet.y + 86f + (p / 2) * 32f, colW, 28f);
                     GUI.color = new Color(1f, 1f, 1f, pc);
                     Ui.Box(row, Ui.pill);
-                    InventoryUI.DrawStack(new Rect(row.x + 3f, row.y + 1f, 26f, 26f), ItemStack.Make(pirs[p]), atlas, null, false, pc);
+                    InventoryUI.DrawStack(new Rect(row.x + 3f, row.y + 1f, 26f, 26f), ItemStack.Make(partIds[p]), atlas, null, false, pc);
                     Ui.ShadowedColor(new Rect(row.x + 34f, row.y, row.width - 80f, row.height), parts[p], new GUIStyle(Ui.small) { alignment = TextAnchor.MiddleLeft, fontSize = 13 }, new Color(1f, 1f, 1f, pc));
                     Ui.ShadowedColor(new Rect(row.xMax - 54f, row.y, 48f, row.height), need[p] + "/" + need[p], new GUIStyle(Ui.small) { alignment = TextAnchor.MiddleRight, fontSize = 13 }, Ui.Good * new Color(1f, 1f, 1f, pc));
                 }
-                Rect buildBtn = new Rect(pie.x + 14f, pie.yMax - 46f, 160f, 34f);
+                Rect buildBtn = new Rect(sheet.x + 14f, sheet.yMax - 46f, 160f, 34f);
                 float bp = 1f + 0.06f * Mathf.Sin(t * 6f) * Ramp(t, 5.5f, 6f);
                 Rect bpR = new Rect(buildBtn.center.x - buildBtn.width * bp / 2f, buildBtn.center.y - buildBtn.height * bp / 2f, buildBtn.width * bp, buildBtn.height * bp);
-                GUI.color = new Color(1f, 1f, 1f, pieShow);
+                GUI.color = new Color(1f, 1f, 1f, sheetShow);
                 Ui.Box(bpR, Ui.btnPrimary);
-                Ui.ShadowedColor(bpR, "Fabriquer", new GUIStyle(Ui.small) { alignment = TextAnchor.MiddleCenter, fontSize = 17 }, new Color(1f, 1f, 1f, pieShow));
+                Ui.ShadowedColor(bpR, "Fabriquer", new GUIStyle(Ui.small) { alignment = TextAnchor.MiddleCenter, fontSize = 17 }, new Color(1f, 1f, 1f, sheetShow));
             }
             GUI.color = Color.white;
         }

@@ -154,7 +154,7 @@ namespace RalnoLin {
             GUI.matrix = savedMatrix;
             GUI.color = Color.white;
         }
-        public float sensitivity { get { return settings.sensitivity; } }
+        public float Sensitivity { get { return settings.sensitivity; } }
         public float Fov { get { return settings.fov; } }
         public Vector3 StartPos { get; private set; }
         public Vector3 SpawnPoint { get; private set; }

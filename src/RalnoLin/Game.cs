@@ -25,7 +25,7 @@ public partial class Game : MonoBehaviour
         vehicles.Clear();
         colony.Clear();
         PickIntroSite();
-        Vector3 at = new Vector3(introH.x + 0.5f, introG, introH.z + 0.5f);
+        Vector3 at = new Vector3(introSite.x + 0.5f, introGround, introSite.z + 0.5f);
         menuViewer.position = at;
         player.pos = at;
         player.frozen = true;
@@ -62,8 +62,8 @@ public partial class Game : MonoBehaviour
             Vector3 sp = FindSpawn();
             bx = Mathf.FloorToInt(sp.x); bz = Mathf.FloorToInt(sp.z); by = WorldGen.Height(bx, bz);
         }
-        introG = by + 1;
-        introH = new Vector3Int(bx, introG, bz);
+        introGround = by + 1;
+        introSite = new Vector3Int(bx, introGround, bz);
     }
 
     void ExploreTick(float dt)

@@ -174,8 +174,8 @@ namespace RalnoLin
             bool uiCapturing = frozen || g.UiOpen;
             if (!uiCapturing)
             {
-                yaw += Input.GetAxisRaw("Mouse X") * g.sensitivity;
-                pitch = Mathf.Clamp(pitch - Input.GetAxisRaw("Mouse Y") * g.sensitivity, -89f, 89f);
+                yaw += Input.GetAxisRaw("Mouse X") * g.Sensitivity;
+                pitch = Mathf.Clamp(pitch - Input.GetAxisRaw("Mouse Y") * g.Sensitivity, -89f, 89f);
                 ReadInput();
             }
             else { wish = Vector3.zero; jumpHeld = false; downHeld = false; }
