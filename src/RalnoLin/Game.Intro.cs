@@ -8,8 +8,7 @@ public partial class Game
     void BuildIntroSet()
     {
         int cx = introSite.x, cz = introSite.z, y = introGround;
-        Chunk dummy;
-        Action<int, int, int, B> P = (x, yy, z, b) => world.PutQuiet(x, yy, z, b, out dummy);
+        Action<int, int, int, B> P = (x, yy, z, b) => world.PutQuiet(x, yy, z, b, out _);
         int h = 27;
         for (int dz = -h; dz <= h; dz++)
         for (int dx = -h; dx <= h; dx++)

@@ -58,7 +58,6 @@ namespace RalnoLin
 
         void DrawMenus(float sw, float sh)
         {
-            var _white = Texture2D.whiteTexture;
             if (!started)
             {
                 if (gradTex == null)

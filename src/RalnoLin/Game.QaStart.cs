@@ -233,7 +233,7 @@ public partial class Game : MonoBehaviour {
                 world.PutQuiet(ox + i, oy, oz + 6, B.FenceFirst, out _);
             world.PutQuiet(ox + 3, oy, oz + 5, B.FenceFirst, out _);
             for (int i = 0; i < 5; i++)
-                world.PutQuiet(ox + 5 + i, oy, oz + 6, (B)(143 + i), out _);
+                world.PutQuiet(ox + 5 + i, oy, oz + 6, B.WallCobble + i, out _);
             world.PutQuiet(ox + 10, oy, oz + 6, B.Stone, out _);
             world.PutQuiet(ox + 11, oy, oz + 6,
                 Blocks.Trap(0, false, false, 2), out _);                    // fermée

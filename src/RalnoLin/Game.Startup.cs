@@ -403,7 +403,7 @@ namespace RalnoLin {
             {
                 if (m != null) {
                     int zx = Mathf.RoundToInt(dim == 1 ? m.rx : m.x), zz = Mathf.RoundToInt(dim == 1 ? m.rz : m.z);
-                    var zl = new System.Collections.Generic.List<GenZone>(info.zones ?? new GenZone[0]);
+                    var zl = new List<GenZone>(info.zones ?? new GenZone[0]);
                     zl.Add(new GenZone { x = zx, z = zz, r = 150, gen = WorldGen.GenAt(info.gen, info.zones, zx, zz) });
                     if (zl.Count > 16) zl.RemoveAt(0);
                     info.zones = zl.ToArray();

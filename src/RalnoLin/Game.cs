@@ -283,10 +283,10 @@ public partial class Game : MonoBehaviour
             {
                 int tile = Blocks.Tile(hotbar[i], hotbar[i] == B.Grass ? 0 : 1);
                 if (hotbar[i] == B.Torch) tile = 66;
-                float step = 1f / 16, rr = step;
+                float step = 1f / 16;
                 GUI.color = Color.white;
                 GUI.DrawTextureWithTexCoords(new Rect(r.x + 5, r.y + 5, r.width - 10, r.height - 10), world.Atlas,
-                    new Rect((tile % 16) * step, (tile / 16) * step, rr, rr));
+                    new Rect((tile % 16) * step, (tile / 16) * step, step, step));
             }
             var ns = new GUIStyle(Ui.small) { alignment = TextAnchor.UpperLeft, fontSize = 12 };
             Ui.ShadowedColor(new Rect(r.x + 5, r.y + 2, 20, 18), (i + 1).ToString(), ns, sel ? Ui.Gold : new Color(1, 1, 1, 0.55f));

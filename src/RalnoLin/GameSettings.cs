@@ -53,12 +53,12 @@ namespace RalnoLin {
     public string newsSeen = "";        /* id des notes de version déjà affichées */
     public string introSeen = "";       /* id du texte d'introduction déjà affiché */
 
-    static string Path_ => System.IO.Path.Combine(Application.persistentDataPath, "settings.json");
+    static string FilePath => Path.Combine(Application.persistentDataPath, "settings.json");
 
     public static GameSettings Load() {
       try {
-        if (File.Exists(Path_)) {
-          var s = JsonUtility.FromJson<GameSettings>(File.ReadAllText(Path_));
+        if (File.Exists(FilePath)) {
+          var s = JsonUtility.FromJson<GameSettings>(File.ReadAllText(FilePath));
           if (s != null) {
             s.Clamp();
             return s;
@@ -99,7 +99,7 @@ namespace RalnoLin {
 
     public void Save() {
       try {
-        File.WriteAllText(Path_, JsonUtility.ToJson(this));
+        File.WriteAllText(FilePath, JsonUtility.ToJson(this));
       } catch (Exception) {
       }
     }

@@ -91,42 +91,42 @@ namespace RalnoLin {
       };
 
       /* — Ouverture puis progression d'accords (majeure, puis sombre à partir de 26 s) — */
-      pad.Invoke(Hz(33), 0f, 4.2f, 0.16f); /* A1 (55 Hz) */
-      pad.Invoke(Hz(45), 0.6f, 3.6f, 0.1f); /* A2 (110 Hz) */
-      tambour.Invoke(1.2f, 2.3f, 0.2f); /* tambour doux d'ouverture */
-      wind.Invoke(3.5f, 0.55f);
+      pad(Hz(33), 0f, 4.2f, 0.16f); /* A1 (55 Hz) */
+      pad(Hz(45), 0.6f, 3.6f, 0.1f); /* A2 (110 Hz) */
+      tambour(1.2f, 2.3f, 0.2f); /* tambour doux d'ouverture */
+      wind(3.5f, 0.55f);
       for (int b = 0; 3.5f + b * 4 * 0.6f < 34.5f; b++) {
         float start = 3.5f + b * 4 * 0.6f;
         int[] chord = (start < 26f ? Major : Dark)[b % 4];
         float dur = Mathf.Min(3f, 34.5f - start + 0.6f);
-        foreach (int n in chord) pad.Invoke(Hz(n), start, dur, 0.075f);
-        pad.Invoke(Hz(chord[0] - 12), start, dur, 0.1f); /* basse une octave plus bas */
+        foreach (int n in chord) pad(Hz(n), start, dur, 0.075f);
+        pad(Hz(chord[0] - 12), start, dur, 0.1f); /* basse une octave plus bas */
         /* arpège sur chaque accord à partir de 5.9 s */
         if (start >= 5.9f) {
           int[] arp = {0, 1, 2, 3, 2, 1, 2, 3};
           for (int k = 0; k < 8; k++)
-            pluck.Invoke(Hz(chord[arp[k]] + 12), start + k * 0.6f / 2f, start < 26f ? 0.11f : 0.09f);
+            pluck(Hz(chord[arp[k]] + 12), start + k * 0.6f / 2f, start < 26f ? 0.11f : 0.09f);
         }
       }
 
       /* — Kicks doux (11.4→34.3 s), doublés après 26 s, puis ticks — */
       for (float s = 11.4f; s < 34.3f; s += 0.6f) {
-        kick.Invoke(s, s < 26f ? 0.55f : 0.8f);
-        if (s >= 26f) kick.Invoke(s + 0.3f, 0.4f);
+        kick(s, s < 26f ? 0.55f : 0.8f);
+        if (s >= 26f) kick(s + 0.3f, 0.4f);
       }
-      for (float s = 11.7f; s < 34.3f; s += 0.6f) tick.Invoke(s, 0.1f);
-      for (float s = 19f; s < 26f; s += 0.3f) tick.Invoke(s, 0.05f);
+      for (float s = 11.7f; s < 34.3f; s += 0.6f) tick(s, 0.1f);
+      for (float s = 19f; s < 26f; s += 0.3f) tick(s, 0.05f);
 
-      tambour.Invoke(31.4f, 3.1f, 0.34f); /* tambour doux de transition vers le final */
-      wind.Invoke(34.5f, 0.7f);
-      souffle.Invoke(34.5f, 0.45f);
+      tambour(31.4f, 3.1f, 0.34f); /* tambour doux de transition vers le final */
+      wind(34.5f, 0.7f);
+      souffle(34.5f, 0.45f);
 
       /* — Final majeur (34.5→46 s) : accord de do tenu + appel mélodique — */
-      foreach (int n in new[] {48, 55, 60, 64, 67, 72}) pad.Invoke(Hz(n), 34.5f, 11.5f, 0.085f);
-      pad.Invoke(Hz(36), 34.5f, 11.5f, 0.14f); /* C (basse) */
+      foreach (int n in new[] {48, 55, 60, 64, 67, 72}) pad(Hz(n), 34.5f, 11.5f, 0.085f);
+      pad(Hz(36), 34.5f, 11.5f, 0.14f); /* C (basse) */
       int[] horn = {72, 76, 79, 84, 79, 76, 72, 67};
       for (int k = 0; 35.1f + k * 0.3f < 44f; k++)
-        pluck.Invoke(Hz(horn[k % horn.Length]), 35.1f + k * 0.3f, 0.09f);
+        pluck(Hz(horn[k % horn.Length]), 35.1f + k * 0.3f, 0.09f);
 
       /* — Limiteur simple + fondus d'entrée/sortie — */
       for (int i = 0; i < N; i++) {
