@@ -126,7 +126,7 @@ namespace RalnoLin
                 bool gm = p.rank == 1;
                 Ui.ShadowedColor(new Rect(x + 8f, y, 380f, 26f), (gm ? "★ [GameMaster] " : "") + p.name,
                     new GUIStyle(Ui.small) { alignment = TextAnchor.MiddleLeft, fontSize = 17 }, gm ? new Color(1f, 0.85f, 0.35f) : Color.white);
-                Ui.ShadowedColor(new Rect(x + 400f, y, 160f, 26f), "♥ " + p.hp + " / 20",
+                Ui.ShadowedColor(new Rect(x + 400f, y, 160f, 26f), "♥ " + p.hp + " / " + PlayerController.MaxHealth,
                     new GUIStyle(Ui.small) { alignment = TextAnchor.MiddleRight, fontSize = 16 }, new Color(1f, 0.55f, 0.55f));
                 y += 28f;
             }
@@ -317,13 +317,13 @@ namespace RalnoLin
         public void UsePortal(Vector3Int cell)
         {
             if (!started || portalGrace > 0f || player.dead || cur == null) return;
-            if (CurrentDimension == 0)
+            if (CurrentDimension == Dim.Overworld)
             {
                 OverworldReturn = new Vector3(cell.x + 0.5f, cell.y + 0.05f, cell.z + 0.5f);
                 TravelTo(1, EtherGen.ArrivalPos, "L'Éther", "Des îles flottent dans le vide. Le portail de retour est derrière vous.");
                 return;
             }
-            TravelTo(0, OverworldReturn, "Monde normal", "Vous voilà de retour.");
+            TravelTo(Dim.Overworld, OverworldReturn, "Monde normal", "Vous voilà de retour.");
         }
 
         public void TravelTo(int dim, Vector3 target, string title, string text)

@@ -237,7 +237,7 @@ namespace RalnoLin
             deathT = 0f;
             player.Respawn();
             // Mort dans l'Éther : on revient dans le monde normal.
-            if (CurrentDimension == 1) TravelTo(0, HasBedSpawn ? SpawnPoint : OverworldReturn, "Monde normal", "Vous voilà de retour.");
+            if (CurrentDimension == 1) TravelTo(Dim.Overworld, HasBedSpawn ? SpawnPoint : OverworldReturn, "Monde normal", "Vous voilà de retour.");
             player.transform.position = player.pos;
             UpdateCursor();
         }

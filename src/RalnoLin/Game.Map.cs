@@ -138,7 +138,7 @@ namespace RalnoLin
             if (ch != null)
             {
                 int lx = wx & 15, lz = wz & 15;
-                for (int y = Mathf.Min(ch.maxY, 95); y >= 1; y--)
+                for (int y = Mathf.Min(ch.maxY, VoxelWorld.H - 1); y >= 1; y--)
                 {
                     int bi = ((y << 4) + lz << 4) + lx;
                     B b = (B)ch.data[bi];
@@ -173,11 +173,11 @@ namespace RalnoLin
             int hh = WorldGen.Height(wx, wz);
             float temp = WorldGen.Temperature(wx, wz);
             bool snow = hh >= 58 || temp < 0.36f;
-            if (hh < 26)
+            if (hh < WorldGen.SeaLevel)
             {
-                float t = Mathf.Clamp01((26 - hh) / 14f);
+                float t = Mathf.Clamp01((WorldGen.SeaLevel - hh) / 14f);
                 bool ice = temp < 0.36f;
-                h = 26;
+                h = WorldGen.SeaLevel;
                 col = ice ? new Color32(190, 225, 245, 255) : Color32.Lerp(new Color32(70, 130, 220, 255), new Color32(15, 35, 100, 255), t);
                 return;
             }
@@ -230,7 +230,7 @@ namespace RalnoLin
             mapTex.Apply(false, false);
             mapVillages.Clear();
             mapRuins.Clear();
-            if (CurrentDimension == 0)
+            if (CurrentDimension == Dim.Overworld)
             {
                 mapVillages.AddRange(VillageGen.Near(mapCx, mapCz, (res * scale) * 0.75f));
                 mapRuins.AddRange(RuinGen.Near(mapCx, mapCz, (res * scale) * 0.75f));
@@ -300,7 +300,7 @@ namespace RalnoLin
                 GUI.color = new Color(0.35f, 0.4f, 0.35f);
                 GUI.DrawTexture(new Rect(p.x - 2f, p.y - 4f, 4f, 5f), white);
             }
-            if (colony.HasHall && CurrentDimension == 0)
+            if (colony.HasHall && CurrentDimension == Dim.Overworld)
             {
                 Vector2 p = toPx(colony.HallCenter.x, colony.HallCenter.z);
                 if (r.Contains(p))
@@ -313,7 +313,7 @@ namespace RalnoLin
                     GUI.DrawTexture(new Rect(p.x - 4f, p.y - 4f, 8f, 8f), white);
                 }
             }
-            if (HasBedSpawn && CurrentDimension == 0)
+            if (HasBedSpawn && CurrentDimension == Dim.Overworld)
             {
                 Vector2 p = toPx(SpawnPoint.x, SpawnPoint.z);
                 if (r.Contains(p))

@@ -439,7 +439,7 @@ namespace RalnoLin
             Ui.Panel(new Rect(px, py, pw, ph));
 
             string text =
-                "RalnoLin 2.7.0\n\n" +
+                "RalnoLin " + Version + "\n\n" +
                 Loc.T("Un jeu de Studio Brumevent\nConception : Pelinor\n") +
                 Loc.T("Programmation : développé avec l'aide de Claude (Anthropic)\n\n") +
                 Loc.T("Moteur : Unity\n") +

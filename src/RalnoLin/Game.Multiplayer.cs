@@ -51,7 +51,7 @@ namespace RalnoLin
 
         void AutoJoin()
         {
-            string host = JoinTarget; int port = 7777;
+            string host = JoinTarget; int port = NetManager.DefaultPort;
             int colon = host.LastIndexOf(':');
             if (colon > 0 && int.TryParse(host.Substring(colon + 1), out int p)) { port = p; host = host.Substring(0, colon); }
             string nm = ArgValue("--name"); if (!string.IsNullOrEmpty(nm)) settings.playerName = nm;
@@ -207,7 +207,7 @@ namespace RalnoLin
         {
             string addr = (settings.lastAddr ?? "").Trim();
             if (addr.Length == 0) { net.error = Loc.T("Entrez l'adresse de l'hôte."); return; }
-            int port = 7777;
+            int port = NetManager.DefaultPort;
             int colon = addr.LastIndexOf(':');
             if (colon > 0 && colon < addr.Length - 1 && int.TryParse(addr.Substring(colon + 1), out int p) && p > 0 && p < 65536)
             {

@@ -452,7 +452,7 @@ namespace RalnoLin
             while (!started && Time.realtimeSinceStartup - t0 < 90f) yield return null;
             yield return new WaitForSeconds(0.5f);
             Check("retour au monde normal : le coffre et la torche posés avant le voyage sont là",
-                CurrentDimension == 0 && world.GetBlock(chestCell.x, chestCell.y, chestCell.z) == B.Chest
+                CurrentDimension == Dim.Overworld && world.GetBlock(chestCell.x, chestCell.y, chestCell.z) == B.Chest
                 && world.GetBlock(px - 3, py + 3, pz) == B.Torch);
 
             // mise à jour de moteur : le monde d'avant est protégé, une copie est mise de côté

@@ -104,7 +104,7 @@ namespace RalnoLin {
         private void DrawWeather(float sw, float sh)
         {
             float inten = Weather.Intensity;
-            if (inten < 0.03f || CurrentDimension != 0 || player.headUnder || !Weather.Exposed) return;
+            if (inten < 0.03f || CurrentDimension != Dim.Overworld || player.headUnder || !Weather.Exposed) return;
 
             Texture2D white = Texture2D.whiteTexture;
             float t = Time.time;
@@ -325,7 +325,7 @@ namespace RalnoLin {
             player.dead = false;
             player.headUnder = false;
             player.pos = new Vector3(0, 200, 0);
-            CurrentDimension = 0; WorldGen.Dimension = 0;
+            CurrentDimension = Dim.Overworld; WorldGen.Dimension = Dim.Overworld;
             world.SwitchTo(MenuSeed, "", false);
             world.viewer = menuViewer;
             Village v = VillageGen.Nearest(0, 0, 3);
@@ -384,7 +384,7 @@ namespace RalnoLin {
             leafFx.Clear(); colony.Clear();
             player.inv.Clear();
             travelMsg = ""; portalGrace = 0f;
-            player.health = 20f; player.food = 20f; player.air = 10f; player.dead = false;
+            player.health = PlayerController.MaxHealth; player.food = PlayerController.MaxFood; player.air = PlayerController.MaxAir; player.dead = false;
             player.vel = Vector3.zero; player.fly = false; player.slot = 0; player.headUnder = false;
             player.yaw = 0; player.pitch = 0;
             Weather.Reset();
@@ -461,8 +461,8 @@ namespace RalnoLin {
 
         public Vector3 RespawnPos {
             get {
-                if (HasBedSpawn && CurrentDimension != 0) return SpawnPoint;
-                if (HasBedSpawn)   // un_lit_non_detruit
+                if (HasBedSpawn && CurrentDimension != Dim.Overworld) return SpawnPoint;
+                if (HasBedSpawn)   // si le lit est encore là
                 {
                     int bx = Mathf.FloorToInt(SpawnPoint.x), by = Mathf.FloorToInt(SpawnPoint.y - 0.5f),
                         bz = Mathf.FloorToInt(SpawnPoint.z);
