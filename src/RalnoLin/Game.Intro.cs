@@ -314,12 +314,12 @@ public partial class Game
         }
 
         // 0-3.5: the logo
-        float so = Window(t, 0.35f, 1.2f, 2.6f, 3.3f) * (introReady ? 1f : Ramp(t, 0.35f, 1.2f));
-        if (introLogo != null && so > 0f)
+        float logoAlpha = Window(t, 0.35f, 1.2f, 2.6f, 3.3f) * (introReady ? 1f : Ramp(t, 0.35f, 1.2f));
+        if (introLogo != null && logoAlpha > 0f)
         {
             float lw = 640f * (1f + 0.04f * Ramp(t, 0f, TLogoEnd));
             float lh = lw * 900f / 1600f;
-            GUI.color = new Color(1, 1, 1, so);
+            GUI.color = new Color(1, 1, 1, logoAlpha);
             GUI.DrawTexture(new Rect((sw - lw) * 0.5f, sh * 0.5f - lh * 0.62f, lw, lh), introLogo, ScaleMode.ScaleToFit, true);
             GUI.color = Color.white;
         }

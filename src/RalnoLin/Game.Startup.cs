@@ -66,15 +66,15 @@ namespace RalnoLin {
             splashTex.filterMode = FilterMode.Point;
             try { splashBg = splashTex.GetPixel(2, 2); splashBg.a = 1f; } catch (System.Exception) { }
             splashT = 0f;
-            AudioClip jg = Resources.Load<AudioClip>("Branding/studio-jingle");
-            if (jg != null)
+            AudioClip jingle = Resources.Load<AudioClip>("Branding/studio-jingle");
+            if (jingle != null)
             {
                 if (splashSrc == null) splashSrc = gameObject.AddComponent<AudioSource>();
-                splashSrc.clip = jg;
+                splashSrc.clip = jingle;
                 splashSrc.volume = Mathf.Clamp01(settings.volume / 100f) * 0.4f;
                 splashSrc.spatialBlend = 0f;
                 splashSrc.Play();
-                splashLen = Mathf.Max(3.4f, jg.length + 0.6f);
+                splashLen = Mathf.Max(3.4f, jingle.length + 0.6f);
             }
         }
         private void SplashTick()

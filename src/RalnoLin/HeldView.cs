@@ -41,9 +41,9 @@ namespace RalnoLin {
       g = game;
       p = player;
       cam = camera;
-      string kw = "Shaders/AetherionHeld";
-      itemMat = Mats.Make(kw, g.world.Atlas);
-      armMat = Mats.Make(kw, Texture2D.whiteTexture);
+      string shader = "Shaders/AetherionHeld";
+      itemMat = Mats.Make(shader, g.world.Atlas);
+      armMat = Mats.Make(shader, Texture2D.whiteTexture);
 
       root = new GameObject("HeldRoot").transform;
       root.SetParent(cam, false);
