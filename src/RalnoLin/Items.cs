@@ -5,7 +5,7 @@ using UnityEngine;
 namespace RalnoLin
 {
     // Registre des objets : fiche de chaque ItemId, recettes, temps de cassage et gains des blocs.
-    // Les chiffres viennent du wiki (Setup.cs) : nourriture, niveaux, allonge, solidités.
+    // Les chiffres viennent du wiki (Wiki.cs) : nourriture, niveaux, allonge, solidités.
     public static class Items
     {
         static readonly ItemInfo[] infos = new ItemInfo[256];
