@@ -515,9 +515,9 @@ namespace RalnoLin {
             // vent : plus fort en altitude, atténué sous terre ou la tête sous l'eau.
             float wtarget = 0;
             if (g.Started) {
-                float gy = Mathf.FloorToInt(g.player.pos.x), gz = Mathf.FloorToInt(g.player.pos.z);
+                int gx = Mathf.FloorToInt(g.player.pos.x), gz = Mathf.FloorToInt(g.player.pos.z);
                 float hi = Mathf.Clamp01((g.player.pos.y - 28) / 50f);
-                bool under = g.player.pos.y < WorldGen.Height((int)gy, (int)gz) - 6;
+                bool under = g.player.pos.y < WorldGen.Height(gx, gz) - 6;
                 wtarget = (0.07f + 0.25f * hi) * ((g.player.headUnder || under) ? 0.15f : 1f) * volume * (g.paused ? 0.3f : 1f);
             }
             wind.volume = Mathf.MoveTowards(wind.volume, wtarget, Time.unscaledDeltaTime * .3f);
