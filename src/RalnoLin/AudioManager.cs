@@ -522,7 +522,7 @@ namespace RalnoLin {
             }
             wind.volume = Mathf.MoveTowards(wind.volume, wtarget, Time.unscaledDeltaTime * .3f);
             float rtarget = 0;
-            if (g.Started && g.CurrentDimension == 0 && !g.player.headUnder) {
+            if (g.Started && g.CurrentDimension == Dim.Overworld && !g.player.headUnder) {
                 rtarget = Weather.Intensity * (Weather.Exposed ? .5f : .1f) * (Weather.Cold ? 0.3f : 1f)
                               * volume * (g.paused ? 0.3f : 1f);
             }

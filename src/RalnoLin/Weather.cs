@@ -47,7 +47,7 @@ namespace RalnoLin
         public static void Tick(float dt, Game g)
         {
             // Other dimensions stay clear.
-            if (g.CurrentDimension != 0)
+            if (g.CurrentDimension != Dim.Overworld)
             {
                 target = 0;
                 Intensity = Mathf.MoveTowards(Intensity, 0, dt / 4f);
