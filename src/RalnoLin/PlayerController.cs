@@ -444,8 +444,6 @@ namespace RalnoLin
             if (Input.GetMouseButtonDown(0)) { breakCd = 0f; }
             if (Input.GetMouseButtonDown(1)) { placeCd = 0f; }
 
-            var held = surv ? Held : default(ItemStack);
-            var hi = held.Empty ? null : Items.Info(held.id);
             swingCd -= Time.deltaTime;
 
             // Attack (survival: hold; creative: hold to break)
@@ -461,13 +459,13 @@ namespace RalnoLin
                     mineProgress = 0f;
                     if (attackCd <= 0f)
                     {
-                        attackCd = hi != null && hi.cooldown > 0f ? hi.cooldown : 0.42f;
+                        attackCd = heldInfo != null && heldInfo.cooldown > 0f ? heldInfo.cooldown : 0.42f;
                         g.held.Swing(0); g.audio.Play2D("swing", 0.5f, 1f);
-                        float dmg = hi != null && hi.tool != ToolKind.None ? hi.damage : 3f;
+                        float dmg = heldInfo != null && heldInfo.tool != ToolKind.None ? heldInfo.damage : 3f;
                         if (!onGround && vel.y < -0.5f && !inWater)
-                            dmg *= hi != null && hi.tool == ToolKind.Mace ? 2.2f : 1.5f;
+                            dmg *= heldInfo != null && heldInfo.tool == ToolKind.Mace ? 2.2f : 1.5f;
                         var push = new Vector3(dir.x, 0f, dir.z);
-                        g.mobs.Hurt(mobTarget, dmg, push, hi != null && hi.knock > 0f ? hi.knock : 1f);
+                        g.mobs.Hurt(mobTarget, dmg, push, heldInfo != null && heldInfo.knock > 0f ? heldInfo.knock : 1f);
                         UseDurability(1);
                     }
                 }
@@ -490,12 +488,12 @@ namespace RalnoLin
                         else
                         {
                             if (hitCell != mineCell) { mineCell = hitCell; mineProgress = 0f; }
-                            mineProgress += Time.deltaTime / Items.BreakTime(b, hi);
+                            mineProgress += Time.deltaTime / Items.BreakTime(b, heldInfo);
                             if (swingCd <= 0f) { swingCd = 0.34f; g.held.Swing(0); }
                             if (mineProgress >= 1f)
                             {
                                 mineProgress = 0f;
-                                BreakSurvival(b, hi);
+                                BreakSurvival(b, heldInfo);
                             }
                         }
                     }
@@ -505,7 +503,7 @@ namespace RalnoLin
             else mineProgress = 0f;
 
             // Arc : clic droit charge (tir au relachement), necessite des fleches
-            bool aimingBow = surv && hi != null && hi.tool == ToolKind.Bow;
+            bool aimingBow = surv && heldInfo != null && heldInfo.tool == ToolKind.Bow;
             if (aimingBow)
             {
                 if (Input.GetMouseButton(1))
@@ -545,31 +543,31 @@ namespace RalnoLin
                     placeCd = 0.6f;
                     g.mobs.UseWolf(this, mobTarget, heldItem);
                 }
-                else if (surv && mobClosest && hi != null && MobManager.Likes(mobTarget.kind, heldItem.id))
+                else if (surv && mobClosest && heldInfo != null && MobManager.Likes(mobTarget.kind, heldItem.id))
                 {
                     // on nourrit une bete avec l'aliment qu'elle aime
                     placeCd = 0.5f;
                     if (g.mobs.TryFeed(mobTarget, heldItem.id) == 1) { inv.Consume(slot, 1); g.held.Swing(2); }
                 }
-                else if (surv && !mobClosest && !vehClosest && hi != null && Farming.UseHeld(this, heldItem, hi, hasHit, hitCell, hitNormal))
+                else if (surv && !mobClosest && !vehClosest && heldInfo != null && Farming.UseHeld(this, heldItem, heldInfo, hasHit, hitCell, hitNormal))
                 { placeCd = 0.3f; }
-                else if (surv && hi != null && hi.armorSlot >= 0)
+                else if (surv && heldInfo != null && heldInfo.armorSlot >= 0)
                 {
                     placeCd = 0.5f;
-                    int si = hi.armorSlot;
+                    int si = heldInfo.armorSlot;
                     var old = inv.armor[si];
                     inv.armor[si] = inv.s[slot]; inv.s[slot] = old;
                     g.audio.Play2D("place_stone", 0.7f, 1f);
                     g.Ach.Unlock("armor");
                 }
-                else if (surv && hi != null && hi.food > 0)
+                else if (surv && heldInfo != null && heldInfo.food > 0)
                 {
                     placeCd = 0.6f;
-                    if (food < 20f || hi.heal > 0f && health < 20f)
+                    if (food < 20f || heldInfo.heal > 0f && health < 20f)
                     {
                         g.Ach.OnEat(heldItem.id);
-                        food = Mathf.Min(20f, food + hi.food);
-                        if (hi.heal > 0f) health = Mathf.Min(20f, health + hi.heal);
+                        food = Mathf.Min(20f, food + heldInfo.food);
+                        if (heldInfo.heal > 0f) health = Mathf.Min(20f, health + heldInfo.heal);
                         inv.Consume(slot, 1);
                         g.held.Swing(2);
                         g.audio.Play2D("eat", 0.8f, 1f);
@@ -583,7 +581,7 @@ namespace RalnoLin
                     if (!claimBlocked && g.UseBlock(at, hitCell)) { placeCd = 0.45f; }
                     else
                     {
-                    B place = surv ? (hi != null && hi.isBlock ? hi.block : B.Air) : g.hotbar[slot];
+                    B place = surv ? (heldInfo != null && heldInfo.isBlock ? heldInfo.block : B.Air) : g.hotbar[slot];
 
                     if (Blocks.IsStairs(place))
                     {
