@@ -24,7 +24,7 @@ namespace RalnoLin
         public Mob targetMob;                                   // cible visee
         // Survie
         public readonly Inventory inv = new Inventory();
-        public float health = 20f, food = 20f, air = 10f;
+        public float health = MaxHealth, food = MaxFood, air = MaxAir;
         public const float MaxHealth = 20f, MaxFood = 20f, MaxAir = 10f;
         public bool inWater, inLava, headUnder;
         float lavaT;
@@ -155,7 +155,7 @@ namespace RalnoLin
 
         public void Respawn()
         {
-            health = 20f; food = 20f; air = MaxAir; dead = false;
+            health = MaxHealth; food = MaxFood; air = MaxAir; dead = false;
             pos = Game.I.RespawnPos;
             vel = Vector3.zero; invuln = 3f; hurtFlash = 0f;
             FreeFromBlocks();
@@ -237,10 +237,10 @@ namespace RalnoLin
             float drain = 0.012f + (sprint && wish.sqrMagnitude > 0.01f ? 0.03f : 0f);
             food = Mathf.Max(0f, food - drain * Game.I.HungerMult * dt);
 
-            if (food >= 16f && health < 20f && sinceHurt > 2f)
+            if (food >= 16f && health < MaxHealth && sinceHurt > 2f)
             {
                 regenT += dt;
-                if (regenT >= 3f) { regenT = 0f; health = Mathf.Min(20f, health + 1f); }
+                if (regenT >= 3f) { regenT = 0f; health = Mathf.Min(MaxHealth, health + 1f); }
             }
             if (food <= 0f) { starveT += dt; if (starveT >= 4f) { starveT = 0f; if (health > 1f) Damage(1f, Vector3.zero, true); } }
 
@@ -356,7 +356,7 @@ namespace RalnoLin
             if (onGround && !wasGround && lastVy < -7f && !fly && !inWater)
             {
                 landDip = Mathf.Max(landDip, Mathf.Clamp((-lastVy - 7f) * 0.012f, 0.03f, 0.28f));
-                Game.I.audio.Play("land", pos, Mathf.Clamp01((-lastVy - 5f) / 20f) + HalfW, 1f);
+                Game.I.audio.Play("land", pos, Mathf.Clamp01((-lastVy - 5f) / 20f) + 0.3f, 1f);
             }
 
             // Footsteps
@@ -563,11 +563,11 @@ namespace RalnoLin
                 else if (surv && heldInfo != null && heldInfo.food > 0)
                 {
                     placeCd = 0.6f;
-                    if (food < 20f || heldInfo.heal > 0f && health < 20f)
+                    if (food < MaxFood || heldInfo.heal > 0f && health < MaxHealth)
                     {
                         g.Ach.OnEat(heldItem.id);
-                        food = Mathf.Min(20f, food + heldInfo.food);
-                        if (heldInfo.heal > 0f) health = Mathf.Min(20f, health + heldInfo.heal);
+                        food = Mathf.Min(MaxFood, food + heldInfo.food);
+                        if (heldInfo.heal > 0f) health = Mathf.Min(MaxHealth, health + heldInfo.heal);
                         inv.Consume(slot, 1);
                         g.held.Swing(2);
                         g.audio.Play2D("eat", 0.8f, 1f);
@@ -632,7 +632,7 @@ namespace RalnoLin
                     if (doorOk)
                     {
                         var above = world.GetBlock(p.x, p.y + 1, p.z);
-                        bool free = p.y + 1 < 96 && (above == B.Air || Blocks.IsWater(above));
+                        bool free = p.y + 1 < VoxelWorld.H && (above == B.Air || Blocks.IsWater(above));
                         bool occupied = pos.x - HalfW < p.x + 1 && pos.x + HalfW > p.x &&
                                         pos.y < p.y + 2 && pos.y + Height > p.y + 1 &&
                                         pos.z - HalfW < p.z + 1 && pos.z + HalfW > p.z;
