@@ -516,8 +516,7 @@ namespace RalnoLin
 
         bool Solid(int x, int y, int z)
         {
-            B b = world.GetBlock(x, y, z);
-            return Blocks.IsSolid(b);
+            return Blocks.IsSolid(world.GetBlock(x, y, z));
         }
 
         bool FindSpot(out Vector3 p)
@@ -1042,11 +1041,11 @@ namespace RalnoLin
             tree = Vector3Int.zero;
             stand = Vector3.zero;
             float best = TreeRadius * TreeRadius;
-            int c0 = (bd.x - 28) >> 4, c1 = (bd.x + 28) >> 4;
-            int t0 = (bd.z - 28) >> 4, t1 = (bd.z + 28) >> 4;
+            int cx0 = (bd.x - 28) >> 4, cx1 = (bd.x + 28) >> 4;
+            int cz0 = (bd.z - 28) >> 4, cz1 = (bd.z + 28) >> 4;
             bool found = false;
-            for (int cz = t0; cz <= t1; cz++)
-                for (int cx = c0; cx <= c1; cx++)
+            for (int cz = cz0; cz <= cz1; cz++)
+                for (int cx = cx0; cx <= cx1; cx++)
                 {
                     Chunk ch = world.GetChunk(cx, cz);
                     if (ch == null) continue;
@@ -1498,9 +1497,7 @@ namespace RalnoLin
             bd.t -= step;
             if (bd.t > 0f) return;
             bd.t = UnityEngine.Random.Range(4f, 8f);
-            Vector3 buildingC = HallCenter;
-            Vector3 buildingH = UnityEngine.Random.value < 0.5f ? buildingC : new Vector3(bd.x + 0.5f, bd.y, bd.z + 0.5f);
-            Vector3 center = buildingH;
+            Vector3 center = UnityEngine.Random.value < 0.5f ? HallCenter : new Vector3(bd.x + 0.5f, bd.y, bd.z + 0.5f);
             for (int tries = 0; tries < 6; tries++)
             {
                 float ang = UnityEngine.Random.value * Mathf.PI * 2f, dist = UnityEngine.Random.Range(2f, 7f);
