@@ -199,13 +199,13 @@ namespace RalnoLin
             return n.ToLowerInvariant();
         }
 
-        public static string File_(string dir, string name) => Path.Combine(dir, Safe(name) + ".json");
+        public static string PathOf(string dir, string name) => Path.Combine(dir, Safe(name) + ".json");
 
         public static PlayerSave LoadFrom(string dir, string name)
         {
             try
             {
-                var file = File_(dir, name);
+                var file = PathOf(dir, name);
                 if (File.Exists(file)) return JsonUtility.FromJson<PlayerSave>(File.ReadAllText(file));
             }
             catch (Exception) { }
@@ -217,7 +217,7 @@ namespace RalnoLin
             try
             {
                 System.IO.Directory.CreateDirectory(dir);
-                File.WriteAllText(File_(dir, name), JsonUtility.ToJson(this));
+                File.WriteAllText(PathOf(dir, name), JsonUtility.ToJson(this));
             }
             catch (Exception e) { Debug.LogWarning("Joueur non sauvegardé : " + e.Message); }
         }
