@@ -311,7 +311,7 @@ namespace RalnoLin
             {
                 /* Le client remet son inventaire en partant : l'hôte le garde pour son retour. */
                 PlayerController p = Game.I != null && Game.I.Started ? Game.I.player : null;
-                if (IsClient && p != null && !server.closed) { PlayerSave s = PlayerSave.Capture(p, myName()); server.SendAndClose(Pack(Msg.Inv, w => s.Write(w))); }
+                if (IsClient && p != null && !server.closed) { PlayerSave s = PlayerSave.Capture(p, MyName); server.SendAndClose(Pack(Msg.Inv, w => s.Write(w))); }
                 else server.Close();
                 server = null;
             }
@@ -455,7 +455,7 @@ namespace RalnoLin
                 if (invT <= 0f)
                 {
                     invT = 8f;
-                    PlayerSave s = PlayerSave.Capture(g.player, myName());
+                    PlayerSave s = PlayerSave.Capture(g.player, MyName);
                     server.Send(Pack(Msg.Inv, w => s.Write(w)));
                 }
             }
@@ -919,8 +919,6 @@ namespace RalnoLin
             }
         }
 
-        private string myName() => joinName;
-
         private int HostRank
         {
             get
@@ -1117,7 +1115,7 @@ namespace RalnoLin
                 {
                     BinaryReader r = Rd(d);
                     myId = r.ReadInt32();
-                    string host = r.ReadString();
+                    string hostVersion = r.ReadString();
                     var info = new WorldInfo { id = "mp", seed = r.ReadInt32(), gen = r.ReadInt32() };
                     int nz = r.ReadInt32();
                     info.zones = new GenZone[nz];
@@ -1133,7 +1131,7 @@ namespace RalnoLin
                     string name = r.ReadString();
                     filesExpected = r.ReadInt32();
                     filesGot = 0;
-                    info.gameVersion = host;
+                    info.gameVersion = hostVersion;
                     joinInfo = info;
                     g.NetSetTime(time);
 
