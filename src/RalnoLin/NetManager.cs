@@ -288,7 +288,7 @@ namespace RalnoLin
             server.Send(Pack(Msg.Hello, w =>
             {
                 w.Write(Proto);
-                w.Write("2.7.0");
+                w.Write(Game.Version);
                 w.Write(nm);
                 w.Write(pw);
                 w.Write(gk);
@@ -525,18 +525,18 @@ namespace RalnoLin
                 string key = r.ReadString();
                 int skin = r.BaseStream.Position + 4 <= r.BaseStream.Length ? r.ReadInt32() : -1;
                 bool register = r.BaseStream.Position + 1 <= r.BaseStream.Length && r.ReadByte() == 1;
-                if (proto != Proto || ver != "2.7.0")
+                if (proto != Proto || ver != Game.Version)
                 {
                     /* Client plus ancien : l'hôte lui propose la mise à jour. */
-                    string zip = proto >= Proto && IsOlder(ver, "2.7.0") ? FindUpdateZip() : null;
+                    string zip = proto >= Proto && IsOlder(ver, Game.Version) ? FindUpdateZip() : null;
                     if (zip != null)
                     {
                         c.updateZip = zip;
                         long len = new FileInfo(zip).Length;
-                        c.Send(Pack(Msg.Update, w => { w.Write("2.7.0"); w.Write(len); }));
+                        c.Send(Pack(Msg.Update, w => { w.Write(Game.Version); w.Write(len); }));
                         return;
                     }
-                    c.SendAndClose(Pack(Msg.Kick, w => w.Write(Loc.F("Version différente : l'hôte joue en {0}, vous en {1}.", "2.7.0", ver))));
+                    c.SendAndClose(Pack(Msg.Kick, w => w.Write(Loc.F("Version différente : l'hôte joue en {0}, vous en {1}.", Game.Version, ver))));
                     return;
                 }
                 if (nm.Length == 0) nm = "Joueur";
@@ -729,7 +729,7 @@ namespace RalnoLin
                     int y = r.ReadByte();
                     int z = r.ReadInt32();
                     byte b = r.ReadByte();
-                    bool ok = y >= 0 && y < 96 && validBlocks.Contains(b) && (!c.hasPos || Near(c, x + 0.5f, y + 0.5f, z + 0.5f, 10f));
+                    bool ok = y >= 0 && y < VoxelWorld.H && validBlocks.Contains(b) && (!c.hasPos || Near(c, x + 0.5f, y + 0.5f, z + 0.5f, 10f));
                     if (ok && (world.GetBlock(x, y, z) == B.Bedrock || b == (byte)B.Bedrock)) ok = false;
                     bool claimed = false;
                     if (ok && !CanEdit(c, x, z))
@@ -843,7 +843,7 @@ namespace RalnoLin
             c.Send(Pack(Msg.Welcome, w =>
             {
                 w.Write(c.id);
-                w.Write("2.7.0");
+                w.Write(Game.Version);
                 w.Write(info.seed);
                 w.Write(info.gen);
                 GenZone[] zs = info.zones ?? new GenZone[0];
@@ -1575,7 +1575,7 @@ namespace RalnoLin
 
         private void ApplyBlock(int x, int y, int z, byte b)
         {
-            if (y < 0 || y >= 96 || world == null) return;
+            if (y < 0 || y >= VoxelWorld.H || world == null) return;
             if (world.GetChunk(x >> 4, z >> 4) == null)
             {
                 long key = ((long)(x >> 4) << 32) ^ (uint)(z >> 4);
