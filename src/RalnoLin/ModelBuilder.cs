@@ -158,7 +158,7 @@ namespace RalnoLin
         /// <summary>Stable signature of the geometry (positions, colors, UVs, triangles).</summary>
         public long Signature()
         {
-            long h = (long)1469598103934665603;
+            long h = 1469598103934665603;
             unchecked
             {
                 for (int i = 0; i < v.Count; i++)

@@ -924,8 +924,7 @@ namespace RalnoLin
             get
             {
                 if (Game.ServerMode) return 0;
-                bool gm = cfg.IsGM(hostName);
-                return gm ? 1 : 0;
+                return cfg.IsGM(hostName) ? 1 : 0;
             }
         }
 
@@ -975,7 +974,7 @@ namespace RalnoLin
         {
             string[] p = line.Substring(1).Split(new[] { ' ' }, 2);
             string cmd = p[0].ToLowerInvariant();
-            string arg = p.Length > 1 ? p[0+1].Trim() : "";
+            string arg = p.Length > 1 ? p[1].Trim() : "";
             string own = PlayerCommand(who, conn, op, cmd, arg);
             if (own != null) return own;
             if (cmd == "list")
