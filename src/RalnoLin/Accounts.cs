@@ -12,7 +12,7 @@ namespace RalnoLin
     [System.Serializable]
     internal class AccountSave { public List<AccountRec> list = new List<AccountRec>(); }
 
-    // Deuxième exigence du cahier des charges : un système de comptes.
+    // Un système de comptes.
     // Pseudo + mot de passe, stockés dans le dossier de l'application -
     // le mot de passe n'est jamais écrit en clair (sel + SHA-256).
     public class Accounts
