@@ -1619,7 +1619,7 @@ namespace RalnoLin
             return r;
         }
 
-        /// <summary>L'archive fournie par l'hôte (config.json `update`), sinon celle du
+        /// <summary>L'archive fournie par l'hôte (server.json `updateZip`), sinon celle du
         /// build courant, cherchée près de l'exécutable.</summary>
         private string FindUpdateZip()
         {
