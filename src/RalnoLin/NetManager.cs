@@ -1832,7 +1832,7 @@ namespace RalnoLin
                 list.Add(new BoardPlayer { id = c.id, name = c.name, rank = c.rank, hp = hp, creative = cfg.IsCreative(c.name) });
             }
             float up = Time.realtimeSinceStartup - startedAt;
-            int nm = mobs.mobs.Count;
+            int mobCount = mobs.mobs.Count;
             /* Un paquet par destinataire : chacun a son propre isOp. */
             Action<BinaryWriter, bool> write = (w, op) =>
             {
@@ -1840,7 +1840,7 @@ namespace RalnoLin
                 w.Write(cfg.motd);
                 w.Write(cfg.maxPlayers);
                 w.Write(up);
-                w.Write(nm);
+                w.Write(mobCount);
                 w.Write(op);
                 w.Write((byte)Mathf.Min(40, list.Count));
                 for (int i = 0; i < list.Count && i < 40; i++)
