@@ -288,7 +288,7 @@ namespace RalnoLin
             server.Send(Pack(Msg.Hello, w =>
             {
                 w.Write(Proto);
-                w.Write("2.7.0");
+                w.Write(Game.Version);
                 w.Write(nm);
                 w.Write(pw);
                 w.Write(gk);
@@ -311,7 +311,7 @@ namespace RalnoLin
             {
                 /* Le client remet son inventaire en partant : l'hôte le garde pour son retour. */
                 PlayerController p = Game.I != null && Game.I.Started ? Game.I.player : null;
-                if (IsClient && p != null && !server.closed) { PlayerSave s = PlayerSave.Capture(p, myName()); server.SendAndClose(Pack(Msg.Inv, w => s.Write(w))); }
+                if (IsClient && p != null && !server.closed) { PlayerSave s = PlayerSave.Capture(p, MyName); server.SendAndClose(Pack(Msg.Inv, w => s.Write(w))); }
                 else server.Close();
                 server = null;
             }
@@ -455,7 +455,7 @@ namespace RalnoLin
                 if (invT <= 0f)
                 {
                     invT = 8f;
-                    PlayerSave s = PlayerSave.Capture(g.player, myName());
+                    PlayerSave s = PlayerSave.Capture(g.player, MyName);
                     server.Send(Pack(Msg.Inv, w => s.Write(w)));
                 }
             }
@@ -525,18 +525,18 @@ namespace RalnoLin
                 string key = r.ReadString();
                 int skin = r.BaseStream.Position + 4 <= r.BaseStream.Length ? r.ReadInt32() : -1;
                 bool register = r.BaseStream.Position + 1 <= r.BaseStream.Length && r.ReadByte() == 1;
-                if (proto != Proto || ver != "2.7.0")
+                if (proto != Proto || ver != Game.Version)
                 {
                     /* Client plus ancien : l'hôte lui propose la mise à jour. */
-                    string zip = proto >= Proto && IsOlder(ver, "2.7.0") ? FindUpdateZip() : null;
+                    string zip = proto >= Proto && IsOlder(ver, Game.Version) ? FindUpdateZip() : null;
                     if (zip != null)
                     {
                         c.updateZip = zip;
                         long len = new FileInfo(zip).Length;
-                        c.Send(Pack(Msg.Update, w => { w.Write("2.7.0"); w.Write(len); }));
+                        c.Send(Pack(Msg.Update, w => { w.Write(Game.Version); w.Write(len); }));
                         return;
                     }
-                    c.SendAndClose(Pack(Msg.Kick, w => w.Write(Loc.F("Version différente : l'hôte joue en {0}, vous en {1}.", "2.7.0", ver))));
+                    c.SendAndClose(Pack(Msg.Kick, w => w.Write(Loc.F("Version différente : l'hôte joue en {0}, vous en {1}.", Game.Version, ver))));
                     return;
                 }
                 if (nm.Length == 0) nm = "Joueur";
@@ -729,7 +729,7 @@ namespace RalnoLin
                     int y = r.ReadByte();
                     int z = r.ReadInt32();
                     byte b = r.ReadByte();
-                    bool ok = y >= 0 && y < 96 && validBlocks.Contains(b) && (!c.hasPos || Near(c, x + 0.5f, y + 0.5f, z + 0.5f, 10f));
+                    bool ok = y >= 0 && y < VoxelWorld.H && validBlocks.Contains(b) && (!c.hasPos || Near(c, x + 0.5f, y + 0.5f, z + 0.5f, 10f));
                     if (ok && (world.GetBlock(x, y, z) == B.Bedrock || b == (byte)B.Bedrock)) ok = false;
                     bool claimed = false;
                     if (ok && !CanEdit(c, x, z))
@@ -843,7 +843,7 @@ namespace RalnoLin
             c.Send(Pack(Msg.Welcome, w =>
             {
                 w.Write(c.id);
-                w.Write("2.7.0");
+                w.Write(Game.Version);
                 w.Write(info.seed);
                 w.Write(info.gen);
                 GenZone[] zs = info.zones ?? new GenZone[0];
@@ -919,15 +919,12 @@ namespace RalnoLin
             }
         }
 
-        private string myName() => joinName;
-
         private int HostRank
         {
             get
             {
                 if (Game.ServerMode) return 0;
-                bool gm = cfg.IsGM(hostName);
-                return gm ? 1 : 0;
+                return cfg.IsGM(hostName) ? 1 : 0;
             }
         }
 
@@ -977,7 +974,7 @@ namespace RalnoLin
         {
             string[] p = line.Substring(1).Split(new[] { ' ' }, 2);
             string cmd = p[0].ToLowerInvariant();
-            string arg = p.Length > 1 ? p[0+1].Trim() : "";
+            string arg = p.Length > 1 ? p[1].Trim() : "";
             string own = PlayerCommand(who, conn, op, cmd, arg);
             if (own != null) return own;
             if (cmd == "list")
@@ -1117,7 +1114,7 @@ namespace RalnoLin
                 {
                     BinaryReader r = Rd(d);
                     myId = r.ReadInt32();
-                    string host = r.ReadString();
+                    string hostVersion = r.ReadString();
                     var info = new WorldInfo { id = "mp", seed = r.ReadInt32(), gen = r.ReadInt32() };
                     int nz = r.ReadInt32();
                     info.zones = new GenZone[nz];
@@ -1133,7 +1130,7 @@ namespace RalnoLin
                     string name = r.ReadString();
                     filesExpected = r.ReadInt32();
                     filesGot = 0;
-                    info.gameVersion = host;
+                    info.gameVersion = hostVersion;
                     joinInfo = info;
                     g.NetSetTime(time);
 
@@ -1577,7 +1574,7 @@ namespace RalnoLin
 
         private void ApplyBlock(int x, int y, int z, byte b)
         {
-            if (y < 0 || y >= 96 || world == null) return;
+            if (y < 0 || y >= VoxelWorld.H || world == null) return;
             if (world.GetChunk(x >> 4, z >> 4) == null)
             {
                 long key = ((long)(x >> 4) << 32) ^ (uint)(z >> 4);
@@ -1622,7 +1619,7 @@ namespace RalnoLin
             return r;
         }
 
-        /// <summary>L'archive fournie par l'hôte (config.json `update`), sinon celle du
+        /// <summary>L'archive fournie par l'hôte (server.json `updateZip`), sinon celle du
         /// build courant, cherchée près de l'exécutable.</summary>
         private string FindUpdateZip()
         {
@@ -1835,7 +1832,7 @@ namespace RalnoLin
                 list.Add(new BoardPlayer { id = c.id, name = c.name, rank = c.rank, hp = hp, creative = cfg.IsCreative(c.name) });
             }
             float up = Time.realtimeSinceStartup - startedAt;
-            int nm = mobs.mobs.Count;
+            int mobCount = mobs.mobs.Count;
             /* Un paquet par destinataire : chacun a son propre isOp. */
             Action<BinaryWriter, bool> write = (w, op) =>
             {
@@ -1843,7 +1840,7 @@ namespace RalnoLin
                 w.Write(cfg.motd);
                 w.Write(cfg.maxPlayers);
                 w.Write(up);
-                w.Write(nm);
+                w.Write(mobCount);
                 w.Write(op);
                 w.Write((byte)Mathf.Min(40, list.Count));
                 for (int i = 0; i < list.Count && i < 40; i++)
