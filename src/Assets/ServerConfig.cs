@@ -142,7 +142,7 @@ namespace RalnoLin
             var s = new PlayerSave { name = name, health = p.health, food = p.food, x = p.pos.x, y = p.pos.y, z = p.pos.z, hasPos = true };
             for (int i = 0; i < 36; i++)
             {
-                var st = p.inv.s[i];
+                var st = p.inv.slots[i];
                 s.ids[i] = (byte)(st.Empty ? ItemId.None : st.id);
                 s.counts[i] = st.count;
                 s.durs[i] = st.dur;
@@ -161,7 +161,7 @@ namespace RalnoLin
         {
             for (int i = 0; i < 36; i++)
             {
-                p.inv.s[i] = (ids[i] != 0 && Items.Info((ItemId)(byte)ids[i]) != null)
+                p.inv.slots[i] = (ids[i] != 0 && Items.Info((ItemId)(byte)ids[i]) != null)
                     ? new ItemStack { id = (ItemId)(byte)ids[i], count = Mathf.Clamp(counts[i], 1, 64), dur = durs[i] }
                     : default;
             }

@@ -170,7 +170,7 @@ namespace RalnoLin
             var info = Items.Info(st.id);
             Inventory inv = player.inv;
             for (int i = 0; i < 36; i++)
-                if (inv.s[i].Empty || (info.maxStack > 1 && inv.s[i].id == st.id && inv.s[i].count < info.maxStack))
+                if (inv.slots[i].Empty || (info.maxStack > 1 && inv.slots[i].id == st.id && inv.slots[i].count < info.maxStack))
                     return true;
             return false;
         }

@@ -88,7 +88,7 @@ namespace RalnoLin
         {
             if (!cast) return;
             Game g = Game.I;
-            ItemStack held = p.inv.s[p.slot];
+            ItemStack held = p.inv.slots[p.slot];
             if (p.dead || held.id != ItemId.FishingRod || (p.pos - bob).sqrMagnitude > 24f * 24f
                 || !Blocks.IsWater(p.world.GetBlock(Mathf.FloorToInt(bob.x), Mathf.FloorToInt(bob.y), Mathf.FloorToInt(bob.z))))
             { Reset(); return; }

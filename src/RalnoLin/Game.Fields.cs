@@ -400,7 +400,7 @@ namespace RalnoLin
 
         bool TryPortal(Vector3Int cell)
         {
-            ItemStack held = player.inv.s[player.slot];
+            ItemStack held = player.inv.slots[player.slot];
             bool diamond = survival && held.id == ItemId.Diamond;
             if (survival && !diamond) return false;
             if (!Portals.TryActivate(world, cell))

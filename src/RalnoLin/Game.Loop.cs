@@ -442,7 +442,7 @@ namespace RalnoLin
                     invIds = new int[36], invCounts = new int[36], invDurs = new int[36],
                     armorIds = new int[4], armorCounts = new int[4], armorDurs = new int[4]
                 };
-                ItemStack[] s = player.inv.s, a = player.inv.armor;
+                ItemStack[] s = player.inv.slots, a = player.inv.armor;
                 for (int i = 0; i < 36; i++) { m.invIds[i] = s[i].Empty ? 0 : (int)s[i].id; m.invCounts[i] = s[i].count; m.invDurs[i] = s[i].dur; }
                 for (int i = 0; i < 4; i++) { m.armorIds[i] = a[i].Empty ? 0 : (int)a[i].id; m.armorCounts[i] = a[i].count; m.armorDurs[i] = a[i].dur; }
                 Directory.CreateDirectory(rootDir);

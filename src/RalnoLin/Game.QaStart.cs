@@ -37,7 +37,7 @@ public partial class Game : MonoBehaviour {
             b.Add(ItemId.StonePick); b.Add(ItemId.WoodSword);
             b.Add(ItemId.Apple, 3); b.Add(ItemId.Cobble, 20); b.Add(ItemId.Flesh, 2);
             b.Add(ItemId.WoodAxe);
-            b.s[8].dur = 25; // usure sur la hache (case 8) pour valider la barre de durabilité
+            b.slots[8].dur = 25; // usure sur la hache (case 8) pour valider la barre de durabilité
             b.Add(ItemId.IronIngot, 6); b.Add(ItemId.GoldIngot, 3); b.Add(ItemId.Diamond, 4);
             b.Add(ItemId.IronPick);
             b.Add(ItemId.DiamondSword); b.Add(ItemId.Table);

@@ -369,13 +369,13 @@ namespace RalnoLin
             var farmCell = new Vector3Int(px + 5, py + 3, pz + 5);
             world.SetBlock(farmCell.x, farmCell.y, farmCell.z, B.Farmland);
             world.SetBlock(farmCell.x, farmCell.y + 1, farmCell.z, B.Carrot1);
-            player.inv.s[2] = ItemStack.Make(ItemId.Seeds, 4);
+            player.inv.slots[2] = ItemStack.Make(ItemId.Seeds, 4);
             // les animaux apprivoisés et leur progéniture doivent survivre au rechargement
             var bn = mobs.Create(MobKind.Cow, player.pos + new Vector3(4, 1, 4));
             bn.tame = true; mobs.MakeBaby(bn, 150f);
             // inventaire, usure d'outil, armure, soins, succès
-            player.inv.s[0] = ItemStack.Make(ItemId.IronPick); player.inv.s[0].dur = 111;
-            player.inv.s[1] = ItemStack.Make(ItemId.Apple, 5);
+            player.inv.slots[0] = ItemStack.Make(ItemId.IronPick); player.inv.slots[0].dur = 111;
+            player.inv.slots[1] = ItemStack.Make(ItemId.Apple, 5);
             player.inv.armor[0] = ItemStack.Make(ItemId.DiamondHelmet);
             player.health = 13f; player.food = 9f;
             Ach.Unlock("torch");
@@ -419,7 +419,7 @@ namespace RalnoLin
             Check("les graines de l'inventaire sont retrouvées", player.inv.Count(ItemId.Seeds) == 4);
             Check("le veau apprivoisé est retrouvé après le rechargement", mobs.TameCount == 1 && mobs.HasTameBaby());
             Check("l'inventaire est retrouvé (outil usé compris)",
-                player.inv.s[0].id == ItemId.IronPick && player.inv.s[0].dur == 111 && player.inv.Count(ItemId.Apple) == 5);
+                player.inv.slots[0].id == ItemId.IronPick && player.inv.slots[0].dur == 111 && player.inv.Count(ItemId.Apple) == 5);
             Check("l'armure est retrouvée", player.inv.armor[0].id == ItemId.DiamondHelmet);
             Check("santé et faim retrouvées", Mathf.Abs(player.health - 13f) < 1.1f && Mathf.Abs(player.food - 9f) < 1f);
             Check("le succès débloqué est retrouvé", Ach.Has("torch"));

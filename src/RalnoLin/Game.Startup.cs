@@ -502,7 +502,7 @@ namespace RalnoLin {
             if (m.invIds != null)
                 for (int i = 0; i < 36 && i < m.invIds.Length; i++)
                     if (m.invIds[i] != 0 && Items.Info((ItemId)m.invIds[i]) != null)
-                        player.inv.s[i] = new ItemStack { id = (ItemId)m.invIds[i], count = m.invCounts[i], dur = m.invDurs[i] };
+                        player.inv.slots[i] = new ItemStack { id = (ItemId)m.invIds[i], count = m.invCounts[i], dur = m.invDurs[i] };
             if (m.armorIds != null)
                 for (int i = 0; i < 4 && i < m.armorIds.Length; i++)
                     if (m.armorIds[i] != 0 && Items.Info((ItemId)m.armorIds[i]) != null)

@@ -233,11 +233,11 @@ public partial class Game : MonoBehaviour
                     ? Loc.F("{0}{1} — humeur {2}/10 — clic droit : parler", player.targetMob.citizen.name, player.targetMob.citizen.job >= 0 ? " (" + Loc.T(Colony.JobNames[player.targetMob.citizen.job]).ToLowerInvariant() + ")" : "", player.targetMob.citizen.mood.ToString("0.#"))
                     : "Clic droit : échanger";
             else if (player.targetMob != null && player.targetMob.kind == MobKind.Wolf)
-                hint = !player.targetMob.tame ? (MobManager.WolfFood(player.inv.s[player.slot].id) ? "Clic droit : donner de la viande pour l'apprivoiser" : "Un loup sauvage : de la viande peut l'apprivoiser")
+                hint = !player.targetMob.tame ? (MobManager.WolfFood(player.inv.slots[player.slot].id) ? "Clic droit : donner de la viande pour l'apprivoiser" : "Un loup sauvage : de la viande peut l'apprivoiser")
                     : player.targetMob.sitting ? "Clic droit : le faire se lever" : "Clic droit : lui dire de rester assis";
             else if (player.targetMob != null && player.targetMob.kind == MobKind.Guardian)
                 hint = player.targetMob.dormant ? "Une statue de pierre… n'approchez pas trop." : "Gardien des ruines : frappez fort !";
-            else if (player.targetMob != null && survival && MobManager.Likes(player.targetMob.kind, player.inv.s[player.slot].id))
+            else if (player.targetMob != null && survival && MobManager.Likes(player.targetMob.kind, player.inv.slots[player.slot].id))
                 hint = player.targetMob.baby ? "Clic droit : nourrir (il grandit plus vite)" : "Clic droit : nourrir pour qu'il se reproduise";
             else if (player.HasHit)
             {
@@ -278,7 +278,7 @@ public partial class Game : MonoBehaviour
             bool sel = i == player.slot;
             Ui.Box(sel ? new Rect(r.x - 3, r.y - 3, r.width + 6, r.height + 6) : r, sel ? Ui.slotSel : Ui.slot);
             if (survival)
-                InventoryUI.DrawStack(r, player.inv.s[i], world.Atlas, Ui.label, true, 1f);
+                InventoryUI.DrawStack(r, player.inv.slots[i], world.Atlas, Ui.label, true, 1f);
             else
             {
                 int tile = Blocks.Tile(hotbar[i], hotbar[i] == B.Grass ? 0 : 1);
@@ -292,7 +292,7 @@ public partial class Game : MonoBehaviour
             Ui.ShadowedColor(new Rect(r.x + 5, r.y + 2, 20, 18), (i + 1).ToString(), ns, sel ? Ui.Gold : new Color(1, 1, 1, 0.55f));
         }
         GUI.color = Color.white;
-        string name = survival ? (player.inv.s[player.slot].Empty ? "" : Items.Info(player.inv.s[player.slot].id).name)
+        string name = survival ? (player.inv.slots[player.slot].Empty ? "" : Items.Info(player.inv.slots[player.slot].id).name)
                                : Blocks.Name(hotbar[player.slot]) + (player.fly ? Loc.T("   (vol)") : "");
         if (survival)
         {

@@ -91,7 +91,7 @@ namespace RalnoLin {
       tile = 0;
       k = "none";
       if (g.survival) {
-        var s = p.inv.s[p.slot];
+        var s = p.inv.slots[p.slot];
         if (s.Empty) return;
         var info = Items.Info(s.id);
         k = "i" + (int)s.id;

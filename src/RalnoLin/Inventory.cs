@@ -8,7 +8,7 @@ namespace RalnoLin
     // à la fabrication (remplis par le jeu : coffres à moins de Game.CraftChestRadius).
     public class Inventory
     {
-        public ItemStack[] s = new ItemStack[36];
+        public ItemStack[] slots = new ItemStack[36];
         public ItemStack[] armor = new ItemStack[4];
         public ItemStack cursor;
         public List<ItemStack[]> pool = new List<ItemStack[]>();
@@ -22,18 +22,18 @@ namespace RalnoLin
             if (dur < 0 && info.durability > 0) dur = info.durability;
             int max = info.maxStack;
             if (max > 1)
-                for (int i = 0; i < s.Length && n > 0; i++)
-                    if (!s[i].Empty && s[i].id == id && s[i].count < max)
+                for (int i = 0; i < slots.Length && n > 0; i++)
+                    if (!slots[i].Empty && slots[i].id == id && slots[i].count < max)
                     {
-                        int put = Mathf.Min(n, max - s[i].count);
-                        s[i].count += put;
+                        int put = Mathf.Min(n, max - slots[i].count);
+                        slots[i].count += put;
                         n -= put;
                     }
-            for (int i = 0; i < s.Length && n > 0; i++)
-                if (s[i].Empty)
+            for (int i = 0; i < slots.Length && n > 0; i++)
+                if (slots[i].Empty)
                 {
                     int put = Mathf.Min(n, max);
-                    s[i] = new ItemStack { id = id, count = put, dur = dur };
+                    slots[i] = new ItemStack { id = id, count = put, dur = dur };
                     n -= put;
                 }
             return n;
@@ -42,7 +42,7 @@ namespace RalnoLin
         /// <summary>Retire n objets des cases (le sac avant la barre d'objets).</summary>
         public void Remove(ItemId id, int n)
         {
-            for (int i = s.Length - 1; i >= 0 && n > 0; i--) n = Take(ref s[i], id, n);
+            for (int i = slots.Length - 1; i >= 0 && n > 0; i--) n = Take(ref slots[i], id, n);
         }
 
         static int Take(ref ItemStack st, ItemId id, int n)
@@ -56,15 +56,15 @@ namespace RalnoLin
 
         public void Consume(int slot, int n)
         {
-            s[slot].count -= n;
-            if (s[slot].count <= 0) s[slot] = default;
+            slots[slot].count -= n;
+            if (slots[slot].count <= 0) slots[slot] = default;
         }
 
         /// <summary>Nombre de cet objet dans les cases.</summary>
         public int Count(ItemId id)
         {
             int c = 0;
-            foreach (ItemStack st in s) if (!st.Empty && st.id == id) c += st.count;
+            foreach (ItemStack st in slots) if (!st.Empty && st.id == id) c += st.count;
             return c;
         }
 
@@ -93,7 +93,7 @@ namespace RalnoLin
             for (int k = 0; k < r.ing.Length; k++)
             {
                 int n = r.n[k];
-                for (int i = s.Length - 1; i >= 0 && n > 0; i--) n = Take(ref s[i], r.ing[k], n);
+                for (int i = slots.Length - 1; i >= 0 && n > 0; i--) n = Take(ref slots[i], r.ing[k], n);
                 foreach (ItemStack[] chest in pool)
                     for (int i = 0; chest != null && i < chest.Length && n > 0; i++) n = Take(ref chest[i], r.ing[k], n);
             }
@@ -124,7 +124,7 @@ namespace RalnoLin
 
         public void Clear()
         {
-            for (int i = 0; i < s.Length; i++) s[i] = default;
+            for (int i = 0; i < slots.Length; i++) slots[i] = default;
             for (int i = 0; i < armor.Length; i++) armor[i] = default;
             cursor = default;
             pool.Clear();

@@ -316,9 +316,9 @@ namespace RalnoLin
             for (int i = 0; i < 36; i++)
                 if (SlotRect(i).Contains(m))
                 {
-                    if (mode == Mode.Furnace && shift && down) { InventoryToFurnace(ref Inv.s[i]); return; }
-                    if (mode == Mode.Chest && shift && down) { QuickMove(ref Inv.s[i], true); return; }
-                    ref ItemStack st = ref Inv.s[i];
+                    if (mode == Mode.Furnace && shift && down) { InventoryToFurnace(ref Inv.slots[i]); return; }
+                    if (mode == Mode.Chest && shift && down) { QuickMove(ref Inv.slots[i], true); return; }
+                    ref ItemStack st = ref Inv.slots[i];
                     Click(ref st, down ? 0 : 1);
                     return;
                 }
@@ -772,7 +772,7 @@ namespace RalnoLin
             }
 
             for (int i = 0; i < 36; i++)
-                Slot_(SlotRect(i), Inv.s[i], i == P.slot && i < 9, m, atlas);
+                Slot_(SlotRect(i), Inv.slots[i], i == P.slot && i < 9, m, atlas);
 
             // Bandeau d'état sous la barre d'objets : santé, faim et rappel des commandes.
             float by = hy + Slot + 26f;
@@ -935,7 +935,7 @@ namespace RalnoLin
                 Slot_(ChestRect(k), chest[k], false, m, atlas);
             Lbl(new Rect(gx, iy0 - 30f, 300f, 24f), "Inventaire", tiny, Ui.Muted);
             for (int i = 0; i < 36; i++)
-                Slot_(SlotRect(i), Inv.s[i], i == P.slot && i < 9, m, atlas);
+                Slot_(SlotRect(i), Inv.slots[i], i == P.slot && i < 9, m, atlas);
             Lbl(new Rect(gx, py + ph - 34f, pw - 60f, 24f),
                 "Clic : prendre / poser   Maj + clic : transférer   E / Échap : fermer", tiny, Ui.Muted);
         }
@@ -1060,7 +1060,7 @@ namespace RalnoLin
 
             Lbl(new Rect(gx, iy0 - 30f, 300f, 24f), "Inventaire", tiny, Ui.Muted);
             for (int i = 0; i < 36; i++)
-                Slot_(SlotRect(i), Inv.s[i], i == P.slot && i < 9, m, atlas);
+                Slot_(SlotRect(i), Inv.slots[i], i == P.slot && i < 9, m, atlas);
             Lbl(new Rect(gx, py + ph - 34f, pw - 60f, 24f),
                 "Clic : prendre / poser   Maj + clic : transférer   E / Échap : fermer", tiny, Ui.Muted);
         }

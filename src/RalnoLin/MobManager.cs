@@ -405,7 +405,7 @@ namespace RalnoLin
                     return Toward(m, mate.pos);
                 }
             }
-            if (!player.dead && Likes(m.kind, player.inv.s[player.slot].id) && Flat(m.pos, player.pos) < 10f)
+            if (!player.dead && Likes(m.kind, player.inv.slots[player.slot].id) && Flat(m.pos, player.pos) < 10f)
             {
                 if (Flat(m.pos, player.pos) > 2.2f) return Toward(m, player.pos);
                 Face(m, player.pos);

@@ -31,22 +31,22 @@ namespace RalnoLin.Tests
             PlayerController p = g.player;
             Mob wolf = g.mobs.Create(MobKind.Wolf, new Vector3(0.5f, 90f, 0.5f));
             p.slot = 0;
-            p.inv.s[0] = ItemStack.Make(ItemId.Apple, 5);
-            g.mobs.UseWolf(p, wolf, p.inv.s[0]);
+            p.inv.slots[0] = ItemStack.Make(ItemId.Apple, 5);
+            g.mobs.UseWolf(p, wolf, p.inv.slots[0]);
             Assert.False(wolf.tame);
             Assert.False(wolf.Passive);
-            Assert.Equal(5, p.inv.s[0].count);
+            Assert.Equal(5, p.inv.slots[0].count);
 
-            p.inv.s[0] = ItemStack.Make(ItemId.RawMeat, 64);
+            p.inv.slots[0] = ItemStack.Make(ItemId.RawMeat, 64);
             int tries = 0;
-            while (!wolf.tame && tries < 64) { g.mobs.UseWolf(p, wolf, p.inv.s[0]); tries++; }
+            while (!wolf.tame && tries < 64) { g.mobs.UseWolf(p, wolf, p.inv.slots[0]); tries++; }
             Assert.True(wolf.tame);
             Assert.True(wolf.Passive);
-            Assert.Equal(64 - tries, p.inv.s[0].count);              // une viande par essai
+            Assert.Equal(64 - tries, p.inv.slots[0].count);              // une viande par essai
 
-            g.mobs.UseWolf(p, wolf, p.inv.s[0]);
+            g.mobs.UseWolf(p, wolf, p.inv.slots[0]);
             Assert.True(wolf.sitting);
-            Assert.Equal(64 - tries, p.inv.s[0].count);              // apprivoisé : il ne mange plus
+            Assert.Equal(64 - tries, p.inv.slots[0].count);              // apprivoisé : il ne mange plus
             g.mobs.Discard(wolf);
         }
 

@@ -28,21 +28,21 @@ public class InventoryTests
     public void AddFillsStacksThenEmptySlotsAndGivesBackWhatDoesNotFit()
     {
         var inv = new Inventory();
-        for (int i = 0; i < 36; i++) inv.s[i] = ItemStack.Make(ItemId.Dirt, 64);
-        inv.s[20] = ItemStack.Make(ItemId.Dirt, 60);
+        for (int i = 0; i < 36; i++) inv.slots[i] = ItemStack.Make(ItemId.Dirt, 64);
+        inv.slots[20] = ItemStack.Make(ItemId.Dirt, 60);
         Assert.Equal(6, inv.Add(ItemId.Dirt, 10));
-        Assert.Equal(64, inv.s[20].count);
+        Assert.Equal(64, inv.slots[20].count);
         Assert.Equal(1, inv.Add(ItemId.IronPick));
-        inv.s[5] = default;
+        inv.slots[5] = default;
         Assert.Equal(0, inv.Add(ItemId.IronPick));                         // solidité neuve (dur -1)
-        Assert.Equal(Items.Info(ItemId.IronPick).durability, inv.s[5].dur);
+        Assert.Equal(Items.Info(ItemId.IronPick).durability, inv.slots[5].dur);
         Assert.Equal(1, inv.Add(ItemId.IronPick, 1, 12));
         inv.Clear();
         Assert.Equal(0, inv.Add(ItemId.Cobble, 100));
-        Assert.Equal(new[] { 64, 36 }, new[] { inv.s[0].count, inv.s[1].count });
+        Assert.Equal(new[] { 64, 36 }, new[] { inv.slots[0].count, inv.slots[1].count });
         Assert.Equal(0, inv.Add(ItemId.IronSword, 2));                     // un outil par case
-        Assert.Equal(new[] { 1, 1 }, new[] { inv.s[2].count, inv.s[3].count });
+        Assert.Equal(new[] { 1, 1 }, new[] { inv.slots[2].count, inv.slots[3].count });
         inv.Remove(ItemId.Cobble, 40);
-        Assert.True(inv.s[1].Empty && inv.s[0].count == 60);
+        Assert.True(inv.slots[1].Empty && inv.slots[0].count == 60);
     }
 }

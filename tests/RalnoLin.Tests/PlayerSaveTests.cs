@@ -14,7 +14,7 @@ public class PlayerSaveTests
         {
             var p = new GameObject("P").AddComponent<PlayerController>();
             p.inv.Add(ItemId.Cobble, 20);
-            p.inv.s[7] = ItemStack.Make(ItemId.IronPick); p.inv.s[7].dur = 111;
+            p.inv.slots[7] = ItemStack.Make(ItemId.IronPick); p.inv.slots[7].dur = 111;
             p.inv.armor[0] = ItemStack.Make(ItemId.DiamondHelmet);
             p.health = 13f; p.food = 9f;
             PlayerSave.Capture(p, "Élise").SaveTo(dir);
@@ -22,7 +22,7 @@ public class PlayerSaveTests
             var q = new GameObject("Q").AddComponent<PlayerController>();
             PlayerSave.LoadFrom(dir, "élise").ApplyTo(q);
             Assert.Equal(20, q.inv.Count(ItemId.Cobble));
-            Assert.Equal((ItemId.IronPick, 111), (q.inv.s[7].id, q.inv.s[7].dur));
+            Assert.Equal((ItemId.IronPick, 111), (q.inv.slots[7].id, q.inv.slots[7].dur));
             Assert.Equal(ItemId.DiamondHelmet, q.inv.armor[0].id);
             Assert.Equal((13f, 9f), (q.health, q.food));
 
@@ -33,7 +33,7 @@ public class PlayerSaveTests
             var back = new PlayerSave();
             back.Read(new BinaryReader(ms));
             back.ApplyTo(q);
-            Assert.Equal((ItemId.IronPick, 111, 20), (q.inv.s[7].id, q.inv.s[7].dur, q.inv.Count(ItemId.Cobble)));
+            Assert.Equal((ItemId.IronPick, 111, 20), (q.inv.slots[7].id, q.inv.slots[7].dur, q.inv.Count(ItemId.Cobble)));
         }
         finally { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
     }

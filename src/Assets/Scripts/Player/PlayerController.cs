@@ -389,12 +389,12 @@ namespace RalnoLin
         float breakCd = 0, placeCd = 0, attackCd = 0;
         float bowCharge = 0f;
         readonly System.Collections.Generic.List<ItemStack> dropBuf = new System.Collections.Generic.List<ItemStack>();
-        ItemStack Held => inv.s[slot];
+        ItemStack Held => inv.slots[slot];
         public void UseDurability(int amount)
         {
-            if (inv.s[slot].Empty || inv.s[slot].dur < 0) return;
-            inv.s[slot].dur -= amount;
-            if (inv.s[slot].dur <= 0) inv.s[slot] = default;
+            if (inv.slots[slot].Empty || inv.slots[slot].dur < 0) return;
+            inv.slots[slot].dur -= amount;
+            if (inv.slots[slot].dur <= 0) inv.slots[slot] = default;
         }
 
         // ---------- Block interaction ----------
@@ -558,7 +558,7 @@ namespace RalnoLin
                     placeCd = 0.5f;
                     int si = hi.armorSlot;
                     var old = inv.armor[si];
-                    inv.armor[si] = inv.s[slot]; inv.s[slot] = old;
+                    inv.armor[si] = inv.slots[slot]; inv.slots[slot] = old;
                     g.audio.Play2D("place_stone", 0.7f, 1f);
                     g.Ach.Unlock("armor");
                 }
