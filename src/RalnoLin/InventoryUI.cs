@@ -641,7 +641,7 @@ namespace RalnoLin
 
         // Slot d'inventaire : cadre (sélectionné / survolé), objet, et l'objet survolé
         // est retenu pour l'infobulle.
-        void Slot_(Rect r, ItemStack st, bool selectedSlot, Vector2 m, Texture2D atlas)
+        void DrawSlot(Rect r, ItemStack st, bool selectedSlot, Vector2 m, Texture2D atlas)
         {
             bool over = r.Contains(m);
             Ui.Box(r, selectedSlot ? Ui.slotSel : over ? Ui.slotHover : Ui.slot);
@@ -772,7 +772,7 @@ namespace RalnoLin
             }
 
             for (int i = 0; i < 36; i++)
-                Slot_(SlotRect(i), Inv.slots[i], i == P.slot && i < 9, m, atlas);
+                DrawSlot(SlotRect(i), Inv.slots[i], i == P.slot && i < 9, m, atlas);
 
             // Bandeau d'état sous la barre d'objets : santé, faim et rappel des commandes.
             float by = hy + Slot + 26f;
@@ -932,10 +932,10 @@ namespace RalnoLin
             Text(new Rect(gx, py + 22f, 300f, 34f), chest.Length > 27 ? "Double coffre" : "Coffre", title, Color.white);
             Ui.Button(TakeAllRect(), "Tout prendre", true, 16, true);
             for (int k = 0; k < chest.Length; k++)
-                Slot_(ChestRect(k), chest[k], false, m, atlas);
+                DrawSlot(ChestRect(k), chest[k], false, m, atlas);
             Lbl(new Rect(gx, iy0 - 30f, 300f, 24f), "Inventaire", tiny, Ui.Muted);
             for (int i = 0; i < 36; i++)
-                Slot_(SlotRect(i), Inv.slots[i], i == P.slot && i < 9, m, atlas);
+                DrawSlot(SlotRect(i), Inv.slots[i], i == P.slot && i < 9, m, atlas);
             Lbl(new Rect(gx, py + ph - 34f, pw - 60f, 24f),
                 "Clic : prendre / poser   Maj + clic : transférer   E / Échap : fermer", tiny, Ui.Muted);
         }
@@ -1020,10 +1020,10 @@ namespace RalnoLin
             Rect inRect = FurnaceRect(0);
             Rect fuelRect = FurnaceRect(1);
             Rect outRect = FurnaceRect(2);
-            Slot_(inRect, furn.input, false, m, atlas);
-            Slot_(fuelRect, furn.fuel, false, m, atlas);
+            DrawSlot(inRect, furn.input, false, m, atlas);
+            DrawSlot(fuelRect, furn.fuel, false, m, atlas);
             Ui.Box(new Rect(outRect.x - 4f, outRect.y - 4f, outRect.width + 8f, outRect.height + 8f), Ui.card);
-            Slot_(outRect, furn.output, false, m, atlas);
+            DrawSlot(outRect, furn.output, false, m, atlas);
             Lbl(new Rect(inRect.x - 4f, inRect.y - 22f, 160f, 20f), "À cuire", tiny, Ui.Muted);
             Lbl(new Rect(fuelRect.x - 4f, fuelRect.yMax + 4f, 160f, 20f), "Combustible", tiny, Ui.Muted);
             Lbl(new Rect(outRect.x - 4f, outRect.y - 26f, 120f, 20f), "Résultat", tiny, Ui.Muted);
@@ -1060,7 +1060,7 @@ namespace RalnoLin
 
             Lbl(new Rect(gx, iy0 - 30f, 300f, 24f), "Inventaire", tiny, Ui.Muted);
             for (int i = 0; i < 36; i++)
-                Slot_(SlotRect(i), Inv.slots[i], i == P.slot && i < 9, m, atlas);
+                DrawSlot(SlotRect(i), Inv.slots[i], i == P.slot && i < 9, m, atlas);
             Lbl(new Rect(gx, py + ph - 34f, pw - 60f, 24f),
                 "Clic : prendre / poser   Maj + clic : transférer   E / Échap : fermer", tiny, Ui.Muted);
         }
