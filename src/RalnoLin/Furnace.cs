@@ -23,7 +23,7 @@ namespace RalnoLin
     // Les fours d'une dimension, par case ; furnaces.json dans le dossier de la dimension.
     public class FurnaceStore
     {
-        const float SmeltTime = 6f;     // une cuisson
+        public const float SmeltTime = 6f;     // une cuisson
         readonly string path;
         readonly Dictionary<Vector3Int, Furnace> map = new Dictionary<Vector3Int, Furnace>();
 

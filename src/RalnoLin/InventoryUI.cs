@@ -204,7 +204,7 @@ namespace RalnoLin
             return new Rect(rx + i * (w + 5f), py + 98f, w, 28f);
         }
 
-        Rect TileRect(int k) => new Rect(rx + (k % 6) * 64f, py + 138f + (k / 6) * 64f, Tile, Tile);
+        Rect TileRect(int k) => new Rect(rx + (k % Cols) * 64f, py + 138f + (k / Cols) * 64f, Tile, Tile);
         Rect BarRect() => new Rect(rx + RecW - 9f, py + 138f, 9f, VisRows * 64f - 6f);
 
         Rect DetailRect() => new Rect(rx, py + 138f + VisRows * 64f + 6f, RecW, 192f);
@@ -781,13 +781,13 @@ namespace RalnoLin
             if (g.survival)
             {
                 Lbl(new Rect(px + 34f, by + 10f, colW, 18f),
-                    Loc.F("Santé : {0} / {1}", new object[] { Mathf.CeilToInt(P.health), 20 }),
+                    Loc.F("Santé : {0} / {1}", new object[] { Mathf.CeilToInt(P.health), PlayerController.MaxHealth }),
                     tiny, new Color(1f, 0.6f, 0.6f));
-                Ui.Bar(new Rect(px + 34f, by + 28f, colW, 14f), P.health / 20f, new Color(0.9f, 0.2f, 0.22f));
+                Ui.Bar(new Rect(px + 34f, by + 28f, colW, 14f), P.health / PlayerController.MaxHealth, new Color(0.9f, 0.2f, 0.22f));
                 Lbl(new Rect(px + 34f + colW + 16f, by + 10f, colW, 18f),
-                    Loc.F("Faim : {0} / {1}", new object[] { Mathf.CeilToInt(P.food), 20 }),
+                    Loc.F("Faim : {0} / {1}", new object[] { Mathf.CeilToInt(P.food), PlayerController.MaxFood }),
                     tiny, new Color(1f, 0.8f, 0.5f));
-                Ui.Bar(new Rect(px + 34f + colW + 16f, by + 28f, colW, 14f), P.food / 20f, new Color(0.9f, 0.6f, 0.2f));
+                Ui.Bar(new Rect(px + 34f + colW + 16f, by + 28f, colW, 14f), P.food / PlayerController.MaxFood, new Color(0.9f, 0.6f, 0.2f));
             }
             float ly = by + 58f, ry = ly;
             KeyHint(px + 34f, ref ly, colW, "Clic gauche", "prendre / poser");
@@ -1045,7 +1045,7 @@ namespace RalnoLin
 
             // Avancement de la cuisson en cours (6 secondes).
             Rect progress = new Rect(px + 190f, py + 133f, 120f, 22f);
-            Ui.Bar(progress, Mathf.Clamp01(furn.progress / 6f), new Color(0.45f, 0.85f, 0.4f));
+            Ui.Bar(progress, Mathf.Clamp01(furn.progress / FurnaceStore.SmeltTime), new Color(0.45f, 0.85f, 0.4f));
             Text(new Rect(progress.xMax + 2f, progress.y - 8f, 40f, 36f), "→", title, Color.white);
 
             Smelting.Smelt sm;
