@@ -29,7 +29,7 @@ namespace RalnoLin
         Recipe hoverRec;         // recette survolée pendant cette image
         float craftFlash;        // durée restante de l'animation de fabrication
         readonly List<Recipe> view = new List<Recipe>();
-        public int qaHoverSlot = -1; // survol imposé par la Quick Action 3
+        public int qaHoverSlot = -1; // survol imposé par --qa-hover
 
         ItemStack hover;         // objet survolé pendant cette image, pour l'infobulle
 
