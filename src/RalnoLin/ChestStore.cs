@@ -20,7 +20,7 @@ namespace RalnoLin
         public Func<Vector3Int, bool> IsChest;    // le bloc de cette case est-il encore un coffre ?
 
         // Une case : son tableau (27, ou 54 partagé avec le coffre voisin) et où commence sa moitié.
-        class Box { public ItemStack[] a; public int off; }
+        class Box { public ItemStack[] slots; public int off; }
 
         readonly string path;
         readonly int seed;
@@ -42,7 +42,7 @@ namespace RalnoLin
                         {
                             var a = new ItemStack[Size];
                             if (c.slots != null) Array.Copy(c.slots, a, Mathf.Min(Size, c.slots.Length));
-                            map[new Vector3Int(c.x, c.y, c.z)] = new Box { a = a };
+                            map[new Vector3Int(c.x, c.y, c.z)] = new Box { slots = a };
                         }
                 }
             }
@@ -55,23 +55,23 @@ namespace RalnoLin
         }
 
         /// <summary>Un coffre posé par le joueur : vide, sans butin.</summary>
-        public void Place(Vector3Int cell) { map[cell] = new Box { a = new ItemStack[Size] }; }
+        public void Place(Vector3Int cell) { map[cell] = new Box { slots = new ItemStack[Size] }; }
 
         // La case, créée au premier regard : remplie par la table de butin si la génération l'a posée.
         Box Get(Vector3Int c)
         {
             Box b;
             if (map.TryGetValue(c, out b)) return b;
-            map[c] = b = new Box { a = new ItemStack[Size] };
+            map[c] = b = new Box { slots = new ItemStack[Size] };
             string table = WorldGen.ChestTable(c);
-            if (table != null) Loot.Fill(b.a, table, new System.Random(seed ^ c.x * 73856093 ^ c.y * 19349663 ^ c.z * 83492791));
+            if (table != null) Loot.Fill(b.slots, table, new System.Random(seed ^ c.x * 73856093 ^ c.y * 19349663 ^ c.z * 83492791));
             return b;
         }
 
         static ItemStack[] Half(Box b)
         {
             var h = new ItemStack[Size];
-            Array.Copy(b.a, b.off, h, 0, Size);
+            Array.Copy(b.slots, b.off, h, 0, Size);
             return h;
         }
 
@@ -80,7 +80,7 @@ namespace RalnoLin
             foreach (Vector3Int s in Sides)
             {
                 n = c + s;
-                if (map.TryGetValue(n, out nb) && nb != b && nb.a == b.a) return true;
+                if (map.TryGetValue(n, out nb) && nb != b && nb.slots == b.slots) return true;
             }
             n = c; nb = null;
             return false;
@@ -89,12 +89,12 @@ namespace RalnoLin
         // Un double coffre dont le voisin n'est plus un coffre (ou a été reposé) : chacun reprend sa moitié.
         void Settle(Vector3Int c, Box b)
         {
-            if (b.a.Length <= Size) return;
+            if (b.slots.Length <= Size) return;
             Vector3Int n; Box nb;
             bool found = Partner(c, b, out n, out nb);
             if (found && (IsChest == null || IsChest(n))) return;
-            if (found) { nb.a = Half(nb); nb.off = 0; }
-            b.a = Half(b); b.off = 0;
+            if (found) { nb.slots = Half(nb); nb.off = 0; }
+            b.slots = Half(b); b.off = 0;
         }
 
         /// <summary>Les cases du coffre de cette case : 27, ou 54 pour un double coffre.</summary>
@@ -102,25 +102,25 @@ namespace RalnoLin
         {
             Box b = Get(cell);
             Settle(cell, b);
-            if (b.a.Length > Size || IsChest == null) return b.a;
+            if (b.slots.Length > Size || IsChest == null) return b.slots;
             foreach (Vector3Int s in Sides)
             {
                 Vector3Int n = cell + s;
                 if (!IsChest(n)) continue;
                 Box nb = Get(n);
                 Settle(n, nb);
-                if (nb.a.Length > Size) continue;
+                if (nb.slots.Length > Size) continue;
                 // La moitié de la case la plus à l'ouest (puis au nord) vient en premier.
                 bool first = cell.x < n.x || (cell.x == n.x && cell.z < n.z);
                 var a = new ItemStack[Size * 2];
-                Array.Copy(b.a, 0, a, first ? 0 : Size, Size);
-                Array.Copy(nb.a, 0, a, first ? Size : 0, Size);
-                b.a = nb.a = a;
+                Array.Copy(b.slots, 0, a, first ? 0 : Size, Size);
+                Array.Copy(nb.slots, 0, a, first ? Size : 0, Size);
+                b.slots = nb.slots = a;
                 b.off = first ? 0 : Size;
                 nb.off = first ? Size : 0;
                 return a;
             }
-            return b.a;
+            return b.slots;
         }
 
         static bool IsEmpty(ItemStack[] a)
