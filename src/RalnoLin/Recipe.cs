@@ -2,13 +2,13 @@ using UnityEngine;
 
 namespace RalnoLin
 {
-    /// <summary>Recipes (shapeless counts) for the 2x2 inventory grid, the 3x3 workbench grid and smelting.</summary>
+    /// <summary>A recipe (shapeless counts): by hand, at the workbench or in the furnace.</summary>
     public class Recipe
     {
         public ItemId result;
         public int count;
         public ItemId[] ing;   // input item ids
         public int[] n;        // needed count of each (parallel array)
-        public Station station;   // which craft grid/furnace this needs (Inventory = the 2x2 player grid)
+        public Station station;   // where it is made (None = by hand, Table = workbench, Furnace)
     }
 }
