@@ -318,8 +318,7 @@ namespace RalnoLin
                 {
                     if (mode == Mode.Furnace && shift && down) { InventoryToFurnace(ref Inv.slots[i]); return; }
                     if (mode == Mode.Chest && shift && down) { QuickMove(ref Inv.slots[i], true); return; }
-                    ref ItemStack st = ref Inv.slots[i];
-                    Click(ref st, down ? 0 : 1);
+                    Click(ref Inv.slots[i], down ? 0 : 1);
                     return;
                 }
 
