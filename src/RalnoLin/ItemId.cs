@@ -180,7 +180,6 @@ namespace RalnoLin
         Boat = 166,
         Minecart = 167,
         // Seconds noms (mêmes valeurs)
-        Air = None,
         WheatSeeds = Seeds,
         BucketWater = WaterBucket,
         BucketLava = LavaBucket,

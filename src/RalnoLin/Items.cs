@@ -264,7 +264,7 @@ namespace RalnoLin
             return Loc.T(st == Station.Table ? "Établi" : st == Station.Furnace ? "Four" : "Sans établi");
         }
 
-        /// <summary>L'objet qui pose ce bloc (toutes ses formes), ItemId.Air s'il n'y en a pas.</summary>
+        /// <summary>L'objet qui pose ce bloc (toutes ses formes), ItemId.None s'il n'y en a pas.</summary>
         public static ItemId FromBlock(B b)
         {
             if (Blocks.IsSlabTop(b)) b = Blocks.Slab(Blocks.ShapeMat(b));
@@ -365,7 +365,7 @@ namespace RalnoLin
                 case B.Ice: case B.Glass: return;
             }
             ItemId id = FromBlock(b);
-            if (id != ItemId.Air) Add(into, id);
+            if (id != ItemId.None) Add(into, id);
         }
     }
 }

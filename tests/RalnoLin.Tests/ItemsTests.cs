@@ -74,7 +74,7 @@ public class ItemsTests
             if (it.isBlock) Assert.Equal(id, Items.FromBlock(it.block));
         }
         Assert.Null(Items.Info((ItemId)200));
-        Assert.Equal(ItemId.Air, Items.FromBlock(B.Bedrock));
+        Assert.Equal(ItemId.None, Items.FromBlock(B.Bedrock));
         foreach (Recipe r in Items.Recipes)
         {
             Assert.NotNull(Items.Info(r.result));

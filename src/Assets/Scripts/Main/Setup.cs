@@ -281,7 +281,7 @@ namespace RalnoLin
                 desc = Loc.BlockNote(b, desc);
                 string body = desc + "\n\n" + BlockFacts(b);
                 ItemId asItem = Items.FromBlock(b);
-                if (asItem != ItemId.Air) body += MadeWith(asItem) + UsedIn(asItem);
+                if (asItem != ItemId.None) body += MadeWith(asItem) + UsedIn(asItem);
                 Add("Blocs", Blocks.Name(b), body, tile);
             }
 
