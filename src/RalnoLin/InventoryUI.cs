@@ -29,7 +29,7 @@ namespace RalnoLin
         Recipe hoverRec;         // recette survolée pendant cette image
         float craftFlash;        // durée restante de l'animation de fabrication
         readonly List<Recipe> view = new List<Recipe>();
-        public int qaHoverSlot = -1; // survol imposé par la Quick Action 3
+        public int qaHoverSlot = -1; // survol imposé par --qa-hover
 
         ItemStack hover;         // objet survolé pendant cette image, pour l'infobulle
 
@@ -204,7 +204,7 @@ namespace RalnoLin
             return new Rect(rx + i * (w + 5f), py + 98f, w, 28f);
         }
 
-        Rect TileRect(int k) => new Rect(rx + (k % 6) * 64f, py + 138f + (k / 6) * 64f, Tile, Tile);
+        Rect TileRect(int k) => new Rect(rx + (k % Cols) * 64f, py + 138f + (k / Cols) * 64f, Tile, Tile);
         Rect BarRect() => new Rect(rx + RecW - 9f, py + 138f, 9f, VisRows * 64f - 6f);
 
         Rect DetailRect() => new Rect(rx, py + 138f + VisRows * 64f + 6f, RecW, 192f);
@@ -316,10 +316,9 @@ namespace RalnoLin
             for (int i = 0; i < 36; i++)
                 if (SlotRect(i).Contains(m))
                 {
-                    if (mode == Mode.Furnace && shift && down) { InventoryToFurnace(ref Inv.s[i]); return; }
-                    if (mode == Mode.Chest && shift && down) { QuickMove(ref Inv.s[i], true); return; }
-                    ref ItemStack st = ref Inv.s[i];
-                    Click(ref st, down ? 0 : 1);
+                    if (mode == Mode.Furnace && shift && down) { InventoryToFurnace(ref Inv.slots[i]); return; }
+                    if (mode == Mode.Chest && shift && down) { QuickMove(ref Inv.slots[i], true); return; }
+                    Click(ref Inv.slots[i], down ? 0 : 1);
                     return;
                 }
 
@@ -641,7 +640,7 @@ namespace RalnoLin
 
         // Slot d'inventaire : cadre (sélectionné / survolé), objet, et l'objet survolé
         // est retenu pour l'infobulle.
-        void Slot_(Rect r, ItemStack st, bool selectedSlot, Vector2 m, Texture2D atlas)
+        void DrawSlot(Rect r, ItemStack st, bool selectedSlot, Vector2 m, Texture2D atlas)
         {
             bool over = r.Contains(m);
             Ui.Box(r, selectedSlot ? Ui.slotSel : over ? Ui.slotHover : Ui.slot);
@@ -772,7 +771,7 @@ namespace RalnoLin
             }
 
             for (int i = 0; i < 36; i++)
-                Slot_(SlotRect(i), Inv.s[i], i == P.slot && i < 9, m, atlas);
+                DrawSlot(SlotRect(i), Inv.slots[i], i == P.slot && i < 9, m, atlas);
 
             // Bandeau d'état sous la barre d'objets : santé, faim et rappel des commandes.
             float by = hy + Slot + 26f;
@@ -781,13 +780,13 @@ namespace RalnoLin
             if (g.survival)
             {
                 Lbl(new Rect(px + 34f, by + 10f, colW, 18f),
-                    Loc.F("Santé : {0} / {1}", new object[] { Mathf.CeilToInt(P.health), 20 }),
+                    Loc.F("Santé : {0} / {1}", new object[] { Mathf.CeilToInt(P.health), PlayerController.MaxHealth }),
                     tiny, new Color(1f, 0.6f, 0.6f));
-                Ui.Bar(new Rect(px + 34f, by + 28f, colW, 14f), P.health / 20f, new Color(0.9f, 0.2f, 0.22f));
+                Ui.Bar(new Rect(px + 34f, by + 28f, colW, 14f), P.health / PlayerController.MaxHealth, new Color(0.9f, 0.2f, 0.22f));
                 Lbl(new Rect(px + 34f + colW + 16f, by + 10f, colW, 18f),
-                    Loc.F("Faim : {0} / {1}", new object[] { Mathf.CeilToInt(P.food), 20 }),
+                    Loc.F("Faim : {0} / {1}", new object[] { Mathf.CeilToInt(P.food), PlayerController.MaxFood }),
                     tiny, new Color(1f, 0.8f, 0.5f));
-                Ui.Bar(new Rect(px + 34f + colW + 16f, by + 28f, colW, 14f), P.food / 20f, new Color(0.9f, 0.6f, 0.2f));
+                Ui.Bar(new Rect(px + 34f + colW + 16f, by + 28f, colW, 14f), P.food / PlayerController.MaxFood, new Color(0.9f, 0.6f, 0.2f));
             }
             float ly = by + 58f, ry = ly;
             KeyHint(px + 34f, ref ly, colW, "Clic gauche", "prendre / poser");
@@ -932,10 +931,10 @@ namespace RalnoLin
             Text(new Rect(gx, py + 22f, 300f, 34f), chest.Length > 27 ? "Double coffre" : "Coffre", title, Color.white);
             Ui.Button(TakeAllRect(), "Tout prendre", true, 16, true);
             for (int k = 0; k < chest.Length; k++)
-                Slot_(ChestRect(k), chest[k], false, m, atlas);
+                DrawSlot(ChestRect(k), chest[k], false, m, atlas);
             Lbl(new Rect(gx, iy0 - 30f, 300f, 24f), "Inventaire", tiny, Ui.Muted);
             for (int i = 0; i < 36; i++)
-                Slot_(SlotRect(i), Inv.s[i], i == P.slot && i < 9, m, atlas);
+                DrawSlot(SlotRect(i), Inv.slots[i], i == P.slot && i < 9, m, atlas);
             Lbl(new Rect(gx, py + ph - 34f, pw - 60f, 24f),
                 "Clic : prendre / poser   Maj + clic : transférer   E / Échap : fermer", tiny, Ui.Muted);
         }
@@ -1020,10 +1019,10 @@ namespace RalnoLin
             Rect inRect = FurnaceRect(0);
             Rect fuelRect = FurnaceRect(1);
             Rect outRect = FurnaceRect(2);
-            Slot_(inRect, furn.input, false, m, atlas);
-            Slot_(fuelRect, furn.fuel, false, m, atlas);
+            DrawSlot(inRect, furn.input, false, m, atlas);
+            DrawSlot(fuelRect, furn.fuel, false, m, atlas);
             Ui.Box(new Rect(outRect.x - 4f, outRect.y - 4f, outRect.width + 8f, outRect.height + 8f), Ui.card);
-            Slot_(outRect, furn.output, false, m, atlas);
+            DrawSlot(outRect, furn.output, false, m, atlas);
             Lbl(new Rect(inRect.x - 4f, inRect.y - 22f, 160f, 20f), "À cuire", tiny, Ui.Muted);
             Lbl(new Rect(fuelRect.x - 4f, fuelRect.yMax + 4f, 160f, 20f), "Combustible", tiny, Ui.Muted);
             Lbl(new Rect(outRect.x - 4f, outRect.y - 26f, 120f, 20f), "Résultat", tiny, Ui.Muted);
@@ -1045,7 +1044,7 @@ namespace RalnoLin
 
             // Avancement de la cuisson en cours (6 secondes).
             Rect progress = new Rect(px + 190f, py + 133f, 120f, 22f);
-            Ui.Bar(progress, Mathf.Clamp01(furn.progress / 6f), new Color(0.45f, 0.85f, 0.4f));
+            Ui.Bar(progress, Mathf.Clamp01(furn.progress / FurnaceStore.SmeltTime), new Color(0.45f, 0.85f, 0.4f));
             Text(new Rect(progress.xMax + 2f, progress.y - 8f, 40f, 36f), "→", title, Color.white);
 
             Smelting.Smelt sm;
@@ -1060,7 +1059,7 @@ namespace RalnoLin
 
             Lbl(new Rect(gx, iy0 - 30f, 300f, 24f), "Inventaire", tiny, Ui.Muted);
             for (int i = 0; i < 36; i++)
-                Slot_(SlotRect(i), Inv.s[i], i == P.slot && i < 9, m, atlas);
+                DrawSlot(SlotRect(i), Inv.slots[i], i == P.slot && i < 9, m, atlas);
             Lbl(new Rect(gx, py + ph - 34f, pw - 60f, 24f),
                 "Clic : prendre / poser   Maj + clic : transférer   E / Échap : fermer", tiny, Ui.Muted);
         }
