@@ -208,56 +208,56 @@ namespace RalnoLin
 
         // ---- Formes : dalles / dalles hautes / escaliers, 8 matériaux ----
         public static bool IsSlab(B b) { return b >= B.SlabPlanks && b <= B.SlabRoofSlate; }
-        public static bool IsSlabTop(B b) { return b >= B.TopSlabPlanks && b <= B.TopRoofSlate; }
+        public static bool IsSlabTop(B b) { return b >= B.TopSlabPlanks && b <= B.TopSlabRoofSlate; }
         public static bool IsAnySlab(B b) { return IsSlab(b) || IsSlabTop(b); }
-        public static bool IsStairs(B b) { return b >= B.StairsPlanks && b <= B.StairsRoofSlate; }
+        public static bool IsStairs(B b) { return b >= B.StairsPlanks0 && b <= B.StairsRoofSlate3; }
 
         // ---- Portes : moitié basse/haute × (ouverte/fermée) × 4 côtés,
         //      + variante miroir (gauche/droite s'inversent) ----
         public static bool IsDoor(B b)
         {
-            return (b >= B.DoorClosed0 && b <= B.DoorOpen3) || (b >= B.DoorMirClosed0 && b <= B.DoorMirOpen3);
+            return (b >= B.DoorClosed0L && b <= B.DoorOpen3U) || (b >= B.DoorMirClosed0L && b <= B.DoorMirOpen3U);
         }
-        public static bool DoorMirror(B b) { return b >= B.DoorMirClosed0 && b <= B.DoorMirOpen3; }
-        static int DoorIndex(B b) { return DoorMirror(b) ? b - B.DoorMirClosed0 : b - B.DoorClosed0; }
+        public static bool DoorMirror(B b) { return b >= B.DoorMirClosed0L && b <= B.DoorMirOpen3U; }
+        static int DoorIndex(B b) { return DoorMirror(b) ? b - B.DoorMirClosed0L : b - B.DoorClosed0L; }
 
         // ---- Clôtures & murets : poteau façonné (2 et 5 matériaux) ----
         public static bool IsFence(B b) { return b == B.FenceWood || b == B.FenceDark; }
         public static bool IsWall(B b) { return b >= B.WallCobble && b <= B.WallSandstone; }
 
         // ---- Trappes : 2×2 états (bas/haut × fermée/ouverte) × 4 côtés, 2 matériaux ----
-        public static bool IsTrap(B b) { return b >= B.TrapWood && b <= B.TrapDarkOpenN3; }
+        public static bool IsTrap(B b) { return b >= B.TrapWoodClosed0 && b <= B.TrapDarkOpenN3; }
 
-        public static bool IsShaped(B b) { return b >= B.SlabPlanks && b <= B.DoorMirOpen3; }
-        public static bool IsShaped(byte b) { return b >= (byte)B.SlabPlanks && b <= (byte)B.DoorMirOpen3; }
-        public static B Slab(int mat) { return (B)(B.SlabPlanks + mat); }
-        public static B SlabTop(int mat) { return (B)(B.TopSlabPlanks + mat); }
-        public static B Stairs(int mat, int side) { return (B)(B.StairsPlanks + mat * 4 + (side & 3)); }
+        public static bool IsShaped(B b) { return b >= B.SlabPlanks && b <= B.DoorMirOpen3U; }
+        public static bool IsShaped(byte b) { return b >= (byte)B.SlabPlanks && b <= (byte)B.DoorMirOpen3U; }
+        public static B Slab(int mat) { return B.SlabPlanks + mat; }
+        public static B SlabTop(int mat) { return B.TopSlabPlanks + mat; }
+        public static B Stairs(int mat, int side) { return B.StairsPlanks0 + mat * 4 + (side & 3); }
         public static B Door(int side, bool open, bool upper, bool mirror = false)
         {
-            B first = mirror ? B.DoorMirClosed0 : B.DoorClosed0;
-            return (B)((int)first + ((side & 3) * 2 + (open ? 1 : 0)) * 2 + (upper ? 1 : 0));
+            B first = mirror ? B.DoorMirClosed0L : B.DoorClosed0L;
+            return first + ((side & 3) * 2 + (open ? 1 : 0)) * 2 + (upper ? 1 : 0);
         }
         public static B Trap(int mat, bool top, bool open, int side)
         {
-            return (B)((int)B.TrapWood + ((mat * 2 + (top ? 1 : 0)) * 2 + (open ? 1 : 0)) * 4 + (side & 3));
+            return B.TrapWoodClosed0 + ((mat * 2 + (top ? 1 : 0)) * 2 + (open ? 1 : 0)) * 4 + (side & 3);
         }
 
         public static int ShapeMat(B b)
         {
             if (IsSlab(b)) return b - B.SlabPlanks;
             if (IsSlabTop(b)) return b - B.TopSlabPlanks;
-            if (IsStairs(b)) return (b - B.StairsPlanks) / 4;
+            if (IsStairs(b)) return (b - B.StairsPlanks0) / 4;
             return 0;
         }
-        public static int StairsSide(B b) { return (b - B.StairsPlanks) % 4; }
+        public static int StairsSide(B b) { return (b - B.StairsPlanks0) % 4; }
         public static int DoorSide(B b) { return DoorIndex(b) / 4; }
         public static bool DoorOpen(B b) { return (DoorIndex(b)) / 2 % 2 == 1; }
         public static bool DoorUpper(B b) { return DoorIndex(b) % 2 == 1; }
-        public static int TrapSide(B b) { return (b - B.TrapWood) % 4; }
-        public static bool TrapOpen(B b) { return (b - B.TrapWood) / 4 % 2 == 1; }
-        public static bool TrapTop(B b) { return (b - B.TrapWood) / 8 % 2 == 1; }
-        public static int TrapMat(B b) { return (b - B.TrapWood) / 16; }
+        public static int TrapSide(B b) { return (b - B.TrapWoodClosed0) % 4; }
+        public static bool TrapOpen(B b) { return (b - B.TrapWoodClosed0) / 4 % 2 == 1; }
+        public static bool TrapTop(B b) { return (b - B.TrapWoodClosed0) / 8 % 2 == 1; }
+        public static int TrapMat(B b) { return (b - B.TrapWoodClosed0) / 16; }
 
         // Base pleine d'une forme (pour les tuiles d'atlas).
         public static B Base(B b)

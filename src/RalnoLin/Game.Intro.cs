@@ -32,7 +32,7 @@ public partial class Game
             P(cx + dx, y - 1, cz + dz, circ && dx * dx + dz * dz <= 14 ? B.SmoothStone : B.Gravel);
             P(cx + dx, y, cz + dz, B.Air);
         }
-        P(cx, y, cz, B.WallTorch);
+        P(cx, y, cz, B.Torch);
         IntroHouse(P, cx + 8, cz - 12, 7, 6, B.RoofRed, 3);
         IntroHouse(P, cx - 15, cz + 4, 6, 7, B.RoofSlate, 1);
         IntroHouse(P, cx + 5, cz + 7, 7, 5, B.RoofRed, 2);
@@ -40,20 +40,20 @@ public partial class Game
         int[][] lamps = { new[] { 6, 6 }, new[] { -6, 6 }, new[] { 6, -6 }, new[] { -6, -6 }, new[] { 14, 2 }, new[] { -14, -2 }, new[] { 2, 14 }, new[] { -2, -14 } };
         foreach (var L in lamps)
         {
-            P(cx + L[0], y, cz + L[1], B.GreenHedge);
-            P(cx + L[0], y + 1, cz + L[1], B.GreenHedge);
-            P(cx + L[0], y + 2, cz + L[1], B.Lantern);
+            P(cx + L[0], y, cz + L[1], B.Leaves);
+            P(cx + L[0], y + 1, cz + L[1], B.Leaves);
+            P(cx + L[0], y + 2, cz + L[1], B.Lamp);
         }
         for (int dz = -12; dz <= 12; dz += 4)
-        { P(cx + 15, y, cz + dz, B.Fence); P(cx + 15, y + 1, cz + dz, B.Fence); P(cx + 15, y + 2, cz + dz, B.Torch); }
+        { P(cx + 15, y, cz + dz, B.FenceWood); P(cx + 15, y + 1, cz + dz, B.FenceWood); P(cx + 15, y + 2, cz + dz, B.Torch); }
         for (int dz = -10; dz <= 10; dz += 5)
-        { P(cx + 26, y, cz + dz, B.Fence); P(cx + 26, y + 1, cz + dz, B.Fence); P(cx + 26, y + 2, cz + dz, B.Torch); }
+        { P(cx + 26, y, cz + dz, B.FenceWood); P(cx + 26, y + 1, cz + dz, B.FenceWood); P(cx + 26, y + 2, cz + dz, B.Torch); }
         int[][] trees = { new[] { -22, -4 }, new[] { -21, 14 }, new[] { 20, 18 }, new[] { -8, 22 }, new[] { 11, -22 }, new[] { -20, -20 }, new[] { 21, -14 } };
         foreach (var t in trees)
         {
             int tx = cx + t[0], tz = cz + t[1];
             int th = 4 + (int)(WorldGen.Rand(tx, 1, tz, 92) * 2f);
-            for (int k = 0; k < th; k++) P(tx, y + k, tz, B.Wood);
+            for (int k = 0; k < th; k++) P(tx, y + k, tz, B.Log);
             for (int k = th - 2; k <= th + 1; k++)
                 for (int a = -2; a <= 2; a++)
                     for (int b = -2; b <= 2; b++)
@@ -94,7 +94,7 @@ public partial class Game
                     }
                     else P(x0 + x, y + k, z0 + z, B.Air);
                 }
-                P(x0 + x, y - 1, z0 + z, B.Foundation);
+                P(x0 + x, y - 1, z0 + z, B.Cobble);
             }
         // door on the chosen wall
         int dx = doorSide == 3 ? 0 : doorSide == 1 ? w - 1 : w / 2;
@@ -111,9 +111,9 @@ public partial class Game
                     P(x0 + x, y + 3 + k, z0 + z, roof);
                 }
         // interior
-        P(x0 + 1, y, z0 + 1, B.Bench);
-        P(x0 + w - 2, y, z0 + d - 2, B.Bench);
-        P(x0 + w / 2, y + 2, z0 + d / 2, B.Lantern);
+        P(x0 + 1, y, z0 + 1, B.SlabPlanks);
+        P(x0 + w - 2, y, z0 + d - 2, B.SlabPlanks);
+        P(x0 + w / 2, y + 2, z0 + d / 2, B.Lamp);
     }
 
     void SpawnIntroZombies()

@@ -230,8 +230,8 @@ public partial class Game : MonoBehaviour {
             // --- clôtures + pierre + trappes fermée/ouverte/haute
             // + marches + dalle haute / dalle basse ---
             for (int i = 0; i < 4; i++)
-                world.PutQuiet(ox + i, oy, oz + 6, B.FenceFirst, out _);
-            world.PutQuiet(ox + 3, oy, oz + 5, B.FenceFirst, out _);
+                world.PutQuiet(ox + i, oy, oz + 6, B.FenceWood, out _);
+            world.PutQuiet(ox + 3, oy, oz + 5, B.FenceWood, out _);
             for (int i = 0; i < 5; i++)
                 world.PutQuiet(ox + 5 + i, oy, oz + 6, (B)(143 + i), out _);
             world.PutQuiet(ox + 10, oy, oz + 6, B.Stone, out _);

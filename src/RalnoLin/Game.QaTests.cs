@@ -330,7 +330,7 @@ namespace RalnoLin
             var counts = world.CountBlocks();
             if (qaBench > 0) Debug.Log("QA BENCH " + mobs.BenchReport());
             Debug.Log($"QA shot {qaShot} chunks={world.ChunkCount} fps={fps:0} " +
-                      $"coal={counts[(int)B.Coal]} iron={counts[(int)B.Iron]} gold={counts[(int)B.Gold]} diamond={counts[(int)B.Diamond]} " +
+                      $"coal={counts[(int)B.Coal]} iron={counts[(int)B.IronOre]} gold={counts[(int)B.GoldOre]} diamond={counts[(int)B.DiamondOre]} " +
                       $"cactus={counts[(int)B.Cactus]} ice={counts[(int)B.Ice]} lava={counts[(int)B.Lava]} torch={counts[(int)B.Torch]} chest={counts[(int)B.Chest]}");
             yield return new WaitForSecondsRealtime(1.5f);
             Application.Quit();

@@ -79,10 +79,10 @@ namespace RalnoLin
                 Block(ItemId.SlabPlanks + m, Blocks.Slab(m), 1);
                 Block(ItemId.StairsPlanks + m, Blocks.Stairs(m, 0), 2);
             }
-            Block(ItemId.Door, B.DoorFirst, 3, true);
+            Block(ItemId.Door, B.DoorClosed0L, 3, true);
             Block(ItemId.FencePlanks, B.FenceWood, 3);
             Block(ItemId.FenceDark, B.FenceDark, 3);
-            for (int m = 0; m < Blocks.WallBase.Length; m++) Block(ItemId.WallCobble + m, B.WallFirst + m, 3);
+            for (int m = 0; m < Blocks.WallBase.Length; m++) Block(ItemId.WallCobble + m, B.WallCobble + m, 3);
             Block(ItemId.TrapPlanks, Blocks.Trap(0, false, false, 0), 0, true);
             Block(ItemId.TrapDark, Blocks.Trap(1, false, false, 0), 0, true);
         }
@@ -269,7 +269,7 @@ namespace RalnoLin
         {
             if (Blocks.IsSlabTop(b)) b = Blocks.Slab(Blocks.ShapeMat(b));
             else if (Blocks.IsStairs(b)) b = Blocks.Stairs(Blocks.ShapeMat(b), 0);
-            else if (Blocks.IsDoor(b)) b = B.DoorFirst;
+            else if (Blocks.IsDoor(b)) b = B.DoorClosed0L;
             else if (Blocks.IsTrap(b)) b = Blocks.Trap(Blocks.TrapMat(b), false, false, 0);
             else if (Blocks.IsRail(b)) b = B.Rail0;
             return byBlock[(int)b];

@@ -218,7 +218,7 @@ namespace RalnoLin
                     int x = v.cx + dx, z = v.cz + dz;
                     bool rim = Math.Max(Math.Abs(dx), Math.Abs(dz)) == 2;
                     for (int k = y - 4; k <= y + 3; k++)
-                        WorldGen.Put(c, x, k, z, rim ? (k <= y + 1 ? stone : Math.Abs(dx) == 2 && Math.Abs(dz) == 2 ? B.Fence : B.Air)
+                        WorldGen.Put(c, x, k, z, rim ? (k <= y + 1 ? stone : Math.Abs(dx) == 2 && Math.Abs(dz) == 2 ? B.FenceWood : B.Air)
                                                      : k == y - 4 ? stone : k <= y ? B.Water : B.Air);
                     if (!v.abandoned || WorldGen.Rand(x, y, z, 504) < 0.6f)
                         WorldGen.Put(c, x, y + 4, z, Blocks.Slab(v.biome == 1 ? 3 : 0));
@@ -245,7 +245,7 @@ namespace RalnoLin
         // Poteau de clôture surmonté d'une torche.
         static void Post(Chunk c, int x, int y, int z)
         {
-            WorldGen.Put(c, x, y, z, B.Fence);
+            WorldGen.Put(c, x, y, z, B.FenceWood);
             WorldGen.Put(c, x, y + 1, z, B.Torch);
         }
 
@@ -334,7 +334,7 @@ namespace RalnoLin
                                   : gate == 1 ? x == fx + 9 && z == fz + 3 : x == fx - 1 && z == fz + 3;
                         if (open) continue;
                         if (corner && !v.abandoned) Post(c, x, y + 1, z);
-                        else WorldGen.Put(c, x, y + 1, z, B.Fence);
+                        else WorldGen.Put(c, x, y + 1, z, B.FenceWood);
                         continue;
                     }
                     if (z == fz + 3) { WorldGen.Put(c, x, y, z, B.Water); continue; }

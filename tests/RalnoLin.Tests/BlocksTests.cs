@@ -53,7 +53,7 @@ namespace RalnoLin.Tests
             // Le banc d'essai des formes pose (B)(143 + i) : les cinq murets.
             for (int i = 0; i < 5; i++) Assert.True(Blocks.IsWall((B)(143 + i)));
             // Chaque code de la plage des formes en est une (sinon Tile boucle sans fin).
-            for (int b = (int)B.SlabPlanks; b <= (int)B.DoorMirOpen3; b++)
+            for (int b = (int)B.SlabPlanks; b <= (int)B.DoorMirOpen3U; b++)
                 Assert.NotEqual("", Blocks.Name((B)b));
         }
     }

@@ -735,8 +735,8 @@ namespace RalnoLin
         public bool HutOpen { get { return hutSel != null; } }
         public List<Building> Buildings { get { return d.buildings; } }
 
-        public static int KindOf(B b) { return (byte)b - (byte)B.WoodHut; }
-        public static B BlockOf(int kind) { return (B)((byte)B.WoodHut + kind); }
+        public static int KindOf(B b) { return (byte)b - (byte)B.HutLumber; }
+        public static B BlockOf(int kind) { return (B)((byte)B.HutLumber + kind); }
 
         public static readonly string[] JobNames = { "Bûcheron", "Fermier", "Mineur", "Boulanger", "Garde" };
 
