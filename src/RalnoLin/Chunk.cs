@@ -5,7 +5,7 @@ namespace RalnoLin
     public class Chunk
     {
         public readonly int cx, cz;
-        public readonly byte[] data = new byte[16 * 16 * 96];
+        public readonly byte[] data = new byte[16 * 16 * VoxelWorld.H];
         public int maxY;
         public bool modified, meshed;
 
@@ -44,7 +44,7 @@ namespace RalnoLin
         public void ComputeMaxY()
         {
             int S = 16;
-            for (int y = 95; y >= 0; y--)
+            for (int y = VoxelWorld.H - 1; y >= 0; y--)
             {
                 int start = y * S * S;
                 for (int i = 0; i < S * S; i++) if (data[start + i] != 0) { maxY = y; return; }

@@ -207,7 +207,7 @@ namespace RalnoLin
                     int t = dist <= v.r ? y : Mathf.RoundToInt(y + (h - y) * (dist - v.r) / 6f);
                     for (int k = Math.Max(1, Math.Min(h + 1, t - 3)); k < t; k++) c.data[WorldGen.Idx(lx, k, lz)] = (byte)under;
                     c.data[WorldGen.Idx(lx, t, lz)] = (byte)ground;
-                    for (int k = t + 1; k < WorldGen.Top && k <= t + 24; k++)
+                    for (int k = t + 1; k < VoxelWorld.H && k <= t + 24; k++)
                         c.data[WorldGen.Idx(lx, k, lz)] = (byte)(k <= WorldGen.SeaLevel && h < WorldGen.SeaLevel ? B.Water : B.Air);
                     if (dist <= 4.5f) c.data[WorldGen.Idx(lx, y, lz)] = (byte)B.Gravel;      // la place du puits
                 }

@@ -16,7 +16,7 @@ namespace RalnoLin
     // partagé modifiable : un client multijoueur refait lui-même les tronçons non modifiés.
     public static class WorldGen
     {
-        public const int SeaLevel = 26, Top = 96;
+        public const int SeaLevel = 26;
         public const int StructGen = 5;        // ruines et cavernes : génération 5 (version 2.4) et suivantes
         public static int Seed;
         public static int Gen = 5;             // génération actuelle
@@ -157,13 +157,13 @@ namespace RalnoLin
         internal static void Put(Chunk c, int x, int y, int z, B b)
         {
             int lx = x - c.cx * 16, lz = z - c.cz * 16;
-            if ((uint)lx < 16 && (uint)lz < 16 && (uint)y < Top) c.data[(y * 16 + lz) * 16 + lx] = (byte)b;
+            if ((uint)lx < 16 && (uint)lz < 16 && (uint)y < VoxelWorld.H) c.data[(y * 16 + lz) * 16 + lx] = (byte)b;
         }
 
         internal static B At(Chunk c, int x, int y, int z)
         {
             int lx = x - c.cx * 16, lz = z - c.cz * 16;
-            if ((uint)lx < 16 && (uint)lz < 16 && (uint)y < Top) return (B)c.data[(y * 16 + lz) * 16 + lx];
+            if ((uint)lx < 16 && (uint)lz < 16 && (uint)y < VoxelWorld.H) return (B)c.data[(y * 16 + lz) * 16 + lx];
             return B.Air;
         }
 
@@ -354,7 +354,7 @@ namespace RalnoLin
                 for (int lx = 0; lx < 16; lx++)
                 {
                     int h = hs[lz * 16 + lx], x = c.cx * 16 + lx, z = c.cz * 16 + lz;
-                    if (h + 4 >= Top || d[Idx(lx, h + 1, lz)] != 0) continue;
+                    if (h + 4 >= VoxelWorld.H || d[Idx(lx, h + 1, lz)] != 0) continue;
                     B ground = (B)d[Idx(lx, h, lz)];
                     float r = Rand(x, 2, z, 7);
                     if (ground == B.Grass)
