@@ -8,7 +8,7 @@ namespace RalnoLin
         public int id, cx, cz, floorY, dir, half, height;
         public bool boss;
         public Vector3Int entrance;
-        public int leftX, leftZ, leftY, rightX, rightZ, rightY, px, pz;
+        public int leftX, leftZ, leftY, rightX, rightZ, rightY, doorX, doorZ;
         public int minX, maxX, minZ, maxZ;
         public readonly Dictionary<long, int> tunnel = new Dictionary<long, int>();
         public readonly List<Vector3Int> chests = new List<Vector3Int>();

@@ -78,7 +78,7 @@ namespace RalnoLin
                     d.tunnel[Key(x, z)] = Math.Max(d.entrance.y - i, d.floorY);
                     Extend(d, x, z);
                 }
-            d.px = ex + fx * (steps + 1); d.pz = ez + fz * (steps + 1);
+            d.doorX = ex + fx * (steps + 1); d.doorZ = ez + fz * (steps + 1);
             d.leftX = ex - px; d.leftZ = ez - pz; d.leftY = WorldGen.Height(d.leftX, d.leftZ) + 3;
             d.rightX = ex + 2 * px; d.rightZ = ez + 2 * pz; d.rightY = WorldGen.Height(d.rightX, d.rightZ) + 3;
             Extend(d, d.leftX, d.leftZ); Extend(d, d.rightX, d.rightZ);
