@@ -59,12 +59,12 @@ namespace RalnoLin
             {
                 int cx = t % 16, cy = t / 16;
                 var preset = pack != null ? pack.tiles[t] : null;
-                int genLast = t <= LastTile ? t : 3;  // tiles added after base generation reuse Stone
+                int genLast = t <= LastTile ? t : Blocks.StoneT;  // tiles added after base generation reuse Stone
                 for (int y = 0; y < T; y++)
                     for (int x = 0; x < T; x++)
                     {
                         Color32 c = preset != null ? preset[y * T + x] : (Color32)Pixel(genLast, x / dup, y / dup);  // texture-pack pixel or generated one
-                        if (preset != null && t == 10) c.a = (byte)(c.a * 0.62f);  // water: opaque-ish pack keeps its transparency
+                        if (preset != null && t == Blocks.WaterT) c.a = (byte)(c.a * 0.62f);  // water: opaque-ish pack keeps its transparency
                         px[(cy * T + y) * S + cx * T + x] = c;
                     }
             }
@@ -100,12 +100,12 @@ namespace RalnoLin
 
         static Color Pixel(int tile, int x, int y)
         {
-            if (tile >= 175 && tile <= LastTile) return Weapon(tile - 175, x, y);  // 175-182
-            if (tile >= 110) return More(tile, x, y);
-            if (tile >= 83) return Farm(tile, x, y);
-            if (tile >= 29 && tile <= 40) return Block2(tile, x, y);
-            if (tile >= 60 && tile <= 65) return Block3(tile, x, y);
-            if (tile == 58) // gravel
+            if (tile >= Blocks.WeaponT0 && tile <= LastTile) return Weapon(tile - Blocks.WeaponT0, x, y);  // 175-182
+            if (tile >= Blocks.PoppyT) return More(tile, x, y);
+            if (tile >= Blocks.FarmTop) return Farm(tile, x, y);
+            if (tile >= Blocks.CactusSide && tile <= Blocks.FurnaceTop) return CactusToFurnace(tile, x, y);
+            if (tile >= Blocks.TorchSide && tile <= Blocks.LavaT) return TorchToLava(tile, x, y);
+            if (tile == Blocks.GravelT) // gravel
             {
                 float n = H(x / 2, y / 2, 70);
                 Color c = n < 0.33f ? new Color(0.46f, 0.45f, 0.44f) : n < 0.66f ? new Color(0.58f, 0.56f, 0.53f) : new Color(0.4f, 0.36f, 0.33f);
@@ -179,7 +179,7 @@ namespace RalnoLin
             return StonePx(x, y);
         }
 
-        static Color Block2(int tile, int x, int y)
+        static Color CactusToFurnace(int tile, int x, int y)
         {
             switch (tile)
             {
@@ -220,17 +220,17 @@ namespace RalnoLin
                 }
                 case 38: // furnace front
                 {
-                    Color c = Pixel(9, x, y);
+                    Color c = Pixel(Blocks.CobbleT, x, y);
                     if (x > 3 && x < 12 && y > 2 && y < 11) c = (y < 6 && x > 5 && x < 10) ? new Color(1f, 0.55f, 0.15f) : new Color(0.08f, 0.08f, 0.09f);
                     return c;
                 }
-                case 39: return Pixel(9, x, y);           // furnace side
-                case 40: return Sh(Pixel(9, x, y), -0.15f); // furnace top
+                case 39: return Pixel(Blocks.CobbleT, x, y);           // furnace side
+                case 40: return Sh(Pixel(Blocks.CobbleT, x, y), -0.15f); // furnace top
                 default: return Color.magenta;
             }
         }
 
-        static Color Block3(int tile, int x, int y)
+        static Color TorchToLava(int tile, int x, int y)
         {
             switch (tile)
             {
@@ -283,14 +283,14 @@ namespace RalnoLin
 
         static Color Farm(int tile, int x, int y)
         {
-            if (tile == 83) // farmland: plowed, moist rows
+            if (tile == Blocks.FarmTop) // farmland: plowed, moist rows
             {
                 Color c = Sh(new Color(0.34f, 0.22f, 0.13f), (H(x, y, 120) - 0.5f) * 0.22f);
                 if (y % 4 == 0) c = Sh(c, -0.3f);
                 else if (y % 4 == 1) c = Sh(c, 0.12f);
                 return c;
             }
-            if (tile < 96) return Crop(tile - 84, x, y);
+            if (tile < 96) return Crop(tile - Blocks.CropBase, x, y);
             return FarmItem(tile, x, y);
         }
 
@@ -563,7 +563,7 @@ namespace RalnoLin
                 }
                 case 140: // mossy cobblestone
                 {
-                    Color c = Pixel(9, x, y);
+                    Color c = Pixel(Blocks.CobbleT, x, y);
                     if (H(x / 2, y / 2, 179) < 0.38f) c = Color.Lerp(c, new Color(0.25f, 0.50f, 0.18f), 0.75f);
                     return c;
                 }
@@ -574,7 +574,7 @@ namespace RalnoLin
                     if (x == 0 || y == 0 || x == 15 || y == 15 || y == 7 || y == 8) c = Sh(c, -0.15f);
                     return c;
                 }
-                case 143: return Sh(Pixel(8, x, y), -0.5f); // dark planks
+                case 143: return Sh(Pixel(Blocks.PlanksT, x, y), -0.5f); // dark planks
                 case 144: case 145: case 146: case 147: case 148: case 149: // terracotta colours
                 {
                     Color[] hue = { new Color(0.93f, 0.9f, 0.85f), new Color(0.72f, 0.22f, 0.16f), new Color(0.20f, 0.32f, 0.72f), new Color(0.26f, 0.5f, 0.2f), new Color(0.92f, 0.73f, 0.2f), new Color(0.12f, 0.12f, 0.15f) };
@@ -608,7 +608,7 @@ namespace RalnoLin
                     if (d < 2.3f) return Sh(new Color(1f, 0.86f, 0.30f), (cx < 0 && cy > 0) ? 0.18f : -0.06f); // bell
                     if (Mathf.Abs(d - 5.3f) < 0.95f) return Sh(new Color(0.9f, 0.7f, 0.2f), (H(x, y, 231) - 0.5f) * 0.12f); // gold ring
                     if (d < 5.3f) return Sh(new Color(0.5f, 0.1f, 0.09f), (H(x, y, 232) - 0.5f) * 0.12f);
-                    return Pixel(152, x, y); // red roof outside
+                    return Pixel(Blocks.RoofRedT, x, y); // red roof outside
                 }
                 case 167: // townhall side - stone wall, blue door
                 {
@@ -639,7 +639,7 @@ namespace RalnoLin
                     int v = tile - 168;
                     if (x <= 1 || x >= 14 || y <= 1 || y >= 14) return Sh(new Color(0.36f, 0.23f, 0.12f), (H(x, y, 240) - 0.5f) * 0.2f);
                     float rx = x - 7.5f, ry = y - 7.5f, r = Mathf.Sqrt(rx * rx + ry * ry);
-                    if (r >= 5.7f) return Sh(Pixel(8, x, y), -0.08f);
+                    if (r >= 5.7f) return Sh(Pixel(Blocks.PlanksT, x, y), -0.08f);
                     if (r > 4.7f) return new Color(0.95f, 0.80f, 0.30f); // gold trim
                     Color c = Sh(new Color[] { new Color(0.30f, 0.52f, 0.24f), new Color(0.92f, 0.78f, 0.25f), new Color(0.38f, 0.45f, 0.62f), new Color(0.86f, 0.52f, 0.22f), new Color(0.72f, 0.22f, 0.20f) }[v], (H(x, y, 250 + v) - 0.5f) * 0.1f);
                     switch (v)
@@ -705,7 +705,7 @@ namespace RalnoLin
                 }
                 case 156: case 157: // trapdoor / dark trapdoor
                 {
-                    Color c = Sh(Pixel(8, x, y), -0.1f);
+                    Color c = Sh(Pixel(Blocks.PlanksT, x, y), -0.1f);
                     Color outline = (x <= 1 || x >= 14 || y <= 1 || y >= 14 || x == 7 || x == 8 || y == 7 || y == 8) ? Sh(c, -0.3f) : Sh(c, 0.05f);
                     if (tile == 157) outline = Sh(outline, -0.45f);
                     return outline;
