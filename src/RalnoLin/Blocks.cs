@@ -30,7 +30,7 @@ namespace RalnoLin
         public static bool IsRail(B b) { return b >= B.Rail0 && b <= B.Rail5; }
         public static bool IsRail(byte b) { return b >= (byte)B.Rail0 && b <= (byte)B.Rail5; }
         public static int RailShape(B b) { return b - B.Rail0; }
-        public static B Rail(int shape) { return (B)((byte)B.Rail0 + shape); }
+        public static B Rail(int shape) { return B.Rail0 + shape; }
         public static readonly int[,] RailSides = new int[,] { { 0, 2 }, { 1, 3 }, { 0, 1 }, { 1, 2 }, { 2, 3 }, { 3, 0 } };
 
         // ---- Fluides : 8 niveaux (Water = source) ----
@@ -38,7 +38,7 @@ namespace RalnoLin
         public static bool IsWater(byte b) { return b == (byte)B.Water || (b >= (byte)B.Flow1 && b <= (byte)B.Flow7); }
         public static bool IsFlow(B b) { return b >= B.Flow1 && b <= B.Flow7; }
         public static int WaterLevel(B b) { return b == B.Water ? 0 : (IsFlow(b) ? (b - B.Flow1) + 1 : 8); }
-        public static B Flow(int level) { return (B)((byte)B.Flow1 + Mathf.Clamp(level, 1, 7) - 1); }
+        public static B Flow(int level) { return B.Flow1 + Mathf.Clamp(level, 1, 7) - 1; }
 
         public static bool IsSolid(B b) { return b != B.Air && !IsWater(b) && b != B.Lava && b != B.Torch && b != B.Portal && !IsCrop(b) && !IsPlant(b) && !IsRail(b) && !(IsDoor(b) && DoorOpen(b)); }
 
@@ -51,7 +51,7 @@ namespace RalnoLin
         public static bool IsCrop(byte b) { return b >= (byte)B.Wheat0 && b <= (byte)B.PotatoM; }
         public static int CropType(B b) { return (b - B.Wheat0) / 4; }
         public static int CropStage(B b) { return (b - B.Wheat0) % 4; }
-        public static B Crop(int type, int stage) { return (B)((byte)B.Wheat0 + type * 4 + Mathf.Clamp(stage, 0, 3)); }
+        public static B Crop(int type, int stage) { return B.Wheat0 + type * 4 + Mathf.Clamp(stage, 0, 3); }
         public static bool IsRipe(B b) { return IsCrop(b) && CropStage(b) == 3; }
 
         public static bool IsOpaque(byte b) { return b != 0 && !IsWater(b) && !IsShaped(b) && !IsRail(b) && !(b == (byte)B.Glass || b == (byte)B.Torch || b == (byte)B.Lava || b == (byte)B.Portal || IsCrop(b) || IsPlant(b)); }
@@ -114,7 +114,7 @@ namespace RalnoLin
                 case B.SandstoneCut: return SandstoneCutT;
                 case B.DarkPlanks: return DarkPlanksT;
                 case B.TerraWhite: case B.TerraRed: case B.TerraBlue: case B.TerraGreen: case B.TerraYellow: case B.TerraBlack:
-                    return TerraBase + ((byte)b - (byte)B.TerraWhite);
+                    return TerraBase + (b - B.TerraWhite);
                 case B.Lamp: return LampT;
                 case B.Marble: return MarbleT;
                 case B.RoofRed: return RoofRedT;
@@ -122,11 +122,11 @@ namespace RalnoLin
                 case B.TownHall: return face == 1 ? TownHallSide : (face == 0 ? TownHallTop : PlanksT);
                 case B.Sapling: return SaplingT;
                 case B.HutLumber: case B.HutFarmer: case B.HutMiner: case B.HutBaker: case B.HutGuard:
-                    return face == 1 ? HutSide0 + ((byte)b - (byte)B.HutLumber) : (face == 0 ? HutTop : PlanksT);
+                    return face == 1 ? HutSide0 + (b - B.HutLumber) : (face == 0 ? HutTop : PlanksT);
             }
             if (IsShaped(b)) return ShapeTile(b, face);
             if (IsRail(b)) return RailShape(b) >= 2 ? RailCurveT : RailStraightT;
-            if (IsCrop(b)) return CropBase + ((byte)b - (byte)B.Wheat0);
+            if (IsCrop(b)) return CropBase + (b - B.Wheat0);
             return StoneT;
         }
 
@@ -264,8 +264,8 @@ namespace RalnoLin
         {
             if (IsAnySlab(b) || IsStairs(b)) return ShapeBase[ShapeMat(b)];
             if (IsDoor(b)) return B.Planks;
-            if (IsFence(b)) return FenceBase[(byte)b - (byte)B.FenceWood];
-            if (IsWall(b)) return WallBase[(byte)b - (byte)B.WallCobble];
+            if (IsFence(b)) return FenceBase[b - B.FenceWood];
+            if (IsWall(b)) return WallBase[b - B.WallCobble];
             if (IsTrap(b)) return TrapBase[TrapMat(b)];
             return b;
         }
@@ -288,7 +288,7 @@ namespace RalnoLin
             if (IsAnySlab(b)) return "Dalle " + MatNames[ShapeMat(b)];
             if (IsStairs(b)) return "Escalier " + MatNames[ShapeMat(b)];
             if (IsFence(b)) return b == B.FenceWood ? "Clôture" : "Clôture sombre";
-            if (IsWall(b)) return WallNames[(byte)b - (byte)B.WallCobble];
+            if (IsWall(b)) return WallNames[b - B.WallCobble];
             if (IsTrap(b)) return TrapMat(b) == 0 ? "Trappe en planches" : "Trappe en planches sombres";
             return "";
         }
