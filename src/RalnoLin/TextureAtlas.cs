@@ -81,7 +81,7 @@ namespace RalnoLin
             int n = x * 374761393 + y * 668265263 + s * 1274126177;
             n = (n ^ (int)((uint)n >> 13)) * 1274126177;
             n = n ^ (int)((uint)n >> 16);
-            return (float)(n & 0xFFFFFF) / 16777216f;
+            return (n & 0xFFFFFF) / 16777216f;
         }
 
         static Color Sh(Color c, float v) { return new Color(c.r * (1 + v), c.g * (1 + v), c.b * (1 + v), c.a); }
