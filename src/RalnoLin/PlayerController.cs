@@ -255,7 +255,7 @@ namespace RalnoLin
             // Cactus
             for (int h2 = 0; h2 < 2; h2++)
             {
-                int cy = Mathf.FloorToInt(pos.y + HalfW + h2);
+                int cy = Mathf.FloorToInt(pos.y + 0.3f + h2);
                 if (world.GetBlock(Mathf.FloorToInt(pos.x + 0.42f), cy, Mathf.FloorToInt(pos.z)) == B.Cactus
                     || world.GetBlock(Mathf.FloorToInt(pos.x - 0.42f), cy, Mathf.FloorToInt(pos.z)) == B.Cactus
                     || world.GetBlock(Mathf.FloorToInt(pos.x), cy, Mathf.FloorToInt(pos.z + 0.42f)) == B.Cactus
