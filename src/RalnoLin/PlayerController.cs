@@ -75,6 +75,11 @@ namespace RalnoLin
         // ---------- Movement / collision ----------
 
         bool Collides(Vector3 p) => Phys.Collides(world, p, HalfW, Height);
+        // Le corps du joueur empiète sur la case c
+        bool OverlapsCell(Vector3Int c) =>
+            pos.x - HalfW < c.x + 1 && pos.x + HalfW > c.x &&
+            pos.y < c.y + 1 && pos.y + Height > c.y &&
+            pos.z - HalfW < c.z + 1 && pos.z + HalfW > c.z;
 
         bool MoveAxis(Vector3 axis, float delta) => Phys.MoveAxis(world, ref pos, axis, delta, HalfW, Height);
 
@@ -619,10 +624,7 @@ namespace RalnoLin
                     var p = hitCell + hitNormal;
                     var cur = world.GetBlock(p.x, p.y, p.z);
                     bool ok = cur == B.Air || Blocks.IsWater(cur) || cur == B.Lava;
-                    bool overlaps = Blocks.IsSolid(place) &&
-                        pos.x - HalfW < p.x + 1 && pos.x + HalfW > p.x &&
-                        pos.y < p.y + 1 && pos.y + Height > p.y &&
-                        pos.z - HalfW < p.z + 1 && pos.z + HalfW > p.z;
+                    bool overlaps = Blocks.IsSolid(place) && OverlapsCell(p);
                     // Torche : exige un bloc solide voisin (6 faces)
                     bool support = place != B.Torch || HasSupport(p);
                     // Plantes et rails : exigent un bloc solide dessous
@@ -633,15 +635,11 @@ namespace RalnoLin
                     {
                         var above = world.GetBlock(p.x, p.y + 1, p.z);
                         bool free = p.y + 1 < VoxelWorld.H && (above == B.Air || Blocks.IsWater(above));
-                        bool occupied = pos.x - HalfW < p.x + 1 && pos.x + HalfW > p.x &&
-                                        pos.y < p.y + 2 && pos.y + Height > p.y + 1 &&
-                                        pos.z - HalfW < p.z + 1 && pos.z + HalfW > p.z;
+                        bool occupied = OverlapsCell(p + Vector3Int.up);
                         support = free && !occupied && Blocks.IsSolid(world.GetBlock(p.x, p.y - 1, p.z));
                     }
                     // La dalle visee ne se complete pas sur le joueur
-                    bool inSlab = pos.x - HalfW < hitCell.x + 1 && pos.x + HalfW > hitCell.x &&
-                        pos.y < hitCell.y + 1 && pos.y + Height > hitCell.y &&
-                        pos.z - HalfW < hitCell.z + 1 && pos.z + HalfW > hitCell.z;
+                    bool inSlab = OverlapsCell(hitCell);
                     if (Blocks.IsAnySlab(place) && Blocks.IsAnySlab(at) && Blocks.ShapeMat(at) == Blocks.ShapeMat(place) &&
                         ((Blocks.IsSlab(at) && hitNormal.y == 1) || (Blocks.IsSlabTop(at) && hitNormal.y == -1)) && !inSlab)
                     {
